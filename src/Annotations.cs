@@ -1,0 +1,3 @@
+namespace RobotStudio.UI.Rapid
+{
+}
