@@ -1,13 +1,13 @@
 using System;
 using System.Xml.Linq;
 using System.Windows.Forms;
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Text;
 using System.Linq;
-using ABBInternal.GUISupport;
+using DRAVEVIOInternal.GUISupport;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.EditActions;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System.IO;
 
 namespace RobotStudio.UI.Rapid
@@ -26,7 +26,7 @@ namespace RobotStudio.UI.Rapid
 			// duplicating menu entries.
 			cbp.Controls.Clear();
 
-			foreach (string dir in AppConfiguration.GetDocumentFolders(ABBInternal.GUISupport.FolderType.Snippets, true))
+			foreach (string dir in AppConfiguration.GetDocumentFolders(DRAVEVIOInternal.GUISupport.FolderType.Snippets, true))
 				LoadSnippetsRec(cbp, dir);
 
 			cbp.Controls.Add(new CommandBarSeparator());
@@ -139,7 +139,7 @@ namespace RobotStudio.UI.Rapid
 			dlg.DefaultExt = "snippet";
 			dlg.SetFilter(Resource.SnippetFilter);
 			dlg.AddPlaces();
-			dlg.InitialDirectory = AppConfiguration.GetDocumentFolder(ABBInternal.GUISupport.FolderType.Snippets, true);
+			dlg.InitialDirectory = AppConfiguration.GetDocumentFolder(DRAVEVIOInternal.GUISupport.FolderType.Snippets, true);
 
 			DialogLabel lbl = new DialogLabel(Resource.DescriptionLabel);
 			DialogTextBox txt = new DialogTextBox("");

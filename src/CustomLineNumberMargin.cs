@@ -2,7 +2,7 @@ using ActiproSoftware.Text.Utility;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins.Implementation;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

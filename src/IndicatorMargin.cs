@@ -3,9 +3,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Utility;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
@@ -87,7 +87,7 @@ namespace RobotStudio.UI.Rapid
 
             // Idle is a static event, so without Cleanup the environment would keep this margin
             // alive after its editor closes.
-            ABB.Robotics.RobotStudio.Environment.UIEnvironment.Idle += new EventHandler(UIEnvironment_Idle);
+            DRAVEVIO.Robotics.RobotStudio.Environment.UIEnvironment.Idle += new EventHandler(UIEnvironment_Idle);
         }
 
         private void UIEnvironment_Idle(object sender, EventArgs e)
@@ -158,7 +158,7 @@ namespace RobotStudio.UI.Rapid
         {
             _view.MarginsDestroyed -= new EventHandler(OnViewMarginsDestroyed);
             _view.TextAreaLayout -= new EventHandler<TextViewTextAreaLayoutEventArgs>(OnViewTextAreaLayout);
-            ABB.Robotics.RobotStudio.Environment.UIEnvironment.Idle -= new EventHandler(UIEnvironment_Idle);
+            DRAVEVIO.Robotics.RobotStudio.Environment.UIEnvironment.Idle -= new EventHandler(UIEnvironment_Idle);
 
             if (_retainedRapidTask != null)
             {
@@ -231,7 +231,7 @@ namespace RobotStudio.UI.Rapid
             }
             catch (Exception ex)
             {
-                ABB.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogExceptionOnce(ex);
+                DRAVEVIO.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogExceptionOnce(ex);
             }
         }
 

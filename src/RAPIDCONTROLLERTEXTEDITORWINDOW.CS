@@ -1,9 +1,9 @@
 namespace RobotStudio.UI.Rapid {
-    using ABB.Robotics.RobotStudio.Controllers;
-    using ABB.Robotics.RobotStudio.Diagnostics;
-    using ABB.Robotics.RobotStudio.Environment;
-    using ABB.Robotics.RobotStudio.UI;
-    using ABBInternal.GUISupport;
+    using DRAVEVIO.Robotics.RobotStudio.Controllers;
+    using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+    using DRAVEVIO.Robotics.RobotStudio.Environment;
+    using DRAVEVIO.Robotics.RobotStudio.UI;
+    using DRAVEVIOInternal.GUISupport;
     using ActiproSoftware.Text;
     using RobotStudio.API.Internal;
     using RobotStudio.Resources;

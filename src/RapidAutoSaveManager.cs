@@ -5,19 +5,19 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Controllers;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.UI;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.UI;
 using ActiproSoftware.Text;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.UI.Controller.Commands;
 using RobotStudio.UI.Rapid.DiffDocumentWindows;
-using Window = ABB.Robotics.RobotStudio.Environment.Window;
-using ABBInternal.GUISupport;
+using Window = DRAVEVIO.Robotics.RobotStudio.Environment.Window;
+using DRAVEVIOInternal.GUISupport;
 
 
 namespace RobotStudio.UI.Rapid

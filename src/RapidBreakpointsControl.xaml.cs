@@ -1,6 +1,6 @@
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIOInternal.GUISupport;
 using ActiproSoftware.Text;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Rapid;
@@ -33,7 +33,7 @@ namespace RobotStudio.UI.Rapid
             return new string[] { (string)CommandId.EditDelete };
         }
 
-        public void OnExecuteCommand(ABB.Robotics.RobotStudio.Environment.ExecuteCommandEventArgs e)
+        public void OnExecuteCommand(DRAVEVIO.Robotics.RobotStudio.Environment.ExecuteCommandEventArgs e)
         {
             switch ((string)e.Id)
             {
@@ -43,7 +43,7 @@ namespace RobotStudio.UI.Rapid
             }
         }
 
-        public void OnUpdateCommand(ABB.Robotics.RobotStudio.Environment.UpdateCommandUIEventArgs e)
+        public void OnUpdateCommand(DRAVEVIO.Robotics.RobotStudio.Environment.UpdateCommandUIEventArgs e)
         {
             switch ((string)e.Id)
             {
@@ -120,7 +120,7 @@ namespace RobotStudio.UI.Rapid
                         TextPosition tp = wnd.SyntaxEditor.Document.TranslateRobPos(bp.RobPos);
 
                         RapidEditorPresenter.SetCaretPosition(wnd.SyntaxEditor, tp);
-                        ABB.Robotics.RobotStudio.Environment.Window.ActiveWindow = wnd;
+                        DRAVEVIO.Robotics.RobotStudio.Environment.Window.ActiveWindow = wnd;
 
                         // Marked handled only when a window opened, so a failed open lets the
                         // event carry on.

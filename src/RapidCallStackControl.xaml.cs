@@ -1,7 +1,7 @@
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.Stations;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Stations;
+using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using System;
 using System.Windows;
@@ -44,11 +44,11 @@ namespace RobotStudio.UI.Rapid
             return new string[] { };
         }
 
-        public void OnExecuteCommand(ABB.Robotics.RobotStudio.Environment.ExecuteCommandEventArgs e)
+        public void OnExecuteCommand(DRAVEVIO.Robotics.RobotStudio.Environment.ExecuteCommandEventArgs e)
         {
         }
 
-        public void OnUpdateCommand(ABB.Robotics.RobotStudio.Environment.UpdateCommandUIEventArgs e)
+        public void OnUpdateCommand(DRAVEVIO.Robotics.RobotStudio.Environment.UpdateCommandUIEventArgs e)
         {
         }
         
@@ -71,7 +71,7 @@ namespace RobotStudio.UI.Rapid
                         TextPosition tp = wnd.SyntaxEditor.Document.TranslateRobPos(new RobPos(int.Parse(record.Line), 1));
 
                         RapidEditorPresenter.SetCaretPosition(wnd.SyntaxEditor, tp);
-                        ABB.Robotics.RobotStudio.Environment.Window.ActiveWindow = wnd;
+                        DRAVEVIO.Robotics.RobotStudio.Environment.Window.ActiveWindow = wnd;
 
                         e.Handled = true;
                     }

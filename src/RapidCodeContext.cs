@@ -1,6 +1,6 @@
 namespace RobotStudio.UI.Rapid
 {
-    using ABB.Robotics.RobotStudio.Diagnostics;
+    using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
     using ActiproSoftware.Text;
     using ActiproSoftware.Text.Lexing;
     using ActiproSoftware.Text.Parsing;

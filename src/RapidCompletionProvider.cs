@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using ActiproSoftware.Products.SyntaxEditor;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Lexing;
@@ -125,7 +125,7 @@ namespace RobotStudio.UI.Rapid
                 session.Context = ctx;
                 // With this option on, only a line terminator commits an item. Otherwise the
                 // session keeps its default commit characters.
-                if ((bool)ABB.Robotics.RobotStudio.Options.GetValue("RobotStudio", "TextEditor.CompletionMode"))
+                if ((bool)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "TextEditor.CompletionMode"))
                 {
                     session.CommitCharacters = CharClass.LineTerminator;
                 }

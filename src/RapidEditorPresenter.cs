@@ -1,11 +1,11 @@
 #pragma warning disable CA1707 // Identifiers should not contain underscores (not our remit)
 #pragma warning disable CS1591 // Missing XML comment for publicly visible type or member
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Controllers;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.Math;
-using ABBInternal.EnvironmentAPI.Setup;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.Math;
+using DRAVEVIOInternal.EnvironmentAPI.Setup;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
@@ -44,7 +44,7 @@ namespace RobotStudio.UI.Rapid
                     {
                         Logger.AddMessage(new LogMessage(string.Format(
                                                              System.Globalization.CultureInfo.CurrentCulture,
-                                                             RobotStudio.Resources.Resource.ModuleEncoded,
+                                                             Resource.ModuleEncoded,
                                                              System.IO.Path.GetFileName(fileName)),
                                                          LogMessageSeverity.Warning));
                         return null;
@@ -241,7 +241,7 @@ namespace RobotStudio.UI.Rapid
                         {
                             Logger.AddMessage(new LogMessage(string.Format(
                                                                  System.Globalization.CultureInfo.CurrentCulture,
-                                                                 RobotStudio.Resources.Resource.SymbolNotFound,
+                                                                 Resource.SymbolNotFound,
                                                                  urlStr), LogMessageSeverity.Information),
                                               true);
 
@@ -256,7 +256,7 @@ namespace RobotStudio.UI.Rapid
                             new LogMessage(
                                 string.Format(
                                     System.Globalization.CultureInfo.CurrentCulture,
-                                    RobotStudio.Resources.Resource.ModuleEncoded,
+                                    Resource.ModuleEncoded,
                                     moduleName),
                                 LogMessageSeverity.Warning));
 
@@ -335,7 +335,7 @@ namespace RobotStudio.UI.Rapid
                 Logger.AddMessage(new LogMessage(
                                       string.Format(
                                           System.Globalization.CultureInfo.CurrentCulture,
-                                          RobotStudio.Resources.Resource.SymbolNotFound,
+                                          Resource.SymbolNotFound,
                                           url),
                                       LogMessageSeverity.Information),
                                   true);

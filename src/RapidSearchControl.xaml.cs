@@ -2,12 +2,12 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using RobotStudio.Services.Rapid.Language;
-using ABBInternal.GUISupport;
+using DRAVEVIOInternal.GUISupport;
 using System.IO;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.RobApi;
@@ -49,7 +49,7 @@ namespace RobotStudio.UI.Rapid
         static RapidSearchControl()
         {
             _vm = new VmRapidSearch();
-            var o1 = ABB.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFind") as string[];
+            var o1 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFind") as string[];
             if (o1 != null)
             {
                 foreach (var s in o1)
@@ -57,7 +57,7 @@ namespace RobotStudio.UI.Rapid
                     _vm.FindItems.Add(s);
                 }
             }
-            var o2 = ABB.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentReplace") as string[];
+            var o2 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentReplace") as string[];
             if (o2 != null)
             {
                 foreach (var s in o2)
@@ -65,7 +65,7 @@ namespace RobotStudio.UI.Rapid
                     _vm.ReplaceWithItems.Add(s);
                 }
             }
-            var o3 = ABB.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocations") as string[];
+            var o3 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocations") as string[];
             if (o3 != null)
             {
                 foreach (var s in o3)
@@ -73,7 +73,7 @@ namespace RobotStudio.UI.Rapid
                     _vm.LocationItems.Add(s);
                 }
             }
-            var o4 = ABB.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocation") as string;
+            var o4 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocation") as string;
             if (!string.IsNullOrEmpty(o4))
             {
                 // Fixed locations are stored as tokens rather than display text, and here they map
@@ -190,12 +190,12 @@ namespace RobotStudio.UI.Rapid
         private static void _window_Closed(object sender, EventArgs e)
         {
             string[] ar1 = _vm.FindItems.ToArray();
-            ABB.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFind", ar1);
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFind", ar1);
             string[] ar2 = _vm.ReplaceWithItems.ToArray();
-            ABB.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentReplace", ar2);
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentReplace", ar2);
             // Skips the built-in locations so that only folders the user added are saved.
             string[] ar3 = _vm.LocationItems.Skip(_vm.DefaultLocationsCount).ToArray();
-            ABB.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocations", ar3);
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocations", ar3);
             // The fixed locations are saved as tokens, which the static constructor maps back to
             // list entries.
             string save = _vm.LocationText;
@@ -211,7 +211,7 @@ namespace RobotStudio.UI.Rapid
             {
                 save = "{sel}";
             }
-            ABB.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocation", save);
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocation", save);
             _window.Closed -= _window_Closed;
             _window.PreviewKeyDown -= _window_PreviewKeyDown;
             _window = null;
@@ -238,7 +238,7 @@ namespace RobotStudio.UI.Rapid
             }
             catch (Exception ex)
             {
-                ABB.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(ex);
+                DRAVEVIO.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(ex);
             }
         }
         /// <summary>
@@ -349,7 +349,7 @@ namespace RobotStudio.UI.Rapid
             }
             else if (_vm.LocationText == Resource.FindReplaceLocationCurrentSys)
             {
-                var controllerReference = ABB.Robotics.RobotStudio.Controllers.ControllerManager.SelectedControllerObject;
+                var controllerReference = DRAVEVIO.Robotics.RobotStudio.Controllers.ControllerManager.SelectedControllerObject;
                 if (backup != null)
                 {
                     spec.Location = backup.FolderPath;
@@ -377,7 +377,7 @@ namespace RobotStudio.UI.Rapid
             }
             else if (_vm.LocationText == Resource.FindReplaceLocationCurrentTask)
             {
-                var controllerReference = ABB.Robotics.RobotStudio.Controllers.ControllerManager.SelectedControllerObject;
+                var controllerReference = DRAVEVIO.Robotics.RobotStudio.Controllers.ControllerManager.SelectedControllerObject;
                 if (backup!=null)
                 {
                     // te is only dereferenced here when backup is not null, and backup can only be
@@ -402,9 +402,9 @@ namespace RobotStudio.UI.Rapid
                     // Only a selection that points to a task, task root or RAPID domain gives a
                     // task name to search within.
                     if (controllerReference != null &&
-                        (controllerReference.ObjectType == ABB.Robotics.RobotStudio.Controllers.ControllerObjectType.TaskReference ||
-                        controllerReference.ObjectType == ABB.Robotics.RobotStudio.Controllers.ControllerObjectType.TaskRoot ||
-                        controllerReference.ObjectType == ABB.Robotics.RobotStudio.Controllers.ControllerObjectType.RapidDomain))
+                        (controllerReference.ObjectType == DRAVEVIO.Robotics.RobotStudio.Controllers.ControllerObjectType.TaskReference ||
+                        controllerReference.ObjectType == DRAVEVIO.Robotics.RobotStudio.Controllers.ControllerObjectType.TaskRoot ||
+                        controllerReference.ObjectType == DRAVEVIO.Robotics.RobotStudio.Controllers.ControllerObjectType.RapidDomain))
                     {
                         spec.Connection = controllerReference.RobControllerConnection;
                         spec.TaskName = new RapidUrl(controllerReference.RelativeUrl).TaskName;
@@ -485,7 +485,7 @@ namespace RobotStudio.UI.Rapid
             }
             catch (Exception ex)
             {
-                ABB.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(ex);
+                DRAVEVIO.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(ex);
             }
         }
 
@@ -499,7 +499,7 @@ namespace RobotStudio.UI.Rapid
             {
                 if (conn.Mastership.Policy == RobMastershipPolicy.Manual && !conn.GetRetained().State.HasMaster(RobMastershipResource.Motion))
                 {
-                    ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(Resource.ReplaceNeedWriteAccess, LogMessageSeverity.Error));
+                    DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(Resource.ReplaceNeedWriteAccess, LogMessageSeverity.Error));
                     return false;
                 }
             }
@@ -508,7 +508,7 @@ namespace RobotStudio.UI.Rapid
 
         private void Location_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new ABBInternal.GUISupport.ShellFolderBrowser();
+            var dlg = new DRAVEVIOInternal.GUISupport.ShellFolderBrowser();
             // Starts the folder browser at the current location text, whether that text is a path
             // or not.
             dlg.SelectedPath = _vm.LocationText;

@@ -6,12 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text;
 using System.Text.RegularExpressions;
-using ABB.Robotics.RobotStudio.Environment;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIOInternal.GUISupport;
 using System.Windows.Threading;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using ActiproSoftware.Text;
 
 namespace RobotStudio.UI.Rapid

@@ -1,19 +1,19 @@
 using System;
 using System.Linq;
-using ABB.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using RobotStudio.UI.Controller;
 using RobotStudio.Services.RobApi;
 using System.Threading.Tasks;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System.Windows.Forms;
 using RobotStudio.UI.Rapid.Controls;
 using System.Collections.Generic;
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using RobotStudio.Services.Rapid;
 using RobotStudio.UI.Controller.Commands;
 using RobotStudio.API.Internal;
-using ABB.Robotics.Math;
+using DRAVEVIO.Robotics.Math;
 
 namespace RobotStudio.UI.Rapid
 {
@@ -85,7 +85,7 @@ namespace RobotStudio.UI.Rapid
             }
             catch (Exception exc)
             {
-                ABB.Robotics.RobotStudio.Logger.AddMessage(new ExceptionLogMessage(exc.Message, exc));
+                DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new ExceptionLogMessage(exc.Message, exc));
             }
             return Result;
         }
@@ -509,14 +509,14 @@ namespace RobotStudio.UI.Rapid
             foreach (var rob in _toAdjust.Values)
             {
                 var url = new RapidUrl(rob.Url);
-                ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage("Target: " + rob.Name + " in module " + url.ModuleName + " recalculated!", LogMessageSeverity.Information));
+                DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage("Target: " + rob.Name + " in module " + url.ModuleName + " recalculated!", LogMessageSeverity.Information));
             }
 
             foreach (var kvp in _toAdjust)
             {
                 if (_used.ContainsKey(kvp.Key))
                 {
-                    ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(kvp.Value.Name + " is referenced.", LogMessageSeverity.Warning));
+                    DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(kvp.Value.Name + " is referenced.", LogMessageSeverity.Warning));
                 }
             }
 
@@ -536,7 +536,7 @@ namespace RobotStudio.UI.Rapid
                 Module = _url.ModuleName;
             }
 
-            ABB.Robotics.RobotStudio.ToolControlServices.ShowToolControl(new RobtargetAdjustControl(this), "RobtargetAdjust", "RAPID");
+            DRAVEVIO.Robotics.RobotStudio.ToolControlServices.ShowToolControl(new RobtargetAdjustControl(this), "RobtargetAdjust", "RAPID");
         }
 
         protected override bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked)

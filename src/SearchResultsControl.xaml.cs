@@ -1,5 +1,5 @@
-using ABB.Robotics.RobotStudio.Environment;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIOInternal.GUISupport;
 using System;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,4 @@
-using ABBInternal.GUISupport;
+using DRAVEVIOInternal.GUISupport;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

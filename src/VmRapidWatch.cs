@@ -1,4 +1,4 @@
-using ABB.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.LanguageElements;
 using RobotStudio.Services.Rapid;

@@ -1,6 +1,6 @@
-using ABB.Robotics.RobotStudio.Controllers;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.LanguageElements;
 using RobotStudio.Services.Rapid;
@@ -12,8 +12,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.Math;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.Math;
 
 namespace RobotStudio.UI.Rapid
 {

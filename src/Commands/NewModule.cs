@@ -2,16 +2,16 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.Threading.Tasks;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.UI.Rapid.Controls;
 using RobotStudio.UI.Controller;
 using RobotStudio.UI.Controller.Commands;
 using RobotStudio.Resources;
-using ABB.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using RobotStudio.Services.Systems;
 
 namespace RobotStudio.UI.Rapid.Commands
@@ -163,7 +163,7 @@ namespace RobotStudio.UI.Rapid.Commands
                     // null as if it had succeeded.
                     if (e.RobHResult == RobHResult.CONTROLLER_E_EXEC_STATE)
                     {
-                        ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(Resource.SYS_CTRL_E_EXEC_STATE, "Rapid", LogMessageSeverity.Warning));
+                        DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(Resource.SYS_CTRL_E_EXEC_STATE, "Rapid", LogMessageSeverity.Warning));
                     }
                     else
                     {

@@ -48,7 +48,7 @@ namespace RobotStudio.UI.Rapid.Commands
                 // check passes.
                 if ((task != null) && (task.ExecutionState == RobExecutionState.Running))
                 {
-                    disabledReason = Resources.Resource.DisabledReason_TaskStateRunning;
+                    disabledReason = Resource.DisabledReason_TaskStateRunning;
                     return false;
                 }
             }

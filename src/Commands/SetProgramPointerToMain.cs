@@ -3,9 +3,9 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Controllers;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.Systems;
@@ -80,7 +80,7 @@ namespace RobotStudio.UI.Rapid.Commands
                         {
                             if (e.RobHResult == RobHResult.RAPID_SYMBOL_NOT_FOUND)
                             {
-                                ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(String.Format(Resources.Strings.RAPIDSymbolNotFound, entryPoint, grp.TaskName), LogMessageSeverity.Warning));
+                                DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(String.Format(Resources.Strings.RAPIDSymbolNotFound, entryPoint, grp.TaskName), LogMessageSeverity.Warning));
                                 continue; // Go for next task
                             }
 

@@ -3,9 +3,9 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABBInternal.GUISupport;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 
 namespace RobotStudio.UI.Rapid.Controls
@@ -84,7 +84,7 @@ namespace RobotStudio.UI.Rapid.Controls
       string str = await this._apply(this.m_textBoxModuleName.Text, attributes);
       if (str != null)
       {
-        ABB.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(str, LogMessageSeverity.Error));
+        DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(str, LogMessageSeverity.Error));
         return false;
       }
       return str == null;

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using ActiproSoftware.Text.Searching;
 
 namespace RobotStudio.UI.Rapid.Controls

@@ -8,7 +8,7 @@ namespace RobotStudio.UI.Rapid.IODataEditor
     /// <summary>
     /// Editable text column with combobox support, using the combo items the VmIODataEditor provides for the attribute.
     /// </summary>
-    public class CustomTextColumn : ABBInternal.GUISupport.DataGridComboTextColumn
+    public class CustomTextColumn : DRAVEVIOInternal.GUISupport.DataGridComboTextColumn
     {
         /// <summary>
         /// Set once the visibility binding exists, so OnPropertyChanged does not bind again.

@@ -1,4 +1,4 @@
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using System;
 using System.IO;
 using System.Linq;
@@ -8,8 +8,8 @@ using ActiproSoftware.Text;
 
 namespace RobotStudio.UI.Rapid.IODataEditor
 {
-    public class IODataEditorWindow : global::ABB.Robotics.RobotStudio.Environment.DocumentWindow,
-        global::ABB.Robotics.RobotStudio.Environment.IZoomableWindow
+    public class IODataEditorWindow : global::DRAVEVIO.Robotics.RobotStudio.Environment.DocumentWindow,
+        global::DRAVEVIO.Robotics.RobotStudio.Environment.IZoomableWindow
     {
         IODataEditorControl _control;
         ICodeDocument _doc;

@@ -6,15 +6,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using RobotStudio.UI.Rapid;
-using ABB.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio;
 using GUISupport.Commands;
 using RobotStudio.Services.Rapid;
 using System.Windows.Data;
-using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.Serialization;
-using ABB.Robotics.RobotStudio.UI;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Serialization;
+using DRAVEVIO.Robotics.RobotStudio.UI;
 using ActiproSoftware.Windows.Controls.Docking;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System.Windows.Input;
 
 
@@ -248,7 +248,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             if (grid != null)
             {
                 var cell = grid.SelectedCells[0];
-                var row = ValleTia.GUISupport.WpfDataGridUtils.GetRowIndex(ValleTia.GUISupport.WpfDataGridUtils.GetCell(cell));
+                var row = DRAVEVIOInternal.GUISupport.WpfDataGridUtils.GetRowIndex(DRAVEVIOInternal.GUISupport.WpfDataGridUtils.GetCell(cell));
                 var col = (DataGridValueTextColumn)cell.Column;
                 string text = System.Windows.Clipboard.GetText();
                 // Rows fill downward from the anchor row and fields fill rightward from the anchor
@@ -321,7 +321,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                 try
                 {
                     if (this.GetSelectedGrid() != null)
-                        ABB.Robotics.RobotStudio.Environment.CommandBarPopup.FromID("RapidDataEditorMenu").Show((int)pos.X, (int)pos.Y);
+                        DRAVEVIO.Robotics.RobotStudio.Environment.CommandBarPopup.FromID("RapidDataEditorMenu").Show((int)pos.X, (int)pos.Y);
                 }
                 catch (Exception ex)
                 {

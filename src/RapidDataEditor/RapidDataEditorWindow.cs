@@ -6,10 +6,10 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using ActiproSoftware.Text.Undo;
-using ABB.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using ActiproSoftware.Text;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
@@ -318,7 +318,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                     if (d != null)
                         VmRapidWatch.Instance.AddSymbol(_taskCtx.RobControllerConnection, d);
                     // Switches to the watch window even when the symbol is null.
-                    ABB.Robotics.RobotStudio.Environment.Window.ActiveWindow = UIEnvironment.Windows["RapidWatch"];
+                    DRAVEVIO.Robotics.RobotStudio.Environment.Window.ActiveWindow = UIEnvironment.Windows["RapidWatch"];
                     break;
 
                 case "RapidEditorFindUnusedRefs":

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using RobotStudio.Services.Rapid.Language;
-using ABB.Robotics.Math;
+using DRAVEVIO.Robotics.Math;
 using RobotStudio.Services.Rapid;
 using System.Globalization;
 

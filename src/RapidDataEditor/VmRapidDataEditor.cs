@@ -9,10 +9,10 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
     using System.Threading.Tasks;
     using System.Windows.Data;
     using System.Windows.Media;
-    using ABB.Robotics.RobotStudio;
-    using ABB.Robotics.RobotStudio.Diagnostics;
-    using ABB.Robotics.RobotStudio.Environment;
-    using ABBInternal.GUISupport;
+    using DRAVEVIO.Robotics.RobotStudio;
+    using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+    using DRAVEVIO.Robotics.RobotStudio.Environment;
+    using DRAVEVIOInternal.GUISupport;
     using ActiproSoftware.Text;
     using ActiproSoftware.Text.Parsing;
     using RobotStudio.Services.Rapid;

@@ -238,7 +238,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         }
         private string ConvertRadiansToDisplayText(double rad)
         {
-			var angle = ABB.Robotics.RobotStudio.Quantity.Angle.ActiveMeasuringUnit.ConvertFromSI(rad);
+			var angle = DRAVEVIO.Robotics.RobotStudio.Quantity.Angle.ActiveMeasuringUnit.ConvertFromSI(rad);
             return angle.ToString("0.##########");
         }
 
@@ -262,7 +262,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
 
                     // The angle is stored right away in the shared orientation data, in SI units.
                     // This lets edits to sibling angles add up before any Apply.
-                    var angle = ABB.Robotics.RobotStudio.Quantity.Angle.ActiveMeasuringUnit.ConvertToSIFromDisplayString(this._pendingData);
+                    var angle = DRAVEVIO.Robotics.RobotStudio.Quantity.Angle.ActiveMeasuringUnit.ConvertToSIFromDisplayString(this._pendingData);
                     _orientData.SetEulerValue(angle, EulerIndex);
 
                     RapidDataEditManager.RegisterEdit(this);

@@ -1,6 +1,6 @@
 using System.CodeDom.Compiler;
 using System.Windows;
-using ABBInternal.GUISupport;
+using DRAVEVIOInternal.GUISupport;
 
 
 namespace RobotStudio.UI.Rapid.WpfControls.DiffViews
