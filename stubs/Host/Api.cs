@@ -1,0 +1,46 @@
+// Stand-in for the host application's API for plug-ins: file templates and the compare-window hook (see README).
+using System;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.UI;
+
+namespace RobotStudio.API.Internal
+{
+    public class FileTemplateType
+    {
+        public FileTemplateType(string extension)
+        {
+            Extension = extension;
+        }
+
+        public string Extension { get; }
+    }
+
+    // A template of the host's "new file" menu.
+    public class FileTemplate
+    {
+        public FileTemplate(string tag, FileTemplateType type, string text)
+        {
+            Tag = tag;
+            Type = type;
+            Text = text;
+        }
+
+        public string Tag { get; }
+
+        public FileTemplateType Type { get; }
+
+        public string Text { get; }
+
+        public string InstantiateToText(string title)
+        {
+            return Text;
+        }
+    }
+
+    // The host opens its compare windows through the function that a plug-in sets here:
+    // (caption1, text1, caption2, text2, text type) to the window shown.
+    public static class RobotStudioWindowsForwarder
+    {
+        public static Func<string, string, string, string, DiffTextType, Window> OnShowDiffWindow { get; set; }
+    }
+}
