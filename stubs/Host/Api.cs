@@ -44,3 +44,15 @@ namespace RobotStudio.API.Internal
         public static Func<string, string, string, string, DiffTextType, Window> OnShowDiffWindow { get; set; }
     }
 }
+
+namespace RobotStudio.API.Internal
+{
+    // Sizes are given for the standard DPI, which the stand-in uses.
+    public static class DpiSupport
+    {
+        public static int Adjust(int value, float offset)
+        {
+            return value;
+        }
+    }
+}

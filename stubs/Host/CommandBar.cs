@@ -35,13 +35,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
     public class UpdateCommandUIEventArgs : EventArgs
     {
-        public UpdateCommandUIEventArgs(string id, bool enabled)
+        public UpdateCommandUIEventArgs(string id, string caption, bool enabled)
         {
             Id = id;
+            Caption = caption;
             Enabled = enabled;
         }
 
         public string Id { get; }
+
+        public string Caption { get; set; }
 
         public bool Enabled { get; set; }
 
@@ -73,8 +76,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
         public ExecuteCommandReason Reason { get; }
 
-        // Work that handlers started and the host waits for.
-        internal List<Task> Pending { get; } = new List<Task>();
+        // The work a handler started, which the host waits for.
+        public Task CompletionTask { get; set; }
     }
 
     public class TrackCommandBarControlEventArgs : EventArgs
@@ -135,8 +138,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
         public UpdateCommandUIEventArgs UpdateUI()
         {
-            var args = new UpdateCommandUIEventArgs(Id, DefaultEnabled);
+            var args = new UpdateCommandUIEventArgs(Id, Caption, DefaultEnabled);
             UpdateCommandUI?.Invoke(this, args);
+            Caption = args.Caption;
             Enabled = args.Enabled;
             Visible = args.Visible;
             Checked = args.Checked;
@@ -152,17 +156,28 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
             return args;
         }
 
-        // Runs the execute handlers; the task ends when the work they started has ended.
-        public Task Execute()
+        // Runs the execute handlers one by one, each with its own event args, and waits for
+        // the work each one started.
+        public async Task Execute()
         {
-            return Execute(ExecuteCommandReason.Programmatic);
+            await Execute(ExecuteCommandReason.Programmatic);
         }
 
-        public Task Execute(ExecuteCommandReason reason)
+        public async Task Execute(ExecuteCommandReason reason)
         {
-            var args = new ExecuteCommandEventArgs(Id, reason);
-            ExecuteCommand?.Invoke(this, args);
-            return Task.WhenAll(args.Pending);
+            if (ExecuteCommand == null)
+            {
+                return;
+            }
+            foreach (EventHandler<ExecuteCommandEventArgs> handler in ExecuteCommand.GetInvocationList())
+            {
+                var args = new ExecuteCommandEventArgs(Id, reason);
+                handler(this, args);
+                if (args.CompletionTask != null)
+                {
+                    await args.CompletionTask;
+                }
+            }
         }
     }
 

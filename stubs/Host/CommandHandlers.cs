@@ -37,7 +37,7 @@ namespace DRAVEVIOInternal.GUISupport
     {
         public sealed override void OnExecuteCommand(ExecuteCommandEventArgs e)
         {
-            e.Pending.Add(OnExecuteAsync(e.Id));
+            e.CompletionTask = OnExecuteAsync(e.Id);
         }
 
         public abstract Task OnExecuteAsync(string id);
@@ -103,7 +103,7 @@ namespace RobotStudio.UI.Controller.Commands
             var sel = ControllerManager.SelectedControllerObject;
             if (sel != null)
             {
-                e.Pending.Add(OnExecuteAsync(e.Id, sel, sel.RobControllerConnection, CancellationToken.None));
+                e.CompletionTask = OnExecuteAsync(e.Id, sel, sel.RobControllerConnection, CancellationToken.None);
             }
         }
 
@@ -136,7 +136,7 @@ namespace RobotStudio.UI.Controller.Commands
             var sel = SelectedObjects.Objects.OfType<ControllerObjectReference>().ToArray();
             if (sel.Length > 0)
             {
-                e.Pending.Add(OnExecuteAsync(e.Id, sel, sel[0].RobControllerConnection, CancellationToken.None));
+                e.CompletionTask = OnExecuteAsync(e.Id, sel, sel[0].RobControllerConnection, CancellationToken.None);
             }
         }
 

@@ -269,3 +269,16 @@ namespace RobotStudio.UI.Controller.Commands
         }
     }
 }
+
+namespace RobotStudio.UI.Controller.Commands
+{
+    using System.ComponentModel;
+    using DRAVEVIO.Robotics.RobotStudio.Controllers;
+
+    // The controller browser's "release write access" command asks this function first; a
+    // cancelled result stops the release.
+    public static class ReleaseWriteAccess
+    {
+        public static Func<ControllerObjectReference, Task<CancelEventArgs>> BeforeExecute { get; set; }
+    }
+}

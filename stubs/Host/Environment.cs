@@ -281,7 +281,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
         }
     }
 
-    public abstract class DocumentWindow : Window
+    public class DocumentWindow : Window
     {
         static DocumentWindow _activeDocumentWindow;
 

@@ -13,6 +13,15 @@ namespace DRAVEVIOInternal.GUISupport
         Premium,
     }
 
+    public enum ProjectFileTypes
+    {
+        None,
+        Rapid,
+        RapidConfigFile,
+        RapidModule,
+        RapidSysModule,
+    }
+
     public enum FolderType
     {
         Program,

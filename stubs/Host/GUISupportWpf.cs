@@ -36,3 +36,77 @@ namespace DRAVEVIOInternal.GUISupport
         }
     }
 }
+
+namespace DRAVEVIOInternal.GUISupport
+{
+    // A text column whose editor offers the items of ItemsSource.
+    public class DataGridComboTextColumn : DataGridTextColumn
+    {
+        public System.Collections.IEnumerable ItemsSource { get; set; }
+    }
+}
+
+namespace DRAVEVIOInternal.GUISupport.WpfControls
+{
+    using System;
+
+    public class Command : ICommand
+    {
+        readonly Action<object> _execute;
+
+        public Command(Action<object> execute)
+        {
+            _execute = execute;
+        }
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public void Execute(object parameter)
+        {
+            _execute(parameter);
+        }
+    }
+}
+
+namespace RobotStudio.API.Internal
+{
+    using IWin32Window = System.Windows.Forms.IWin32Window;
+
+    public static class WpfUtils
+    {
+        // The window's owner is kept as it is.
+        public static void SetOwner(System.Windows.Window window, IWin32Window owner)
+        {
+        }
+
+        public static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = child != null ? VisualTreeHelper.GetParent(child) : null;
+            while (parent != null && !(parent is T))
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return parent as T;
+        }
+
+        // Fits each column of the list view's grid view to its content.
+        public static void ResizeListViewColumns(ListView listView)
+        {
+            var gridView = listView.View as GridView;
+            if (gridView == null)
+            {
+                return;
+            }
+            foreach (var column in gridView.Columns)
+            {
+                column.Width = column.ActualWidth;
+                column.Width = double.NaN;
+            }
+        }
+    }
+}

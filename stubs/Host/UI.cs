@@ -12,6 +12,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         Folder,
         Module,
         RAPID,
+        PlainText,
     }
 
     // A node of a WPF tree view. A node added to Children gets this node as its Parent.
