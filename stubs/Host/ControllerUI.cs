@@ -219,9 +219,9 @@ namespace RobotStudio.UI.Controller
     // The document windows that belong to controller objects.
     public static class ControllerWindowManager
     {
-        static readonly Dictionary<DocumentWindow, ControllerObjectReference> _windows = new Dictionary<DocumentWindow, ControllerObjectReference>();
+        static readonly Dictionary<Window, ControllerObjectReference> _windows = new Dictionary<Window, ControllerObjectReference>();
 
-        public static void AddControllerWindow(DocumentWindow window, ControllerObjectReference controllerObject, string category)
+        public static void AddControllerWindow(Window window, ControllerObjectReference controllerObject, string category)
         {
             _windows[window] = controllerObject;
             window.Category = category;
@@ -229,7 +229,7 @@ namespace RobotStudio.UI.Controller
             Window.ActiveWindow = window;
         }
 
-        public static T FindControllerWindowByWindowType<T>(ControllerObjectReference controllerObject) where T : DocumentWindow
+        public static T FindControllerWindowByWindowType<T>(ControllerObjectReference controllerObject) where T : Window
         {
             return _windows.Where(w => w.Value == controllerObject && UIEnvironment.Windows.Contains(w.Key)).Select(w => w.Key).OfType<T>().FirstOrDefault();
         }

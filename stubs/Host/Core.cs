@@ -45,6 +45,9 @@ namespace DRAVEVIO.Robotics.RobotStudio
         public string Category { get; }
         public string Link { get; }
         public LogMessageSeverity Severity { get; }
+
+        // Whether the message does something when the user activates it.
+        public virtual bool CanActivate => false;
     }
 
     public class LogMessageActivatedEventArgs : EventArgs
@@ -82,7 +85,10 @@ namespace DRAVEVIO.Robotics.RobotStudio
         // As when the user double-clicks a message in the output window.
         public static void ActivateMessage(LogMessage message)
         {
-            MessageActivated?.Invoke(null, new LogMessageActivatedEventArgs(message));
+            if (message.CanActivate)
+            {
+                MessageActivated?.Invoke(null, new LogMessageActivatedEventArgs(message));
+            }
         }
     }
 

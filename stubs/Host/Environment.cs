@@ -285,6 +285,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
     {
         static DocumentWindow _activeDocumentWindow;
 
+        public DocumentWindow()
+        {
+        }
+
+        public DocumentWindow(string id, Control control)
+            : base(id)
+        {
+            Control = control;
+        }
+
         public static DocumentWindow ActiveDocumentWindow
         {
             get
