@@ -2,6 +2,9 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 
 namespace DRAVEVIO.Robotics.RobotStudio.UI
@@ -70,6 +73,26 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
                     child.Parent = this;
                 }
             }
+        }
+    }
+
+    // A tree view of WpfTreeNode items: each shows its Text in its Foreground, with its Children
+    // below it, and expands with its IsExpanded.
+    public class WpfTreeView : TreeView
+    {
+        public WpfTreeView()
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding(nameof(WpfTreeNode.Text)));
+            text.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(WpfTreeNode.Foreground)));
+            ItemTemplate = new HierarchicalDataTemplate(typeof(WpfTreeNode))
+            {
+                ItemsSource = new Binding(nameof(WpfTreeNode.Children)),
+                VisualTree = text,
+            };
+            var itemStyle = new Style(typeof(TreeViewItem));
+            itemStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding(nameof(WpfTreeNode.IsExpanded)) { Mode = BindingMode.TwoWay }));
+            ItemContainerStyle = itemStyle;
         }
     }
 }
