@@ -77,8 +77,8 @@ namespace RobotStudio.Services.RobApi
 
     public enum RobMastershipPolicy
     {
-        Manual,
         Disabled,
+        Manual,
         NeverDisconnectOnReset
     }
 
@@ -155,16 +155,13 @@ namespace RobotStudio.Services.RobApi
     public enum RobTaskType
     {
         Normal,
-        Static,
-        SemiStatic
+        Static
     }
 
     public enum RobTaskTrustLevel
     {
-        NoSafety,
         SysFail,
-        SysHalt,
-        SysStop
+        NoSafety
     }
 
     public enum RobRapidChangeType
@@ -182,8 +179,7 @@ namespace RobotStudio.Services.RobApi
     public enum RobRapidError
     {
         ERR_NONE,
-        ERR_PATH_SYNTAX,
-        ERR_SEMANTIC
+        ERR_PATH_SYNTAX
     }
 
     public enum RobApiResult
