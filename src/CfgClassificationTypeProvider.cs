@@ -35,9 +35,7 @@ namespace RobotStudio.UI.Rapid
             _default = new ClassificationType("CfgDefault");
             _comment = new ClassificationType("CfgComment");
             _migrationComment = new ClassificationType("CfgMigrationComment");
-            // The Type property uses the key "CfgIdentifier", not "CfgType"; style lookup goes by
-            // instance, so the key only matters to anything matching by name.
-            _type = new ClassificationType("CfgIdentifier");
+            _type = new ClassificationType("CfgType");
             _attrib = new ClassificationType("CfgAttrib");
             _stringLiteral = new ClassificationType("CfgStringLiteral");
         }

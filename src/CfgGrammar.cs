@@ -47,9 +47,7 @@ namespace RobotStudio.UI.Rapid
             Terminal terTypeSeparate = CreateTerminal((int)CfgTokenType.Colon, ":");
             Terminal terNameTypeSeparate = CreateTerminal((int)CfgTokenType.Equals, "=");
             Terminal terValueSeparate1 = CreateTerminal((int)CfgTokenType.Comma, ",");
-            // The Minus token gets the error alias "," even though it starts each attribute; parse
-            // errors mentioning a comma may refer to a missing "-".
-            Terminal terValueSeparate2 = CreateTerminal((int)CfgTokenType.Minus, ",");
+            Terminal terValueSeparate2 = CreateTerminal((int)CfgTokenType.Minus, "-");
 
             Terminal terAggregateStart = CreateTerminal((int)CfgTokenType.LBracket, "[");
             Terminal terAggregateEnd = CreateTerminal((int)CfgTokenType.RBracket, "]");

@@ -37,7 +37,7 @@ namespace RobotStudio.UI.Rapid
             ILLParseData parseData = (ILLParseData)document.ParseData;
 
             // Generate outlining sources as appropriate
-            var result = new CfgOutliningSource(snapshot, parseData as ILLParseData);
+            var result = new CfgOutliningSource(parseData.Snapshot, parseData as ILLParseData);
 
             // Translate the outlining source to the desired snapshot (if necessary)
             result.TranslateTo(snapshot);

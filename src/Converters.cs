@@ -81,42 +81,4 @@ namespace RobotStudio.UI.Rapid
         /// </summary>
         Inside
     }
-
-    /// <summary>
-    /// Indicator on a certain line (breakpoint, etc)
-    /// </summary>
-    public struct RapidIndicator
-    {
-        /// <summary>
-        /// The line the indicator is found on
-        /// </summary>
-        public int Line;
-        /// <summary>
-        /// The indicator type
-        /// </summary>
-        public RapidIndicatorType Type;
-    }
-
-	/// <summary>
-	/// Types of indicators
-	/// </summary>
-	public enum RapidIndicatorType
-	{
-		/// <summary>
-		/// A breakpoint is set on this line and is active
-		/// </summary>
-		Breakpoint,
-        /// <summary>
-        /// A breakpoint is set on this line but not active
-        /// </summary>
-        BreakpointDisabled,
-        /// <summary>
-        /// A motion pointer is placed on this line
-        /// </summary>
-        MotionPointer,
-        /// <summary>
-        /// A program pointer is placed on this line
-        /// </summary>
-        ProgramPointer
-	}
 }

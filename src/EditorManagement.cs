@@ -62,7 +62,7 @@ namespace RobotStudio.UI.Rapid
         {
             var editors = GetControllerModifiedEditors(null);
 
-            var result = await RapidControllerTextEditorWindow.ApplyChanges(editors.OfType<RapidControllerTextEditorWindow>(), applyToController: false);
+            var result = await RapidControllerTextEditorWindow.ApplyChanges(editors.OfType<RapidControllerTextEditorWindow>(), msgBoxBtnCancel: false);
 
             switch (result)
             {
@@ -71,12 +71,11 @@ namespace RobotStudio.UI.Rapid
                     break;
 
                 default:
-                    // The file items get no warning dialog of their own, because the answer
-                    // already given for the Rapid editors is reused. Any result other than Yes
-                    // makes them overwrite the file.
+                    // The file items get no question of their own, because the answer already
+                    // given for the Rapid editors is reused.
                     await ControllerFileItemTextEditorWindow.ApplyChanges(editors.OfType<ControllerFileItemTextEditorWindow>(),
-                        showWarningDialog: false,
-                        overwriteFile: result != DialogResult.Yes);
+                        msgBoxBtnCancel: false,
+                        askUser: false);
                     break;
             }
         }

@@ -110,13 +110,12 @@ namespace RobotStudio.UI.Rapid
                                     }
                                     catch (RobotStudio.Services.RobApi.RobApiException rae)
                                     {
-                                        // A variable missing on the controller ends the whole
-                                        // pass, so the declarations after it are not checked until
-                                        // the next cycle.
+                                        // A variable missing on the controller is skipped; the
+                                        // declarations after it are still checked.
                                         if (rae.RobHResult == RobHResult.E_RAPID_NOTFOUND)
                                         {
                                             // variable does not exist on controller
-                                            break;
+                                            continue;
                                         }
                                         else
                                         {

@@ -271,7 +271,7 @@ namespace RobotStudio.UI.Rapid {
         }
 
         private void RapidControllerTextEditorWindow_Idle(object sender, EventArgs e) {
-            if(this != DocumentWindow.ActiveDocumentWindow) {
+            if(this == DocumentWindow.ActiveDocumentWindow) {
                 this.UpdateReadOnlyState();
             }
         }

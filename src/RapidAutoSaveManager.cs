@@ -456,7 +456,7 @@ namespace RobotStudio.UI.Rapid
                                     if (loadModuleAskDlgRes == DialogResult.Yes)
                                     {//Load the missing modules
                                         if (await EnsureCtrlModule(ctrlTaskName, missingModuleFile))
-                                            ctrlModules.Add(missingModuleFile);
+                                            ctrlModules.Add(moduleName);
                                     }
                                     else
                                     {
@@ -714,12 +714,11 @@ namespace RobotStudio.UI.Rapid
                     if (!fileParts.Last().Equals("rapid", StringComparison.OrdinalIgnoreCase)
                      && !fileParts.Last().Equals("editor", StringComparison.OrdinalIgnoreCase)) 
                     {
-                        // Files with another extension only get a count when their middle part is
-                        // not all digits.
-                        if(!(fileParts[1].Any(c => c < '0' || c > '9')))
-                            return moduleCC;
+                        // Files with another extension get no count.
+                        return moduleCC;
                     }
-                    Int32.TryParse(fileParts[1], out moduleCC);
+                    if (!Int32.TryParse(fileParts[1], out moduleCC))
+                        moduleCC = -1;
                 }
                 catch (Exception ex)
                 {
@@ -746,12 +745,11 @@ namespace RobotStudio.UI.Rapid
                     var fileParts = Path.GetFileName(files.Last()).Split('.');
                     if (fileParts.Length != 2)
                     {
-                        // A marker with extra dots is only accepted when its second part contains
-                        // a non-digit.
-                        if(!(fileParts[1].Any(c => c < '0' || c > '9')))
-                            return taskCC;//Filename format is not correct, there is a change count but when there can not be more than two dots in the filename
+                        // A marker with extra dots is not accepted.
+                        return taskCC;//Filename format is not correct, there can not be more than one dot in the filename
                     }
-                    Int32.TryParse(fileParts[1], out taskCC);
+                    if (!Int32.TryParse(fileParts[1], out taskCC))
+                        taskCC = -1;
                 }
                 catch (Exception ex)
                 {

@@ -495,7 +495,7 @@ namespace RobotStudio.UI.Rapid
                             rapidSymbolDataType = (RapidCodeContext.GetIdentifierSymbol(reader, document, ctx.ScopeUrl) as RapidSymbolDataType);
                             reader.SkipWhitespaceBackwards();
                             reader.ReadTokenReverse();
-                            if (reader.GetTokenId() == 59)
+                            if (reader.GetTokenId() == 60)
                             {
                                 ctx.AssignmentStorageTypeIsPers = true;
                             }

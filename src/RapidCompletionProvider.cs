@@ -698,7 +698,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     session.Items.Add(new CompletionItem("PROC...ENDPROC", _snippetImage, null, "PROC <ID>()\n" + ctx.IndentText + ctx.IndentText + "<SMT>\n" + ctx.IndentText + "ENDPROC", ""));
                     session.Items.Add(new CompletionItem("PROC", _keywordImage));
-                    session.Items.Add(new CompletionItem("FUNC...ENDFUNC", _snippetImage, null, "<ID> FUNC <ID>()\n" + ctx.IndentText + "ENDFUNC", ""));
+                    session.Items.Add(new CompletionItem("FUNC...ENDFUNC", _snippetImage, null, "FUNC <ID> <ID>()\n" + ctx.IndentText + "ENDFUNC", ""));
                     session.Items.Add(new CompletionItem("FUNC", _keywordImage));
                     session.Items.Add(new CompletionItem("TRAP...ENDTRAP", _snippetImage, null, "TRAP <ID>\n" + ctx.IndentText + "ENDTRAP", ""));
                     session.Items.Add(new CompletionItem("TRAP", _keywordImage));

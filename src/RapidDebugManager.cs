@@ -54,7 +54,7 @@ namespace RobotStudio.UI.Rapid
                     
             // log message
             if (showInfoMessages)
-                Logger.AddMessage(new LogMessage(string.Format(Resource.RapidCheckProgramStarted, url, "Rapid")));
+                Logger.AddMessage(new LogMessage(string.Format(Resource.RapidCheckProgramStarted, url), "Rapid", LogMessageSeverity.Information));
 
             var errors = Enumerable.Empty<RobBuildErrorMsg>();
             RobRapidError errorType = RobRapidError.ERR_NONE;
@@ -95,7 +95,7 @@ namespace RobotStudio.UI.Rapid
                 return false;
             }
             else if (showInfoMessages)
-                Logger.AddMessage(new LogMessage(string.Format(Resource.RapidCheckProgramNoneError, url, LogMessageSeverity.Success)), alwaysShowOutput);
+                Logger.AddMessage(new LogMessage(string.Format(Resource.RapidCheckProgramNoneError, url), "Rapid", LogMessageSeverity.Success), alwaysShowOutput);
 
             return true;
         }

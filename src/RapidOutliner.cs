@@ -16,10 +16,10 @@ namespace RobotStudio.UI.Rapid
             var parseData = doc.ParseData as ActiproSoftware.Text.Parsing.LLParser.ILLParseData;
             if (parseData == null) return null;
 
-            var outliningSource = new RapidOutliningSource(snapshot, parseData);
+            var outliningSource = new RapidOutliningSource(parseData.Snapshot, parseData);
 
-            // The source is translated to the requested snapshot, because the parse data may
-            // belong to an older one.
+            // The source is built on the parse data's snapshot and translated to the requested
+            // one, because the parse data may belong to an older snapshot.
             outliningSource.TranslateTo(snapshot);
 
             return outliningSource;

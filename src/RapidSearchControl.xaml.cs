@@ -77,12 +77,12 @@ namespace RobotStudio.UI.Rapid
             if (!string.IsNullOrEmpty(o4))
             {
                 // Fixed locations are stored as tokens rather than display text, and here they map
-                // back to index 0, 1 or 2, so a stored value is still recognised if the display
+                // back to index 0, 1 or 3, so a stored value is still recognised if the display
                 // text changes.
                 if(o4 == "{doc}")
                 {
                     // Assumes the view model already holds the default locations at indexes 0 to
-                    // 2. If it holds fewer, this indexing throws inside the static constructor.
+                    // 3. If it holds fewer, this indexing throws inside the static constructor.
                     _vm.LocationText = _vm.LocationItems[0];
                 }
                 else if(o4 == "{ctrl}")
@@ -91,7 +91,7 @@ namespace RobotStudio.UI.Rapid
                 }
                 else if(o4 == "{sel}")
                 {
-                    _vm.LocationText = _vm.LocationItems[2];
+                    _vm.LocationText = _vm.LocationItems[3];
                 }
                 else
                 {
@@ -207,7 +207,7 @@ namespace RobotStudio.UI.Rapid
             {
                 save = "{ctrl}";
             }
-            else if (_vm.LocationText == _vm.LocationItems[2])
+            else if (_vm.LocationText == _vm.LocationItems[3])
             {
                 save = "{sel}";
             }
@@ -269,9 +269,9 @@ namespace RobotStudio.UI.Rapid
             {
                 var loc = _vm.LocationText;
                 var idx = _vm.LocationItems.IndexOf(loc);
-                // Entries below index 2 belong to the fixed locations and are never removed. New
-                // folders are inserted at index 2, just after them.
-                if (idx >= 2)
+                // Entries below DefaultLocationsCount belong to the fixed locations and are never
+                // removed. New folders are inserted just after them.
+                if (idx >= _vm.DefaultLocationsCount)
                 {
                     _vm.LocationItems.RemoveAt(idx);
                 }
@@ -279,9 +279,9 @@ namespace RobotStudio.UI.Rapid
                 {
                     _vm.LocationItems.RemoveAt(_vm.LocationItems.Count - 1);
                 }
-                if (idx != 0 && idx != 1)
+                if (idx < 0 || idx >= _vm.DefaultLocationsCount)
                 {
-                    _vm.LocationItems.Insert(2, loc);
+                    _vm.LocationItems.Insert(_vm.DefaultLocationsCount, loc);
                 }
                 _vm.LocationText = loc;
             }

@@ -28,9 +28,10 @@ using RobotStudio.Services.RobApi.Desktop;
 using RobotStudio.UI.Controller;
 using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.RapidDataEditor;
-using RobotStudio.UI.Rapid.RapidEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.EditActions;
+using Language = RobotStudio.Services.Rapid.Language;
+using Utility = ActiproSoftware.Text.Utility;
 
 namespace RobotStudio.UI.Rapid
 {
@@ -496,7 +497,7 @@ namespace RobotStudio.UI.Rapid
                         {
                             var taskCtx = Language.ExtensionMethods.RapidTaskContext(_editorWnd.SyntaxEditor.Document);
 
-                            e.CompletionTask = RapidSearchManager.FindAllReferences(taskCtx, ctx.Symbol);
+                            e.CompletionTask = RapidSearchManager.FindAllReferences(taskCtx, ctx.Symbol, null);
                         }
                     }
                     break;
@@ -820,9 +821,9 @@ namespace RobotStudio.UI.Rapid
                     var codectx = RapidCodeContext.Create(_editorWnd.SyntaxEditor);
                     if (codectx != null && codectx.Scope.HasFlag(RapidCodeContextScope.Routine))
                     {
-                        // Part 3 of the scope URL is the module name. The routine's module is
+                        // Part 2 of the scope URL is the module name. The routine's module is
                         // selected when it exists, and the task reference is used otherwise.
-                        string module = ((RapidUrl)codectx.ScopeUrl).Parts[3];
+                        string module = ((RapidUrl)codectx.ScopeUrl).Parts[2];
                         forkudr = forkudr + "/" + module;
                         objectReference = ControllerManagerInternal.GetObjectReference(forkudr, false) ?? objectReference;
                     }

@@ -128,8 +128,8 @@ namespace RobotStudio.UI.Rapid
         }
 
         /// <summary>
-        /// Keys are "module/name", or just the name when the symbol has no module, compared
-        /// case-insensitively. When names collide, the first one found is kept.
+        /// Keys are "module/name" and the plain name, compared case-insensitively. When names
+        /// collide, the first one found is kept.
         /// </summary>
         private Dictionary<string, RobSymbol> GetAllRobTargets()
         {
@@ -147,6 +147,10 @@ namespace RobotStudio.UI.Rapid
                     if (!robs.Keys.Contains(fullName))
                     {
                         robs.Add(fullName, rob);
+                    }
+                    if (!robs.Keys.Contains(rob.Name))
+                    {
+                        robs.Add(rob.Name, rob);
                     }
                 }
             }
@@ -388,8 +392,8 @@ namespace RobotStudio.UI.Rapid
                         }
 
                         // The original declaration is passed in so fields not held in the matrix
-                        // are kept.
-                        line = line.Split('=')[0] + "=" + RapidExpressionHelper.RobTargetDeclFromMatrix(T, declaration) + ";";
+                        // are kept, and the text after its ";" (a comment) stays.
+                        line = line.Split('=')[0] + "=" + RapidExpressionHelper.RobTargetDeclFromMatrix(T, declaration) + ";" + line.Substring(line.IndexOf('=') + 1 + declaration.Length).TrimStart(';');
                         return true;
                     }
                 }
@@ -427,14 +431,15 @@ namespace RobotStudio.UI.Rapid
 
             string[] modules;
 
-            // A null Module means the command was run on a task, so all its modules are processed.
-            if (this.Module == null)
+            // A null OnlyModule means the run is not narrowed to one module, so all modules of the
+            // task are processed.
+            if (this.OnlyModule == null)
             {
                 modules = GetModules();
             }
             else
             {
-                modules = new string[] { this.Module };
+                modules = new string[] { this.OnlyModule };
             }
 
             // Both sets are rebuilt on each run, so results from an earlier run never carry over.

@@ -19,8 +19,6 @@ using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
 using RobotStudio.UI.Controller;
-using RobotStudio.UI.Controller.IODataEditor;
-using RobotStudio.UI.Controller.Modal;
 using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.Controls;
 using RobotStudio.UI.Rapid.DiffDocumentWindows;
@@ -185,7 +183,7 @@ namespace RobotStudio.UI.Rapid
     [Feature("Premium")]
     public static void InitializeFull()
     {
-      RegisterCommand("RapidDataEditor", new RapidDataEditor());
+      RegisterCommand("RapidDataEditor", new Commands.RapidDataEditor());
 
       RegisterCommand("RobtargetAdjust", new RobtargetAdjust());
 

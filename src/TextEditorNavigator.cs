@@ -85,9 +85,10 @@ namespace RobotStudio.UI.Rapid
             if (tew != null)
             {
                 // Markers for a closed window are dropped so navigation never activates a removed
-                // window. Rebuilding a Stack from its enumeration reverses the order.
-                _forwardStack = new Stack<Marker>(_forwardStack.Where(m => m.Window != tew));
-                _backwardStack = new Stack<Marker>(_backwardStack.Where(m => m.Window != tew));
+                // window. A Stack enumerates from the top, so the kept markers are reversed back
+                // before the stack is rebuilt.
+                _forwardStack = new Stack<Marker>(_forwardStack.Where(m => m.Window != tew).Reverse());
+                _backwardStack = new Stack<Marker>(_backwardStack.Where(m => m.Window != tew).Reverse());
             }
         }
 

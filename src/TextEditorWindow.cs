@@ -402,9 +402,9 @@ namespace RobotStudio.UI.Rapid
                     }
                     else
                     {
-                        // In editable documents, outlining is offered only for RAPID module and
-                        // system module files.
-                        if (e.Id.Contains("Outlining") && fileType != ProjectFileTypes.RapidModule && fileType != ProjectFileTypes.RapidSysModule)
+                        // In editable documents, outlining is offered only for RAPID and
+                        // configuration files.
+                        if (e.Id.Contains("Outlining") && fileType != ProjectFileTypes.Rapid && fileType != ProjectFileTypes.RapidConfigFile)
                         {
                             e.Enabled = false;
                         }
@@ -429,19 +429,19 @@ namespace RobotStudio.UI.Rapid
                 case "FileSave":
                     // The caption is made specific to the file type. Other file types keep the
                     // caption the button already has.
-                    e.Caption = fileType == ProjectFileTypes.RapidSysModule ? Resource.SaveConfigurationFileCaption : (fileType == ProjectFileTypes.RapidModule ? Resource.SaveModuleFileCaption : e.Caption);
+                    e.Caption = fileType == ProjectFileTypes.RapidConfigFile ? Resource.SaveConfigurationFileCaption : (fileType == ProjectFileTypes.Rapid ? Resource.SaveModuleFileCaption : e.Caption);
                     // Save is enabled only when there are unsaved changes. Save As is always
                     // available.
                     e.Enabled = SyntaxEditor.Document.IsModified;
                     break;
 
                 case "FileSaveAs":
-                    e.Caption = fileType == ProjectFileTypes.RapidSysModule ? Resource.SaveConfigurationFileAsCaption : (fileType == ProjectFileTypes.RapidModule ? Resource.SaveModuleFileAsCaption : e.Caption);
+                    e.Caption = fileType == ProjectFileTypes.RapidConfigFile ? Resource.SaveConfigurationFileAsCaption : (fileType == ProjectFileTypes.Rapid ? Resource.SaveModuleFileAsCaption : e.Caption);
                     e.Enabled = true;
                     break;
 
                 case "FileClose":
-                    e.Caption = fileType == ProjectFileTypes.RapidSysModule ? Resource.CloseConfigurationFileCaption : (fileType == ProjectFileTypes.RapidModule ? Resource.CloseModuleFileCaption : e.Caption);
+                    e.Caption = fileType == ProjectFileTypes.RapidConfigFile ? Resource.CloseConfigurationFileCaption : (fileType == ProjectFileTypes.Rapid ? Resource.CloseModuleFileCaption : e.Caption);
                     e.Enabled = true;
                     break;
                 case "TextEditorSaveSnippet":
@@ -533,7 +533,7 @@ namespace RobotStudio.UI.Rapid
                         Cursor.Current = Cursors.WaitCursor;
                         // The left side starts empty, and the current editor text, including
                         // unsaved edits, is the modified side.
-                        var diffDialog = new DiffFileWindow("", captionModified, "", modifiedText, _textEditorLanguage.GetFileType());
+                        var diffDialog = new DiffFileWindow("", captionModified, "", modifiedText, _textEditorLanguage.GetFileType() == ProjectFileTypes.Rapid ? DiffTextType.RAPID : DiffTextType.PlainText);
                         diffDialog.SetCategoryToCompare();
                         UIEnvironment.Windows.Add(diffDialog);
                         Cursor.Current = Cursors.Default;

@@ -146,7 +146,7 @@ namespace RobotStudio.UI.Rapid
                         RobMastershipResource.Motion, async () =>
                         {
                             foreach (var editor in
-                                UIEnvironment.Windows.OfType<RapidControllerTextEditorWindow>())
+                                UIEnvironment.Windows.OfType<RapidControllerTextEditorWindow>().Where(w => w.Connection == this.Connection))
                             {
                                 var filename = editor.SyntaxEditor.Document.GetControllerModuleName();
                                 await this.Connection.Rapid.TrySyncPers(editor.TaskName, filename);

@@ -126,12 +126,10 @@ namespace RobotStudio.UI.Rapid
                                 if (pd.AstNodeToSymbolMap.ContainsKey(node))
                                     parentUrl = (string)pd.AstNodeToSymbolMap[node].Url;
                             }
-                            if (parentUrl == null)
-                                continue;
 
                             // Resolves the name as seen from that scope, so a local that shadows a
                             // global with the same name is not highlighted.
-                            RapidSymbol foundSymbol = ctx.SymbolTable.FindSymbolFromLocation(_symbol.Name, (RapidUrl)parentUrl, null);
+                            RapidSymbol foundSymbol = parentUrl == null ? null : ctx.SymbolTable.FindSymbolFromLocation(_symbol.Name, (RapidUrl)parentUrl, null);
                             if (foundSymbol != null && (string)foundSymbol.Url == (string)_symbol.Url)
                             {
                                 yield return new TagSnapshotRange<IClassificationTag>(

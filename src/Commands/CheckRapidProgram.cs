@@ -61,7 +61,7 @@ namespace RobotStudio.UI.Rapid.Commands
       {
         try
         {
-          await RapidDebugManager.CheckProgram(conn, taskName);
+          await RapidDebugManager.CheckProgram(conn, taskName, true);
         }
         catch (RobApiException ex)
         {

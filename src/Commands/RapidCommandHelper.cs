@@ -72,8 +72,8 @@ namespace RobotStudio.UI.Rapid.Commands
             }
             else if (tasks.Count() == 1)
             {
-                // Select first available
-                moduleName = tasks.First().Name;
+                // A module file of the only task is selected: the module is named by the file
+                moduleName = System.IO.Path.GetFileNameWithoutExtension(sel.RelativeUrl);
             }
 
             if (moduleName == null)

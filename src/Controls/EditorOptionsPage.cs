@@ -194,7 +194,7 @@ namespace RobotStudio.UI.Rapid.Controls
 		private void buttonTextColor_Click(object sender, EventArgs e)
 		{
 			// The chosen colour is read back from the button's BackColor.
-			if (Services.ShowColorDialog(buttonTextColor, true))
+			if (DRAVEVIOInternal.GUISupport.Services.ShowColorDialog(buttonTextColor, true))
 			{
 				_selStyle.ForeColor = buttonTextColor.BackColor.ToArgb();
 				_modified = true;
@@ -203,7 +203,7 @@ namespace RobotStudio.UI.Rapid.Controls
 
 		private void buttonBackColor_Click(object sender, EventArgs e)
 		{
-			if (Services.ShowColorDialog(buttonBackColor, true))
+			if (DRAVEVIOInternal.GUISupport.Services.ShowColorDialog(buttonBackColor, true))
 			{
 				_selStyle.BackColor = buttonBackColor.BackColor.ToArgb();
 				_modified = true;

@@ -35,7 +35,7 @@ namespace RobotStudio.UI.Rapid.Controls
             public int cbSize;
             public RECT rcItem;
             public RECT rcButton;
-            public IntPtr stateButton;
+            public int stateButton;
             public IntPtr hwndCombo;
             public IntPtr hwndItem;
             public IntPtr hwndList;

@@ -293,9 +293,8 @@ namespace RobotStudio.UI.Rapid.IODataEditor
                 {
                     var text = GetInstanceText(inst.Values, false);
                     var range = new TextRange(inst.AstNode.StartOffset.Value, inst.AstNode.EndOffset.Value);
-                    // The replaced range ends at the node's EndOffset, so the line break is added
-                    // back here; GetInstanceText with newLine false only ends in "\n".
-                    change.ReplaceText(range, text + "\r\n");
+                    // GetInstanceText with newLine false ends in the line break itself.
+                    change.ReplaceText(range, text);
                 }
                 change.Apply();
             }
@@ -558,7 +557,7 @@ namespace RobotStudio.UI.Rapid.IODataEditor
             List<VmIOSignal> signalApplyOrder = CollectionViewSource.GetDefaultView(Signals).OfType<VmIOSignal>().ToList();
             // The joiner adds the indent for each following instance; the first keeps the indent
             // that comes before the replaced range.
-            string text = String.Join("\r\n"+_indent, signalApplyOrder.Select(s => GetInstanceText(s.Values, false)));
+            string text = String.Join(_indent, signalApplyOrder.Select(s => GetInstanceText(s.Values, false)));
             var change = _doc.CreateTextChange(TextChangeTypes.Custom, new TextChangeOptions() { CustomData = this });
             change.ReplaceText(start, end - start, text);
             change.Apply();

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Linq;
 using RobotStudio.UI.Rapid;
 using DRAVEVIO.Robotics.RobotStudio;
-using GUISupport.Commands;
 using RobotStudio.Services.Rapid;
 using System.Windows.Data;
 using DRAVEVIO.Robotics.RobotStudio.Environment;

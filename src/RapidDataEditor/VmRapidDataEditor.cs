@@ -17,7 +17,6 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
     using ActiproSoftware.Text.Parsing;
     using RobotStudio.Services.Rapid;
     using RobotStudio.Services.Rapid.Language;
-    using RobotStudio.UI.Rapid.Compilation;
 
     public class VmRapidDataEditor : ViewModelBase
     {
@@ -104,8 +103,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
 
             set
             {
-                // Null is ignored here, so assigning null leaves the previous type selected.
-                if (_activeType != value && value != null)
+                if (_activeType != value)
                 {
                     _activeType = value;
                     Notify("ActiveType");

@@ -1,8 +1,6 @@
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using RobotStudio.Services.Rapid;
-using RobotStudio.UI.Rapid.RapidDataManager;
-using RobotStudio.UI.Rapid.TaskPanel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -587,10 +587,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
             try
             {
-                // The comparer takes "include whitespace", which is the negation of
-                // IgnoreWhiteSpace. The filters below then rework the result of this diff, so they
-                // must run after it.
-                await RunDiff(!IgnoreWhiteSpace, IgnoreCase);
+                // The comparer takes "include whitespace" and "case sensitive", the negations of
+                // IgnoreWhiteSpace and IgnoreCase. The filters below then rework the result of
+                // this diff, so they must run after it.
+                await RunDiff(!IgnoreWhiteSpace, !IgnoreCase);
                 // Each filter builds its FileResultCreator from the current
                 // _diffResultSpanLinesAndCharacters. Running several filters therefore chains
                 // them, pers first, then comments, then back info.
