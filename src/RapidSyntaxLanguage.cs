@@ -63,7 +63,7 @@ namespace RobotStudio.UI.Rapid
                 // Structure Matching (highlight control structures)
                 this.RegisterStructureMatcher(new RapidStructureMatcher());
 
-                this.RegisterService<TextViewTaggerProvider<DelimiterHighlightTagger>>(new TextViewTaggerProvider<DelimiterHighlightTagger>(typeof(DelimiterHighlightTagger)));
+                this.RegisterService<TextViewTaggerProvider<RapidMatchingTokenTagger>>(new TextViewTaggerProvider<RapidMatchingTokenTagger>(typeof(RapidMatchingTokenTagger)));
                 this.RegisterService<TextViewTaggerProvider<WordHighlightTagger>>(new TextViewTaggerProvider<WordHighlightTagger>(typeof(WordHighlightTagger)));
 
                 // Controller-backed features are added only when inMemory is set: task and
@@ -79,6 +79,9 @@ namespace RobotStudio.UI.Rapid
                     // Show PERS changes in Editor
                     this.RegisterService<CodeDocumentTaggerProvider<PersDataTagger>>(new CodeDocumentTaggerProvider<PersDataTagger>(typeof(PersDataTagger)));
                 }
+
+                // Breakpoint and pointer icons in the indicator margin
+                this.RegisterService<IEditorViewMarginFactory>(new IndicatorMarginFactory());
 
                 // Semantic analysis (Go To Definition menu)
                 this.RegisterService<CodeDocumentTaggerProvider<RapidSemanticTagger>>(new CodeDocumentTaggerProvider<RapidSemanticTagger>());

@@ -56,6 +56,7 @@ namespace RobotStudio.UI.Rapid
             UIEnvironment.Idle += UIEnvironment_Idle;
             CommandBarPopup.FromID("RapidInstructionMenu").Enabled = CommandBarPopupEnableMode.Disabled;
             CommandBarPopup.FromID("RapidInstructionMenu").UpdateContent += RapidInstructionMenu_UpdateContent;
+            RegisterCommand("RapidToggleBreakpoint", new ToggleBreakPoints());
         }
 
         public RapidTextEditorLanguage()
@@ -374,7 +375,6 @@ namespace RobotStudio.UI.Rapid
             cmdButtons.Add("RapidCompareEditorWithModule", FeatureLevel.Plus);
             cmdButtons.Add("RapidEditorAddWatch", FeatureLevel.Plus);
             cmdButtons.Add("RapidEditorFixCase", FeatureLevel.Free);
-            RegisterCommand("RapidToggleBreakpoint", new ToggleBreakPoints());
 
             return cmdButtons;
         }

@@ -110,6 +110,15 @@ namespace RobotStudio.UI.Rapid.Controls
     public event EventHandler Activated;
 
     /// <summary>
+    /// The page is active once it is loaded into its dialog.
+    /// </summary>
+    protected override void OnLoad(EventArgs e)
+    {
+      base.OnLoad(e);
+      this.Activated?.Invoke((object) this, EventArgs.Empty);
+    }
+
+    /// <summary>
     /// The delegates are stored before InitializeComponent. Applying resources can set the text box
     /// text, which raises TextChanged and calls _verifyApply.
     /// </summary>

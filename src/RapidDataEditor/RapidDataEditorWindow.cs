@@ -124,9 +124,9 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         private TextEditorWindow GetMatchingTextEditorWindow()
         {
             return
-                UIEnvironment.Windows.OfType<RapidControllerTextEditorWindow>()
-                    .FirstOrDefault(w =>
-                        ReferenceEquals(w.Connection, _taskCtx.RobControllerConnection) &&
+                UIEnvironment.Windows.OfType<TextEditorWindow>()
+                    .FirstOrDefault(w => (w is RapidControllerTextEditorWindow || w is FileTextEditorWindow) &&
+                        ReferenceEquals((w as RapidControllerTextEditorWindow)?.Connection, _taskCtx.RobControllerConnection) &&
                         String.Equals(w.SyntaxEditor.Document.GetDocumentId(), _moduleName,StringComparison.InvariantCultureIgnoreCase));
         }
 

@@ -436,6 +436,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             SyntaxLanguage language = SyntaxLanguageFileTypeHelper.GetSyntaxLanguageFromFileType(path);
             language.RegisterService(new AdornmentManagerProvider<LineBackgroundAdornmentManager>(typeof(LineBackgroundAdornmentManager)));
             language.RegisterService(new AdornmentManagerProvider<CharacterBackgroundAdornmentManager>(typeof(CharacterBackgroundAdornmentManager)));
+            language.RegisterService<IEditorViewMarginFactory>(new CustomLineNumberMarginFactory());
             editor.Document.Language = language;
 
             // EnableRapidSpecifics is true only when each side is RAPID or has no path. The post
