@@ -24,4 +24,27 @@ namespace RobotStudio.UI.Rapid
         public const int CloseBracket = 46;
         public const int KeywordEndOfType = 50;
     }
+
+    /// <summary>
+    /// The CFG token ids by the names that the grammar and the token tagger use; each value is the
+    /// <see cref="CfgTokenId"/> that the lexer emits.
+    /// </summary>
+    public enum CfgTokenType
+    {
+        Header = CfgTokenId.Header,
+        Comment = CfgTokenId.Comment,
+        Number = CfgTokenId.NumLiteral,
+        String = CfgTokenId.StringLiteral,
+        Bool = CfgTokenId.BoolLiteral,
+        NewLine = CfgTokenId.LineTerminator,
+        Backslash = CfgTokenId.Backslash,
+        Colon = CfgTokenId.Colon,
+        Equals = CfgTokenId.Eq,
+        Comma = CfgTokenId.Comma,
+        Minus = CfgTokenId.Hyphen,
+        Identifier = CfgTokenId.Identifier,
+        LBracket = CfgTokenId.OpenBracket,
+        RBracket = CfgTokenId.CloseBracket,
+        SetEnd = CfgTokenId.KeywordEndOfType,
+    }
 }
