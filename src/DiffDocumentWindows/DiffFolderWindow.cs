@@ -3,7 +3,6 @@ using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using System;
 using Microsoft.Win32;
-using RobotStudio.Services.Rapid.Compare.Files;
 using RobotStudio.UI.Rapid.WpfControls.DiffViews;
 using RobotStudio.UI.Rapid.DiffViewModels;
 
