@@ -4,7 +4,6 @@ using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Desktop;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -14,7 +14,6 @@ using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.Runtime.Database;
 using DRAVEVIO.Robotics.RobotStudio.Selection;
-using DRAVEVIO.Robotics.RobotStudio.Services;
 using DRAVEVIO.Robotics.RobotStudio.ToolsAndOptions;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
@@ -24,7 +23,6 @@ using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Desktop;
 using RobotStudio.UI.Controller;
 using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.RapidDataEditor;
@@ -712,7 +710,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     // As a means to speed up and not to spam the controller with requests, we will init with .mod
                     // and check mod module attributes if its an .sys or not.
-                    if ((bool)(await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.SysModule))
+                    if ((bool)(await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.Sys))
                         ext = ".sys";
                 }
                 catch { }

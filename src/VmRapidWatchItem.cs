@@ -376,7 +376,7 @@ namespace RobotStudio.UI.Rapid
             // The name is passed as a regular expression, so characters like '.' or '*' act as
             // patterns rather than literals.
             props.RegEx = this.Name;
-            props.SymbolTypes = RobSymbolType.Any;
+            props.SymbolTypes = RobSymbolType.All;
             var task = this.Connection.GetRetained().Rapid.Tasks[taskName];
             // The call chain is searched only when task.PCP is set.
             if (task != null && task.PCP != null)

@@ -123,7 +123,7 @@ namespace RobotStudio.UI.Rapid.Commands
             }
 
             // Does the module name already exist in same task?
-            RobSymbolSearchProperties srp = new RobSymbolSearchProperties(RobSymbolType.Any, RobSymbolSearchMethod.Regexp);
+            RobSymbolSearchProperties srp = new RobSymbolSearchProperties(RobSymbolType.All, RobSymbolSearchMethod.Regexp);
             srp.BlockUrl = "RAPID/" + _taskName;
             // Both BlockUrl and Url must be set for the search to cover the task.
             srp.Url = srp.BlockUrl; // Intentionally needed to set Blockurl and Url for search to work as expected.

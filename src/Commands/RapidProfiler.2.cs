@@ -204,7 +204,7 @@ namespace RobotStudio.UI.Rapid.Commands
                     break;
                 case "RapidProfilerBrowse":
                     // Allow to browse for local files in RobotStudio, or controller files on controller directly...
-                    if (conn.ControllerInfo.Type == RobCtrlType.VirtualController)
+                    if (conn.ControllerInfo.Type == RobCtrlType.Virtual)
                     {
                         var dlg = new ShellOpenFileDialog();
                         dlg.InitialDirectory = System.IO.Path.Combine(conn.ControllerInfo.VCSystemPath, "HOME");
@@ -252,7 +252,7 @@ namespace RobotStudio.UI.Rapid.Commands
                 localFile = fileName;
                 fileName = Path.GetFileName(fileName);
             }
-            else if (conn.ControllerInfo.Type == RobCtrlType.VirtualController)
+            else if (conn.ControllerInfo.Type == RobCtrlType.Virtual)
             {
                 // Virtual controller: 
                 // HOME-relative path

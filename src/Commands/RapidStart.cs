@@ -22,12 +22,11 @@ using DRAVEVIO.Robotics.RobotStudio.Forms;
 using DRAVEVIO.Robotics.RobotStudio.Stations.ConfigureGUI;
 using System.Windows;
 using RobotStudio.Resources;
-using DRAVEVIO.Robotics.RobotStudio.Services.StationKeyExtraction;
 
 namespace RobotStudio.UI.Rapid.Commands
 {
     /// <summary>
-    /// Command that starts RAPID execution in the given mode; a mode other than Forever runs until
+    /// Command that starts RAPID execution in the given mode; a mode other than Continuous runs until
     /// the program stops, then shows where the program pointer ended up.
     /// </summary>
     class RapidStart : ControllerCommandHandlerBaseAsync
@@ -122,7 +121,7 @@ namespace RobotStudio.UI.Rapid.Commands
                         ApplicationLogger.LogException(ex, false);
                     }
                 }
-                if (this._execMode == RobExecutionMode.Forever)
+                if (this._execMode == RobExecutionMode.Continuous)
                 {
                     await debugger.Start(this._execMode, readyTasks);
                 }

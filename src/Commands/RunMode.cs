@@ -38,7 +38,7 @@ namespace RobotStudio.UI.Rapid.Commands
 
             // Changing the cycle needs mastership of program execution, so the call runs inside
             // that resource's scope.
-            await conn.Mastership.ExecuteWithResourceAsync(RobMastershipResource.RapidExecution, async () =>
+            await conn.Mastership.ExecuteWithResourceAsync(RobMastershipResource.Execution, async () =>
             {
                 await conn.Rapid.SetExecutionCycle(runMode);
             });

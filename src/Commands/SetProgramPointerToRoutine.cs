@@ -48,9 +48,9 @@ namespace RobotStudio.UI.Rapid.Commands
                 try
                 {
                     RobExecutionState taskState = await conn.Rapid.GetTaskExecutionState(taskName);
-                    // Only an Initialized execution state counts as having a program pointer; any
+                    // Only a Ready execution state counts as having a program pointer; any
                     // other state leads to the question about proceeding.
-                    ppExist = taskState == RobExecutionState.Initialized;
+                    ppExist = taskState == RobExecutionState.Ready;
 
                 }
                 catch (RobApiException) { }

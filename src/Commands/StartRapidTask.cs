@@ -80,7 +80,7 @@ namespace RobotStudio.UI.Rapid.Commands
             if (task.TaskProperties.Type == RobTaskType.Normal)
             {
                 var panelItem = conn.GetRetained().Rapid.TaskPanel.SingleOrDefault(t => t.Name == taskName);
-                if (panelItem == null || panelItem.State != RobTaskSelectionState.Active)
+                if (panelItem == null || panelItem.State != RobTaskSelectionState.Selected)
                 {
                     disabledReason = Resource.DisabledReason_NormalTaskIsNotActivated;
                     return false;
@@ -106,7 +106,7 @@ namespace RobotStudio.UI.Rapid.Commands
             {
                 // Continues from the current position; stopping at breakpoints follows the
                 // debugger setting.
-                await conn.Rapid.StartExecution(taskName, RobRegainMode.Continue, RobExecutionMode.Continue, 
+                await conn.Rapid.StartExecution(taskName, RobRegainMode.Continue, RobExecutionMode.Continuous, 
                     -3, false, debugger.StopAtBreakpoints, false);
             });
         }

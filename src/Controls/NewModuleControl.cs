@@ -71,7 +71,7 @@ namespace RobotStudio.UI.Rapid.Controls
       // Program radio button.
       RobModuleAttributes attributes = 0;
       if (this.m_radioButtonModuleSystem.Checked)
-        attributes |= RobModuleAttributes.SysModule;
+        attributes |= RobModuleAttributes.Sys;
       if (this.m_checkBoxNoStepIn.Checked)
         attributes |= RobModuleAttributes.NoStepIn;
       if (this.m_checkBoxReadOnly.Checked)
