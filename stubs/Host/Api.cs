@@ -56,3 +56,28 @@ namespace RobotStudio.API.Internal
         }
     }
 }
+
+namespace RobotStudio.API.Internal
+{
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Windows.Forms;
+
+    public static class TaskExtensions
+    {
+        // Waits for the task's result. On the UI thread, window messages are pumped meanwhile so
+        // that the task's continuations there can run.
+        public static T PumpingResult<T>(this Task<T> task)
+        {
+            if (SynchronizationContext.Current is WindowsFormsSynchronizationContext)
+            {
+                while (!task.IsCompleted)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(1);
+                }
+            }
+            return task.GetAwaiter().GetResult();
+        }
+    }
+}

@@ -240,6 +240,22 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
         public bool AlternateTabColor { get; set; }
 
+        // Whether the window's tab is the active one; setting it activates the window.
+        public bool ActiveTab
+        {
+            get
+            {
+                return ActiveWindow == this;
+            }
+            set
+            {
+                if (value)
+                {
+                    ActiveWindow = this;
+                }
+            }
+        }
+
         public Dictionary<string, bool> TabVisibility { get; } = new Dictionary<string, bool>();
 
         public WindowMenu Menu { get; } = new WindowMenu();

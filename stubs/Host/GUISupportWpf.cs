@@ -94,6 +94,27 @@ namespace RobotStudio.API.Internal
             return parent as T;
         }
 
+        // The first descendant of this type in the visual tree (depth first) that matches.
+        public static T FindVisualChild<T>(this DependencyObject parent, System.Func<T, bool> match = null) where T : DependencyObject
+        {
+            int count = VisualTreeHelper.GetChildrenCount(parent);
+            for (int i = 0; i < count; i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                var found = child as T;
+                if (found != null && (match == null || match(found)))
+                {
+                    return found;
+                }
+                found = child.FindVisualChild(match);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
         // Fits each column of the list view's grid view to its content.
         public static void ResizeListViewColumns(ListView listView)
         {

@@ -54,6 +54,13 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
             set { SetField(ref _isExpanded, value, nameof(IsExpanded)); }
         }
 
+        // Takes the node out of its parent's children.
+        public void Remove()
+        {
+            Parent?.Children.Remove(this);
+            Parent = null;
+        }
+
         void SetField<T>(ref T field, T value, string propertyName)
         {
             if (Equals(field, value))
