@@ -1,6 +1,5 @@
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using System;

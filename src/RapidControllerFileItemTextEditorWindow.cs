@@ -5,7 +5,6 @@ using System.Windows;
 
 using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using DRAVEVIO.Robotics.RobotStudio.Controllers.Storage;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Parsing;

@@ -12,13 +12,10 @@ using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Runtime.Database;
 using DRAVEVIO.Robotics.RobotStudio.Selection;
-using DRAVEVIO.Robotics.RobotStudio.ToolsAndOptions;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
 using DRAVEVIOInternal.GUISupport;
-using DRAVEVIOInternal.GUISupport.RapidEditor;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
@@ -29,6 +26,7 @@ using RobotStudio.UI.Rapid.RapidDataEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.EditActions;
 using Language = RobotStudio.Services.Rapid.Language;
+using Window = DRAVEVIO.Robotics.RobotStudio.Environment.Window;
 using Utility = ActiproSoftware.Text.Utility;
 
 namespace RobotStudio.UI.Rapid

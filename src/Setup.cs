@@ -6,7 +6,6 @@ using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using DRAVEVIOInternal.GUISupport;
 using ActiproSoftware.Text;
@@ -227,7 +226,7 @@ namespace RobotStudio.UI.Rapid
       ControllerObjectReference co = ControllerManagerInternal.GetObjectReference(e.Url, true);
       if (co != null)
       {
-        if ((co.ObjectType == ControllerObjectType.RapidModule) ||
+        if ((co.ObjectType == ControllerObjectType.Module) ||
             (co.ObjectType == ControllerObjectType.RapidProgram))
         {
           // Handled is set before the open attempt, so a failed open is logged but the request is

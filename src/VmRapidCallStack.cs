@@ -12,6 +12,7 @@ using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
+using Selection = DRAVEVIO.Robotics.RobotStudio.Selection;
 
 namespace RobotStudio.UI.Rapid
 {

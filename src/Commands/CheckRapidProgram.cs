@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
-using Application = DRAVEVIO.Robotics.RobotStudio.Application;
 using Window = DRAVEVIO.Robotics.RobotStudio.Environment.Window;
 
 namespace RobotStudio.UI.Rapid.Commands

@@ -26,7 +26,7 @@ namespace RobotStudio.UI.Rapid.Commands
         protected override bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked)
         {
             // Only visible for module nodes
-            if (sel.ObjectType != ControllerObjectType.RAPIDModule)
+            if (sel.ObjectType != ControllerObjectType.Module)
                 return false;
 
             if (!ControllerCommandHelper.CheckCtrlAvailability(conn, null, false, true, true, out disabledReason))

@@ -20,7 +20,7 @@ namespace RobotStudio.UI.Rapid.Commands
     protected override bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked)
     {
       // Only normal RAPID modules, not system modules, can be compared.
-      if (sel.ObjectType != ControllerObjectType.RapidModule)
+      if (sel.ObjectType != ControllerObjectType.Module)
         return false;
 
       if (!ControllerCommandHelper.CheckCtrlAvailability(conn, null, false, true, true, out disabledReason))

@@ -1,6 +1,5 @@
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using DRAVEVIOInternal.GUISupport;
 using System;

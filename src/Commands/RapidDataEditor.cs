@@ -31,7 +31,7 @@ namespace RobotStudio.UI.Rapid.Commands
       var ctrlSel = ControllerManager.SelectedControllerObject;
       if (ctrlSel is { })
       {
-        e.Enabled = ctrlSel.ObjectType == ControllerObjectType.RapidModule ||
+        e.Enabled = ctrlSel.ObjectType == ControllerObjectType.Module ||
                     ctrlSel.ObjectType == ControllerObjectType.RapidSystemModule;
       }
     }
@@ -68,7 +68,7 @@ namespace RobotStudio.UI.Rapid.Commands
       }
 
       var ctrlSel = ControllerManager.SelectedControllerObject;
-      if (ctrlSel is { } && (ctrlSel.ObjectType == ControllerObjectType.RapidModule ||
+      if (ctrlSel is { } && (ctrlSel.ObjectType == ControllerObjectType.Module ||
                             ctrlSel.ObjectType == ControllerObjectType.RapidSystemModule))
       {
         var url = (RapidUrl)ctrlSel.RelativeUrl;

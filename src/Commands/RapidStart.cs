@@ -8,18 +8,13 @@ using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.UI;
-using DRAVEVIO.Robotics.RobotStudio.UI.Docking;
 using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
 using RobotStudio.Services.Rapid;
 using RobotStudio.UI.Controller.Commands;
 using RobotStudio.UI.Controller;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIOInternal.GUI.Docking;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Forms;
-using DRAVEVIO.Robotics.RobotStudio.Stations.ConfigureGUI;
 using System.Windows;
 using RobotStudio.Resources;
 
@@ -164,7 +159,7 @@ namespace RobotStudio.UI.Rapid.Commands
         /// </summary>
         private RobRetainedRapidTask GetTask(ControllerObjectReference sel, RobControllerConnection conn)
         {
-            if ((sel.ObjectType == ControllerObjectType.RapidTask) || (sel.ObjectType == ControllerObjectType.RapidModule) || (sel.ObjectType == ControllerObjectType.RapidRoutine))
+            if ((sel.ObjectType == ControllerObjectType.Task) || (sel.ObjectType == ControllerObjectType.Module) || (sel.ObjectType == ControllerObjectType.Routine))
             {
                 RapidUrl url = (RapidUrl)sel.RelativeUrl;
                 return conn.GetRetained().Rapid.Tasks[url.TaskName];

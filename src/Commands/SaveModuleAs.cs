@@ -12,14 +12,11 @@ using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.UI;
-using DRAVEVIO.Robotics.RobotStudio.UI.Docking;
 using DRAVEVIOInternal.GUISupport;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using System.Windows;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid;
 using RobotStudio.UI.Controller;
-using DRAVEVIO.Robotics.RobotStudio.Stations.ConfigureGUI;
 using RobotStudio.Services.Systems;
 using System.IO;
 
@@ -34,7 +31,7 @@ namespace RobotStudio.UI.Rapid.Commands
         protected override Boolean OnUpdateUi(String id, ControllerObjectReference[] sel, RobControllerConnection conn, ref String disabledReason, ref Boolean btnChecked)
         {
             // If any selected item is not a module, the whole command is disabled.
-            if (sel.Any(o => o.ObjectType != ControllerObjectType.RapidModule))
+            if (sel.Any(o => o.ObjectType != ControllerObjectType.Module))
             {
                 return false;
             }

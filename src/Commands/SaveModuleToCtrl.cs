@@ -9,14 +9,10 @@ using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.UI;
-using DRAVEVIO.Robotics.RobotStudio.UI.Docking;
 using DRAVEVIOInternal.GUISupport;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using System.Windows;
 using RobotStudio.Services.Rapid;
 using RobotStudio.UI.Controller;
-using DRAVEVIO.Robotics.RobotStudio.Stations.ConfigureGUI;
-using DRAVEVIO.Robotics.RobotStudio.UI.Theming;
 using RobotStudio.UI;
 
 namespace RobotStudio.UI.Rapid.Commands
@@ -28,7 +24,7 @@ namespace RobotStudio.UI.Rapid.Commands
     {
         protected override Boolean OnUpdateUi(String id, ControllerObjectReference sel, RobControllerConnection conn, ref String disabledReason, ref Boolean btnChecked)
         {
-            if (sel.ObjectType != ControllerObjectType.RapidModule)
+            if (sel.ObjectType != ControllerObjectType.Module)
             {
                 return false;
             }

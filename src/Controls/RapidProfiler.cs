@@ -8,7 +8,6 @@ using DRAVEVIO.Robotics.Math;
 using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using DRAVEVIOInternal.GUISupport;
 using ActiproSoftware.Text;

@@ -10,7 +10,6 @@ using DRAVEVIO.Robotics.RobotStudio;
 using RobotStudio.Services.Rapid;
 using System.Windows.Data;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
-using DRAVEVIO.Robotics.RobotStudio.Serialization;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using ActiproSoftware.Windows.Controls.Docking;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
