@@ -2,6 +2,7 @@
 // Documents, snapshots, lines and text changes over a string.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -13,6 +14,7 @@ using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Tagging.Implementation;
 using ActiproSoftware.Text.Undo;
 using ActiproSoftware.Text.Utility;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining;
 
 namespace ActiproSoftware.Text.Implementation
 {
@@ -197,6 +199,7 @@ namespace ActiproSoftware.Text.Implementation
 
     public class EditorDocument : CodeDocument, IEditorDocument
     {
+        public IOutliningManager OutliningManager { get; } = new OutliningManager();
     }
 
     /// <summary>
@@ -322,9 +325,9 @@ namespace ActiproSoftware.Text.Implementation
             get { return Text.Length; }
         }
 
-        public IList<ITextSnapshotLine> Lines
+        public ITextSnapshotLineCollection Lines
         {
-            get { return Array.AsReadOnly<ITextSnapshotLine>(GetLines()); }
+            get { return new TextSnapshotLineCollection(this, GetLines()); }
         }
 
         public TextRange TextRange
@@ -463,6 +466,22 @@ namespace ActiproSoftware.Text.Implementation
         }
     }
 
+    internal sealed class TextSnapshotLineCollection : ReadOnlyCollection<ITextSnapshotLine>, ITextSnapshotLineCollection
+    {
+        private readonly TextSnapshot _snapshot;
+
+        public TextSnapshotLineCollection(TextSnapshot snapshot, TextSnapshotLine[] lines)
+            : base(lines)
+        {
+            _snapshot = snapshot;
+        }
+
+        public int IndexOf(int offset)
+        {
+            return _snapshot.OffsetToPosition(offset).Line;
+        }
+    }
+
     internal sealed class TextSnapshotLine : ITextSnapshotLine
     {
         private readonly TextSnapshot _snapshot;
@@ -571,6 +590,11 @@ namespace ActiproSoftware.Text.Implementation
         public void InsertText(int offset, string text)
         {
             ReplaceText(offset, 0, text);
+        }
+
+        public void AppendText(string text)
+        {
+            ReplaceText(_snapshot.Length, 0, text);
         }
 
         public void DeleteText(int offset, int length)

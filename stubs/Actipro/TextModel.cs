@@ -11,6 +11,7 @@ using ActiproSoftware.Text.Searching;
 using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Undo;
 using ActiproSoftware.Text.Utility;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining;
 
 namespace ActiproSoftware.Text
 {
@@ -65,6 +66,7 @@ namespace ActiproSoftware.Text
 
     public interface IEditorDocument : ICodeDocument
     {
+        IOutliningManager OutliningManager { get; }
     }
 
     /// <summary>
@@ -80,7 +82,7 @@ namespace ActiproSoftware.Text
 
         int Length { get; }
 
-        IList<ITextSnapshotLine> Lines { get; }
+        ITextSnapshotLineCollection Lines { get; }
 
         TextRange TextRange { get; }
 
@@ -106,6 +108,14 @@ namespace ActiproSoftware.Text
     public interface ITextVersion
     {
         int Number { get; }
+    }
+
+    public interface ITextSnapshotLineCollection : IReadOnlyList<ITextSnapshotLine>
+    {
+        /// <summary>
+        /// The index of the line that holds the offset.
+        /// </summary>
+        int IndexOf(int offset);
     }
 
     public interface ITextSnapshotLine
@@ -142,6 +152,11 @@ namespace ActiproSoftware.Text
         TextChangeTypes Type { get; }
 
         void InsertText(int offset, string text);
+
+        /// <summary>
+        /// Inserts text at the end of the snapshot the change was created on.
+        /// </summary>
+        void AppendText(string text);
 
         void DeleteText(int offset, int length);
 

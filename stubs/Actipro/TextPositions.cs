@@ -64,6 +64,25 @@ namespace ActiproSoftware.Text
         public TextPosition StartPosition { get; }
 
         public TextPosition EndPosition { get; }
+
+        public TextPosition FirstPosition
+        {
+            get { return IsReversed ? EndPosition : StartPosition; }
+        }
+
+        public TextPosition LastPosition
+        {
+            get { return IsReversed ? StartPosition : EndPosition; }
+        }
+
+        private bool IsReversed
+        {
+            get
+            {
+                return EndPosition.Line < StartPosition.Line
+                    || (EndPosition.Line == StartPosition.Line && EndPosition.Character < StartPosition.Character);
+            }
+        }
     }
 
     /// <summary>
