@@ -300,12 +300,12 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining
 
     public interface IOutliningManager
     {
-        void EnsureExpanded(int offset);
+        void EnsureExpanded(TextSnapshotOffset snapshotOffset);
     }
 
     internal sealed class OutliningManager : IOutliningManager
     {
-        public void EnsureExpanded(int offset)
+        public void EnsureExpanded(TextSnapshotOffset snapshotOffset)
         {
         }
     }

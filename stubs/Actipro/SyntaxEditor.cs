@@ -12,6 +12,9 @@ using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Searching;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
 
+// The XML namespace the .xaml files use for the editor control.
+[assembly: System.Windows.Markup.XmlnsDefinition("http://schemas.actiprosoftware.com/winfx/xaml/syntaxeditor", "ActiproSoftware.Windows.Controls.SyntaxEditor")]
+
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor
 {
     public class SyntaxEditor : Control

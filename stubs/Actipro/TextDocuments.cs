@@ -556,6 +556,25 @@ namespace ActiproSoftware.Text.Implementation
                 }
                 return amount;
             }
+            set
+            {
+                var document = (CodeDocument)_snapshot.Document;
+                int tabSize = _snapshot.TabSize;
+                string indent = document.AutoConvertTabsToSpaces
+                    ? new string(' ', value)
+                    : new string('\t', value / tabSize) + new string(' ', value % tabSize);
+                int end = StartOffset;
+                while (end < EndOffset && (_snapshot.Text[end] == ' ' || _snapshot.Text[end] == '\t'))
+                {
+                    end++;
+                }
+                if (document.CurrentSnapshot == _snapshot)
+                {
+                    ITextChange change = document.CreateTextChange(TextChangeTypes.AutoFormat, null);
+                    change.ReplaceText(StartOffset, end - StartOffset, indent);
+                    change.Apply();
+                }
+            }
         }
 
         public bool IsLineEnd(int offset)
@@ -600,6 +619,11 @@ namespace ActiproSoftware.Text.Implementation
         public void DeleteText(int offset, int length)
         {
             ReplaceText(offset, length, "");
+        }
+
+        public void DeleteText(TextRange textRange)
+        {
+            ReplaceText(textRange, "");
         }
 
         public void ReplaceText(TextRange textRange, string text)

@@ -141,8 +141,10 @@ namespace ActiproSoftware.Text
 
         /// <summary>
         /// The width of the leading whitespace, with tabs counted to the document's tab size.
+        /// Setting it replaces the leading whitespace in the document, when this line's snapshot
+        /// is the document's current one.
         /// </summary>
-        int IndentAmount { get; }
+        int IndentAmount { get; set; }
 
         bool IsLineEnd(int offset);
     }
@@ -159,6 +161,8 @@ namespace ActiproSoftware.Text
         void AppendText(string text);
 
         void DeleteText(int offset, int length);
+
+        void DeleteText(TextRange textRange);
 
         void ReplaceText(int offset, int length, string text);
 

@@ -217,6 +217,11 @@ namespace ActiproSoftware.Text
             get { return Snapshot.OffsetToPosition(Offset); }
         }
 
+        public TextSnapshotOffset TranslateTo(ITextSnapshot snapshot)
+        {
+            return TranslateTo(snapshot, TextOffsetTrackingMode.Negative);
+        }
+
         public TextSnapshotOffset TranslateTo(ITextSnapshot snapshot, TextOffsetTrackingMode trackingMode)
         {
             return new TextSnapshotOffset(snapshot, TextSnapshot.TranslateOffset(Snapshot, Offset, snapshot, trackingMode));
