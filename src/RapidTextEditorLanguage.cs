@@ -14,7 +14,6 @@ using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.Runtime.Database;
 using DRAVEVIO.Robotics.RobotStudio.Selection;
-using DRAVEVIO.Robotics.RobotStudio.Services;
 using DRAVEVIO.Robotics.RobotStudio.ToolsAndOptions;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
@@ -24,13 +23,13 @@ using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Desktop;
 using RobotStudio.UI.Controller;
 using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.RapidDataEditor;
-using RobotStudio.UI.Rapid.RapidEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.EditActions;
+using Language = RobotStudio.Services.Rapid.Language;
+using Utility = ActiproSoftware.Text.Utility;
 
 namespace RobotStudio.UI.Rapid
 {
@@ -55,6 +54,7 @@ namespace RobotStudio.UI.Rapid
             UIEnvironment.Idle += UIEnvironment_Idle;
             CommandBarPopup.FromID("RapidInstructionMenu").Enabled = CommandBarPopupEnableMode.Disabled;
             CommandBarPopup.FromID("RapidInstructionMenu").UpdateContent += RapidInstructionMenu_UpdateContent;
+            RegisterCommand("RapidToggleBreakpoint", new ToggleBreakPoints());
         }
 
         public RapidTextEditorLanguage()
@@ -373,7 +373,6 @@ namespace RobotStudio.UI.Rapid
             cmdButtons.Add("RapidCompareEditorWithModule", FeatureLevel.Plus);
             cmdButtons.Add("RapidEditorAddWatch", FeatureLevel.Plus);
             cmdButtons.Add("RapidEditorFixCase", FeatureLevel.Free);
-            RegisterCommand("RapidToggleBreakpoint", new ToggleBreakPoints());
 
             return cmdButtons;
         }
@@ -496,7 +495,7 @@ namespace RobotStudio.UI.Rapid
                         {
                             var taskCtx = Language.ExtensionMethods.RapidTaskContext(_editorWnd.SyntaxEditor.Document);
 
-                            e.CompletionTask = RapidSearchManager.FindAllReferences(taskCtx, ctx.Symbol);
+                            e.CompletionTask = RapidSearchManager.FindAllReferences(taskCtx, ctx.Symbol, null);
                         }
                     }
                     break;
@@ -711,7 +710,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     // As a means to speed up and not to spam the controller with requests, we will init with .mod
                     // and check mod module attributes if its an .sys or not.
-                    if ((bool)(await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.SysModule))
+                    if ((bool)(await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.Sys))
                         ext = ".sys";
                 }
                 catch { }
@@ -820,9 +819,9 @@ namespace RobotStudio.UI.Rapid
                     var codectx = RapidCodeContext.Create(_editorWnd.SyntaxEditor);
                     if (codectx != null && codectx.Scope.HasFlag(RapidCodeContextScope.Routine))
                     {
-                        // Part 3 of the scope URL is the module name. The routine's module is
+                        // Part 2 of the scope URL is the module name. The routine's module is
                         // selected when it exists, and the task reference is used otherwise.
-                        string module = ((RapidUrl)codectx.ScopeUrl).Parts[3];
+                        string module = ((RapidUrl)codectx.ScopeUrl).Parts[2];
                         forkudr = forkudr + "/" + module;
                         objectReference = ControllerManagerInternal.GetObjectReference(forkudr, false) ?? objectReference;
                     }

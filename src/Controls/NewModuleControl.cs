@@ -71,7 +71,7 @@ namespace RobotStudio.UI.Rapid.Controls
       // Program radio button.
       RobModuleAttributes attributes = 0;
       if (this.m_radioButtonModuleSystem.Checked)
-        attributes |= RobModuleAttributes.SysModule;
+        attributes |= RobModuleAttributes.Sys;
       if (this.m_checkBoxNoStepIn.Checked)
         attributes |= RobModuleAttributes.NoStepIn;
       if (this.m_checkBoxReadOnly.Checked)
@@ -108,6 +108,15 @@ namespace RobotStudio.UI.Rapid.Controls
     public virtual bool WaitForApply => false;
 
     public event EventHandler Activated;
+
+    /// <summary>
+    /// The page is active once it is loaded into its dialog.
+    /// </summary>
+    protected override void OnLoad(EventArgs e)
+    {
+      base.OnLoad(e);
+      this.Activated?.Invoke((object) this, EventArgs.Empty);
+    }
 
     /// <summary>
     /// The delegates are stored before InitializeComponent. Applying resources can set the text box

@@ -436,6 +436,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             SyntaxLanguage language = SyntaxLanguageFileTypeHelper.GetSyntaxLanguageFromFileType(path);
             language.RegisterService(new AdornmentManagerProvider<LineBackgroundAdornmentManager>(typeof(LineBackgroundAdornmentManager)));
             language.RegisterService(new AdornmentManagerProvider<CharacterBackgroundAdornmentManager>(typeof(CharacterBackgroundAdornmentManager)));
+            language.RegisterService<IEditorViewMarginFactory>(new CustomLineNumberMarginFactory());
             editor.Document.Language = language;
 
             // EnableRapidSpecifics is true only when each side is RAPID or has no path. The post
@@ -587,10 +588,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
             try
             {
-                // The comparer takes "include whitespace", which is the negation of
-                // IgnoreWhiteSpace. The filters below then rework the result of this diff, so they
-                // must run after it.
-                await RunDiff(!IgnoreWhiteSpace, IgnoreCase);
+                // The comparer takes "include whitespace" and "case sensitive", the negations of
+                // IgnoreWhiteSpace and IgnoreCase. The filters below then rework the result of
+                // this diff, so they must run after it.
+                await RunDiff(!IgnoreWhiteSpace, !IgnoreCase);
                 // Each filter builds its FileResultCreator from the current
                 // _diffResultSpanLinesAndCharacters. Running several filters therefore chains
                 // them, pers first, then comments, then back info.
