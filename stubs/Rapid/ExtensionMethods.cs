@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Parsing;
 using RobotStudio.Services.RobApi;
@@ -55,12 +54,6 @@ namespace RobotStudio.Services.Rapid.Language
         public static void SetDiskSnapshotToCurrent(this ITextDocument document)
         {
             document.Properties[DiskSnapshotKey] = document.CurrentSnapshot;
-        }
-
-        /// <summary>The stand-in parses nothing, so there is nothing to wait for.</summary>
-        public static Task WaitForCurrentParseData(this ICodeDocument document)
-        {
-            return Task.CompletedTask;
         }
 
         /// <summary>The first child whose value is the given name, or null.</summary>

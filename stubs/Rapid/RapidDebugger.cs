@@ -89,18 +89,23 @@ namespace RobotStudio.Services.Rapid
             }
         }
 
-        /// <summary>Reads the breakpoints of one task, or of every task when taskName is null.</summary>
-        public async Task UpdateBreakpoints(string taskName)
+        /// <summary>
+        /// Reads the breakpoints of one task, or of every task when taskName is null, from the
+        /// controller's modules. Each is kept as a position in its module.
+        /// </summary>
+        public Task UpdateBreakpoints(string taskName)
         {
-            var taskNames = taskName != null
-                ? new[] { taskName }
-                : RobControllerConnection.GetRetained().Rapid.Tasks.Select(t => t.Name).ToArray();
-            foreach (var name in taskNames)
+            var tasks = RobControllerConnection.GetRetained().Rapid.Tasks
+                .Where(t => taskName == null || string.Equals(t.Name, taskName, StringComparison.OrdinalIgnoreCase));
+            foreach (var task in tasks)
             {
-                _breakpoints[name] = await RobControllerConnection.Rapid.GetBreakpoints(name);
+                _breakpoints[task.Name] = task.Modules
+                    .SelectMany(m => m.Breakpoints.Select(pos => new RobPCP(m.Name, null, new RobPosExt(pos, pos))))
+                    .ToArray();
             }
             _breakpointsRead = true;
             BreakpointsChanged?.Invoke(this, EventArgs.Empty);
+            return Task.CompletedTask;
         }
 
         public Task<IEnumerable<string>> GetSelectedTasks(RobExecutionState state)
@@ -176,7 +181,7 @@ namespace RobotStudio.Services.Rapid
 
         private RobExecutionState? GetState(string taskName)
         {
-            return RobControllerConnection.GetRetained().Rapid.Tasks.FirstOrDefault(t => string.Equals(t.Name, taskName, StringComparison.OrdinalIgnoreCase))?.ExecutionState;
+            return RobControllerConnection.GetRetained().Rapid.Tasks[taskName]?.ExecutionState;
         }
     }
 }

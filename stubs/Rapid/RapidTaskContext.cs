@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ActiproSoftware.Text;
+using ActiproSoftware.Text.Implementation;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
 
@@ -30,7 +31,7 @@ namespace RobotStudio.Services.Rapid
             TaskUrl = taskName == null ? new RapidUrl("RAPID") : new RapidUrl("RAPID", taskName);
         }
 
-        public static Func<bool, bool, ISyntaxLanguage> SyntaxLanguageFactory { get; set; }
+        public static Func<bool, bool, SyntaxLanguage> SyntaxLanguageFactory { get; set; }
 
         public static Func<ICodeDocument> CodeDocumentFactory { get; set; }
 
@@ -103,13 +104,14 @@ namespace RobotStudio.Services.Rapid
         }
 
         /// <summary>
-        /// Marks the document's text as the controller's text and gives back the module's change
-        /// count. The stand-in does not send the text.
+        /// Writes the document's whole text to its module on the controller, makes it the
+        /// controller snapshot and gives back the module's new change count.
         /// </summary>
         public async Task<int> ApplyChangesToController(ITextDocument document, bool setFullText)
         {
+            int changeCount = await RobControllerConnection.Rapid.SetModuleText(TaskUrl.TaskName, document.GetControllerModuleName(), document.CurrentSnapshot.Text);
             document.SetControllerSnapshotToCurrent();
-            return await RobControllerConnection.Rapid.GetChangeCount(TaskUrl.TaskName, document.GetDocumentId());
+            return changeCount;
         }
 
         public Task UpdateBreakpoints()

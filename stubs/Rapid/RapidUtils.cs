@@ -45,7 +45,7 @@ namespace RobotStudio.Services.Rapid
 {
     /// <summary>
     /// Converts RAPID data values to arrays and frames. The stand-in reads no values: arrays are
-    /// empty, frames are default, and a robtarget value is written back unchanged.
+    /// empty, frames are the identity, and a robtarget value is written back unchanged.
     /// </summary>
     public static class RapidExpressionHelper
     {
@@ -61,22 +61,22 @@ namespace RobotStudio.Services.Rapid
 
         public static Matrix4 ToolDataDeclToMatrix(string value)
         {
-            return default(Matrix4);
+            return new Matrix4();
         }
 
         public static Matrix4 WorkObjectDeclToUserFrameMatrix(string value)
         {
-            return default(Matrix4);
+            return new Matrix4();
         }
 
         public static Matrix4 WorkObjectDeclToObjectFrameMatrix(string value)
         {
-            return default(Matrix4);
+            return new Matrix4();
         }
 
         public static Matrix4 RobTargetDeclToMatrix(string value)
         {
-            return default(Matrix4);
+            return new Matrix4();
         }
 
         public static string RobTargetDeclFromMatrix(Matrix4 matrix, string value)
