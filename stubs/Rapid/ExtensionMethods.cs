@@ -62,6 +62,22 @@ namespace RobotStudio.Services.Rapid.Language
             return node.Children.FirstOrDefault(c => c.Value == value);
         }
 
+        /// <summary>All nodes below this one, at any depth, whose value is the given name.</summary>
+        public static IEnumerable<IAstNode> FindNodesRec(this IAstNode node, string value)
+        {
+            foreach (var child in node.Children)
+            {
+                if (child.Value == value)
+                {
+                    yield return child;
+                }
+                foreach (var found in child.FindNodesRec(value))
+                {
+                    yield return found;
+                }
+            }
+        }
+
         /// <summary>The nodes from this node down to the innermost one that holds the offset.</summary>
         public static IEnumerable<IAstNode> TraverseTo(this IAstNode node, int offset)
         {
