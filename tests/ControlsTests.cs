@@ -1,0 +1,79 @@
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Selection;
+using DRAVEVIOInternal.GUISupport;
+using RobotStudio.Services.RobApi;
+using RobotStudio.UI.Rapid;
+using RobotStudio.UI.Rapid.Commands;
+using RobotStudio.UI.Rapid.Controls;
+using Xunit;
+
+[Collection("Host")]
+public class ControlsTests
+{
+  [Fact]
+  public void ProfilerOptionsPageWritesItsValuesAndNeedsAFileNameUnlessItAsks()
+  {
+    var page = new RapidProfilerOptions();
+    page.Reset();
+    var panel = page.Controls[0];
+    var fileName = panel.Controls.OfType<TextBox>().Single();
+    var checks = panel.Controls.OfType<CheckBox>().ToArray();
+
+    fileName.Text = "";
+    checks[0].Checked = false;
+    Assert.True(page.HasErrors());
+    checks[0].Checked = true;
+    Assert.False(page.HasErrors());
+
+    fileName.Text = "prof.log";
+    checks[1].Checked = true;
+    Assert.True(page.Modified);
+    page.Apply();
+
+    Assert.False(page.Modified);
+    Assert.Equal("prof.log", Options.GetValue("RobotStudio", "RapidProfiler.SpyFileName"));
+    Assert.Equal(true, Options.GetValue("RobotStudio", "RapidProfiler.SpyFileName.AlwaysAsk"));
+    Assert.Equal(true, Options.GetValue("RobotStudio", "RapidProfiler.AutoAnalyze"));
+  }
+
+  [Fact]
+  public async Task NewModuleDialogRefusesAnInvalidNameAndAcceptsAValidOne()
+  {
+    var conn = new RobControllerConnection();
+    conn.AddTask("T_ROB1");
+    var controller = new ControllerObjectReference(conn, conn.ControllerInfo.SystemId, "Controller");
+    SelectedObjects.Clear();
+    SelectedObjects.Add(controller);
+    var command = new NewModule();
+    var button = CommandBarButton.FromID("RapidNewModule");
+    command.Register(button);
+    DialogBox.Answer = DialogResult.Cancel;
+    try
+    {
+      await button.Execute();
+    }
+    finally
+    {
+      DialogBox.Answer = null;
+    }
+
+    // The dialog that the command showed, still wired to the command's own check.
+    var dialog = (NewModuleControl)typeof(NewModule).GetField("_newModuleCtrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(command);
+    var errors = (ErrorProvider)typeof(NewModuleControl).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+    var name = dialog.Controls.OfType<TextBox>().Single();
+
+    name.Text = "1st";
+    Assert.False(dialog.CanApply);
+    Assert.Equal(string.Format(Resource.NON_VALID_MODULE_NAME, "1st"), errors.GetError(name));
+
+    name.Text = "First";
+    Assert.True(dialog.CanApply);
+    Assert.Equal("", errors.GetError(name));
+  }
+}
