@@ -16,7 +16,6 @@ namespace RobotStudio.Services.Rapid.Language
     {
         internal const string TaskContextKey = "RapidTaskContext";
         private const string ControllerSnapshotKey = "ControllerSnapshot";
-        private const string DiskSnapshotKey = "DiskSnapshot";
 
         public static RapidTaskContext RapidTaskContext(this ITextDocument document)
         {
@@ -51,9 +50,9 @@ namespace RobotStudio.Services.Rapid.Language
             document.Properties[ControllerSnapshotKey] = document.CurrentSnapshot;
         }
 
+        /// <summary>The stand-in keeps no snapshot of the saved file.</summary>
         public static void SetDiskSnapshotToCurrent(this ITextDocument document)
         {
-            document.Properties[DiskSnapshotKey] = document.CurrentSnapshot;
         }
 
         /// <summary>The first child whose value is the given name, or null.</summary>
@@ -101,10 +100,10 @@ namespace RobotStudio.Services.Rapid
 {
     public static class RapidDocumentUtils
     {
-        /// <summary>Converts a one-based controller position to the document's zero-based line.</summary>
+        /// <summary>Converts a one-based controller position to the document's zero-based position.</summary>
         public static TextPosition TranslateRobPos(this ITextDocument document, RobPos pos)
         {
-            return new TextPosition(System.Math.Max(pos.Line - 1, 0), 0);
+            return new TextPosition(System.Math.Max(pos.Line - 1, 0), System.Math.Max(pos.Column - 1, 0));
         }
     }
 }
