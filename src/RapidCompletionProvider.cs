@@ -568,7 +568,7 @@ namespace RobotStudio.UI.Rapid
                     RapidSymbolDataDeclaration declaration = (RapidSymbolDataDeclaration)symbol;
                     // Operator precedence: a storage keyword excludes all data, while at a
                     // statement start only constants are excluded, since they cannot be assigned.
-                    if (afterStorageKeyword || ctx.IsStatementStart && declaration.Kind == RapidSymbolDataDeclarationKind.Const)
+                    if (afterStorageKeyword || ctx.IsStatementStart && declaration.Kind == RapidSymbolDataDeclarationKind.Constant)
                     {
                         continue;
                     }
@@ -722,7 +722,7 @@ namespace RobotStudio.UI.Rapid
             if (symbolTable != null && ctx.Scope.HasFlag(RapidCodeContextScope.DataDeclarationsArea) && ctx.AssignmentExpressionType != null && !ctx.AssignmentStorageTypeIsPers)
             {
                 HashSet<string> addedConstants = new HashSet<string>();
-                foreach (RapidSymbolDataDeclaration constant in symbolTable.GetVisibleSymbols((RapidUrl)(ctx.ScopeUrl ?? "/RAPID")).OfType<RapidSymbolDataDeclaration>().Where(dd => dd.Kind == RapidSymbolDataDeclarationKind.Const).Where(dd => dd.DataType == ctx.AssignmentExpressionType.Name))
+                foreach (RapidSymbolDataDeclaration constant in symbolTable.GetVisibleSymbols((RapidUrl)(ctx.ScopeUrl ?? "/RAPID")).OfType<RapidSymbolDataDeclaration>().Where(dd => dd.Kind == RapidSymbolDataDeclarationKind.Constant).Where(dd => dd.DataType == ctx.AssignmentExpressionType.Name))
                 {
                     if (!addedConstants.Contains(constant.Name, StringComparer.OrdinalIgnoreCase))
                     {

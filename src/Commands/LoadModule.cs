@@ -12,6 +12,7 @@ using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIOInternal.GUISupport;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Rapid;
+using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.Systems;
 using RobotStudio.UI.Controller;
 using RobotStudio.UI.Controller.Commands;

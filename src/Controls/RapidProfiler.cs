@@ -12,7 +12,6 @@ using DRAVEVIO.Robotics.RobotStudio.UI;
 using DRAVEVIOInternal.GUISupport;
 using ActiproSoftware.Text;
 using RobotStudio.Services.Rapid.Language;
-using RobotStudio.Services.Rapid.Utils;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
 using RobotStudio.Services.Systems;

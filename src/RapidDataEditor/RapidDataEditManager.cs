@@ -179,7 +179,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                 //
                 string defaultValue = RapidRules.GenerateDefaultValueForType(rapidTypeName, symTable, taskCtx.TaskUrl);
                 // New declarations are always a non-local CONST with no dimensions.
-                var domDecl = new RapidDomDataDeclaration(declName, rapidTypeName, RapidSymbolDataDeclarationKind.Const, false, null);
+                var domDecl = new RapidDomDataDeclaration(declName, rapidTypeName, RapidSymbolDataDeclarationKind.Constant, false, null);
                 domDecl.Value = new RapidDomCustomExpression(defaultValue);
 
                 //

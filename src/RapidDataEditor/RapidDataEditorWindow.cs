@@ -13,7 +13,6 @@ using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using ActiproSoftware.Text;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
-using RobotStudio.Services.Rapid.Language.Sdk;
 using RobotStudio.Services.RobApi;
 using System.Windows.Media;
 

@@ -326,15 +326,15 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             switch (kind)
             {
                 case "CONST":
-                    return RapidSymbolDataDeclarationKind.Const;
+                    return RapidSymbolDataDeclarationKind.Constant;
                 case "PERS":
-                    return RapidSymbolDataDeclarationKind.Pers;
+                    return RapidSymbolDataDeclarationKind.Persistent;
                 case "TASK PERS":
-                    return RapidSymbolDataDeclarationKind.TaskPers;
+                    return RapidSymbolDataDeclarationKind.TaskPersistent;
                 case "VAR":
-                    return RapidSymbolDataDeclarationKind.Var;
+                    return RapidSymbolDataDeclarationKind.Variable;
                 case "TASK VAR":
-                    return RapidSymbolDataDeclarationKind.TaskVar;
+                    return RapidSymbolDataDeclarationKind.TaskVariable;
                 default:
                     throw new ArgumentException();
             }
