@@ -16,6 +16,7 @@ namespace RobotStudio.Services.RobApi
     {
         private const string EntryPoint = "main";
         private static readonly Regex RoutineHeader = new Regex(@"^[ \t]*(?:LOCAL[ \t]+)?(?:PROC|TRAP|FUNC[ \t]+\w+)[ \t]+(\w+)", RegexOptions.IgnoreCase);
+        private static readonly Regex DataDeclaration = new Regex(@"^[ \t]*(?:LOCAL[ \t]+)?(?:TASK[ \t]+)?(CONST|VAR|PERS)[ \t]+(\w+)[ \t]+(\w+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         private static readonly Regex ModuleHeader = new Regex(@"^[ \t]*MODULE[ \t]+(\w+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         private readonly RobControllerConnection _conn;
 
@@ -383,7 +384,7 @@ namespace RobotStudio.Services.RobApi
             return Task.FromResult(text.Substring(start, end - start));
         }
 
-        // ---- Symbols: tasks and modules are the only symbols held ----
+        // ---- Symbols: tasks, modules, and the data declared on a line of their own ----
 
         public Task<RobSymbol> GetSymbol(string url)
         {
@@ -401,11 +402,27 @@ namespace RobotStudio.Services.RobApi
             return Task.FromResult(module == null ? null : new RobSymbol(module.Name, "/RAPID/" + task.Name + "/" + module.Name));
         }
 
-        // Modules of the task named in BlockUrl (or of all tasks) whose names match RegEx.
+        // Modules of the task named in BlockUrl (or of all tasks) whose names match RegEx, and the
+        // data of the kinds in SymbolTypes and of DataType declared in the block.
         public Task<RobSymbol[]> SearchSymbols(RobSymbolSearchProperties props)
         {
             var found = new List<RobSymbol>();
             string[] parts = RobControllerConnection.SplitUrl(props.BlockUrl);
+            foreach (var task in parts.Length >= 2 ? Retained.Tasks.Where(t => string.Equals(t.Name, parts[1], StringComparison.OrdinalIgnoreCase)) : Retained.Tasks)
+            {
+                foreach (var module in task.Modules.Where(m => parts.Length < 3 || string.Equals(m.Name, parts[2], StringComparison.OrdinalIgnoreCase)))
+                {
+                    foreach (Match m in DataDeclaration.Matches(module.Text))
+                    {
+                        var kind = (RobSymbolType)Enum.Parse(typeof(RobSymbolType), m.Groups[1].Value.ToUpperInvariant() == "CONST" ? "Constant" : m.Groups[1].Value.ToUpperInvariant() == "VAR" ? "Variable" : "Persistent");
+                        if (props.SymbolTypes.HasFlag(kind) && (string.IsNullOrEmpty(props.DataType) || string.Equals(props.DataType, m.Groups[2].Value, StringComparison.OrdinalIgnoreCase))
+                            && (string.IsNullOrEmpty(props.RegEx) || Regex.IsMatch(m.Groups[3].Value, "^(?:" + props.RegEx + ")$", RegexOptions.IgnoreCase)))
+                        {
+                            found.Add(new RobDataSymbol(m.Groups[3].Value, "/RAPID/" + task.Name + "/" + module.Name + "/" + m.Groups[3].Value, m.Groups[2].Value));
+                        }
+                    }
+                }
+            }
             if (string.IsNullOrEmpty(props.DataType) && props.SymbolTypes.HasFlag(RobSymbolType.Module) && parts.Length <= 2)
             {
                 var tasks = parts.Length == 2 ? Retained.Tasks.Where(t => string.Equals(t.Name, parts[1], StringComparison.OrdinalIgnoreCase)) : Retained.Tasks;
@@ -428,10 +445,19 @@ namespace RobotStudio.Services.RobApi
             return (await SearchSymbols(props)).Select(s => s.Name).ToArray();
         }
 
-        // No data declarations are held.
+        // The value of the declaration: from after ":=" to before ";".
         public Task<RobSymbolDeclarationExtent> GetSymbolDeclarationExtent(string taskName, string moduleName, string url)
         {
-            throw NotFound(url);
+            string text = GetModule(GetTask(taskName), moduleName).Text;
+            string name = RobControllerConnection.SplitUrl(url).Last();
+            var m = DataDeclaration.Matches(text).Cast<Match>().FirstOrDefault(d => string.Equals(d.Groups[3].Value, name, StringComparison.OrdinalIgnoreCase));
+            int start = m == null ? -1 : text.IndexOf(":=", m.Index + m.Length);
+            int end = start < 0 ? -1 : text.IndexOf(';', start);
+            if (end < 0)
+            {
+                throw NotFound(url);
+            }
+            return Task.FromResult(new RobSymbolDeclarationExtent { ValueRange = new RobPosExt(ToPos(text, start + 2), ToPos(text, end)) });
         }
 
         // ---- Subscriptions ----

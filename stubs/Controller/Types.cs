@@ -77,6 +77,17 @@ namespace RobotStudio.Services.RobApi
         string DataType { get; }
     }
 
+    // A data declaration found in a module's text.
+    public class RobDataSymbol : RobSymbol, IRobSymbolWithDataType
+    {
+        public RobDataSymbol(string name, string url, string dataType) : base(name, url)
+        {
+            DataType = dataType;
+        }
+
+        public string DataType { get; }
+    }
+
     public class RobSymbolDeclarationExtent
     {
         public RobPosExt ValueRange { get; set; }
