@@ -175,11 +175,20 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Margins
     public interface IEditorViewMarginCollection : IList<IEditorViewMargin>
     {
     }
+}
 
+namespace ActiproSoftware.Windows.Controls.SyntaxEditor
+{
+    using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins;
+
+    /// <summary>
+    /// Makes the margins of a view; registered on a language, and kept only.
+    /// </summary>
     public interface IEditorViewMarginFactory
     {
         IEditorViewMarginCollection CreateMargins(IEditorView view);
     }
+
 }
 
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Margins.Implementation
@@ -321,6 +330,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining.Implementation
         }
 
         public string Key { get; }
+
+        public bool IsImplementation { get; set; }
 
         /// <summary>
         /// What a collapsed node shows; the stand-in shows nothing.

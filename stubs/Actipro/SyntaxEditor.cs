@@ -450,6 +450,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
     {
         TextPosition StartPosition { get; }
 
+        TextPosition EndPosition { get; }
+
         Rect Bounds { get; }
 
         double Baseline { get; }
