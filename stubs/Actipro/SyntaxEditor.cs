@@ -63,7 +63,11 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
 
         public double ZoomLevel { get; set; }
 
+        public bool AreLineModificationMarksVisible { get; set; }
+
         public bool AreWordWrapGlyphsVisible { get; set; }
+
+        public bool CanSplitHorizontally { get; set; }
 
         public WordWrapMode WordWrapMode { get; set; }
 
@@ -80,6 +84,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
         public bool IsOutliningMarginVisible { get; set; }
 
         public bool IsRulerMarginVisible { get; set; }
+
+        public bool IsSelectionMarginVisible { get; set; }
 
         public bool IsWhitespaceVisible { get; set; }
 
