@@ -251,7 +251,7 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
                 {
                     _pending = token;
                 }
-                return new Token(0, start, token.StartOffset, 0, null);
+                return new Token(0, start, token.StartOffset, null);
             }
             return token;
         }

@@ -581,11 +581,6 @@ namespace ActiproSoftware.Text.Implementation
         {
             return offset == EndOffset;
         }
-
-        public override string ToString()
-        {
-            return Text;
-        }
     }
 
     internal sealed class TextChange : ITextChange

@@ -46,11 +46,6 @@ namespace ActiproSoftware.Text
         {
             return !a.Equals(b);
         }
-
-        public override string ToString()
-        {
-            return "(" + Line + "," + Character + ")";
-        }
     }
 
     public struct TextPositionRange
@@ -65,22 +60,16 @@ namespace ActiproSoftware.Text
 
         public TextPosition EndPosition { get; }
 
+        /// <summary>
+        /// The earlier of the two positions.
+        /// </summary>
         public TextPosition FirstPosition
-        {
-            get { return IsReversed ? EndPosition : StartPosition; }
-        }
-
-        public TextPosition LastPosition
-        {
-            get { return IsReversed ? StartPosition : EndPosition; }
-        }
-
-        private bool IsReversed
         {
             get
             {
-                return EndPosition.Line < StartPosition.Line
+                bool reversed = EndPosition.Line < StartPosition.Line
                     || (EndPosition.Line == StartPosition.Line && EndPosition.Character < StartPosition.Character);
+                return reversed ? EndPosition : StartPosition;
             }
         }
     }
@@ -169,11 +158,6 @@ namespace ActiproSoftware.Text
         {
             return !a.Equals(b);
         }
-
-        public override string ToString()
-        {
-            return "[" + StartOffset + "-" + EndOffset + ")";
-        }
     }
 
     /// <summary>
@@ -210,11 +194,6 @@ namespace ActiproSoftware.Text
         public ITextSnapshotLine Line
         {
             get { return Snapshot.Lines[Snapshot.OffsetToPosition(Offset).Line]; }
-        }
-
-        public TextPosition Position
-        {
-            get { return Snapshot.OffsetToPosition(Offset); }
         }
 
         public TextSnapshotOffset TranslateTo(ITextSnapshot snapshot)
@@ -327,11 +306,6 @@ namespace ActiproSoftware.Text
         public ITextSnapshotLine StartLine
         {
             get { return Snapshot.Lines[Snapshot.OffsetToPosition(TextRange.FirstOffset).Line]; }
-        }
-
-        public ITextSnapshotLine EndLine
-        {
-            get { return Snapshot.Lines[Snapshot.OffsetToPosition(TextRange.LastOffset).Line]; }
         }
 
         public bool Contains(int offset)

@@ -121,12 +121,11 @@ namespace ActiproSoftware.Text.Implementation
     {
         private readonly ITextSnapshot _snapshot;
 
-        public Token(int id, int startOffset, int endOffset, int lexicalStateId, ITextSnapshot snapshot)
+        public Token(int id, int startOffset, int endOffset, ITextSnapshot snapshot)
         {
             Id = id;
             StartOffset = startOffset;
             EndOffset = endOffset;
-            LexicalStateId = lexicalStateId;
             _snapshot = snapshot;
         }
 
@@ -141,8 +140,6 @@ namespace ActiproSoftware.Text.Implementation
             get { return EndOffset - StartOffset; }
         }
 
-        public int LexicalStateId { get; }
-
         public TextRange TextRange
         {
             get { return new TextRange(StartOffset, EndOffset); }
@@ -156,11 +153,6 @@ namespace ActiproSoftware.Text.Implementation
                     ? default(TextPositionRange)
                     : new TextPositionRange(_snapshot.OffsetToPosition(StartOffset), _snapshot.OffsetToPosition(EndOffset));
             }
-        }
-
-        public override string ToString()
-        {
-            return Id + TextRange.ToString();
         }
     }
 
@@ -179,7 +171,7 @@ namespace ActiproSoftware.Text.Implementation
                 Token token = NextToken(reader, lexer, snapshot);
                 if (token.StartOffset > start)
                 {
-                    yield return new Token(0, start, token.StartOffset, 0, snapshot);
+                    yield return new Token(0, start, token.StartOffset, snapshot);
                 }
                 if (token.Length > 0)
                 {
@@ -203,13 +195,12 @@ namespace ActiproSoftware.Text.Implementation
                     MergableLexerResult result = lexer.GetNextToken(reader, state);
                     if (result != null && result.MatchType != MatchType.NoMatch && result.TokenData != null && reader.Offset > start)
                     {
-                        ILexicalState tokenState = result.TokenData.LexicalState;
-                        return new Token(result.TokenData.Id, start, reader.Offset, tokenState != null ? tokenState.Id : 0, snapshot);
+                        return new Token(result.TokenData.Id, start, reader.Offset, snapshot);
                     }
                 }
                 reader.Offset = start + 1;
             }
-            return new Token(0, reader.Offset, reader.Offset, 0, snapshot);
+            return new Token(0, reader.Offset, reader.Offset, snapshot);
         }
     }
 
