@@ -196,6 +196,11 @@ namespace ActiproSoftware.Text
             get { return Snapshot.Lines[Snapshot.OffsetToPosition(Offset).Line]; }
         }
 
+        public TextPosition Position
+        {
+            get { return Snapshot.OffsetToPosition(Offset); }
+        }
+
         public TextSnapshotOffset TranslateTo(ITextSnapshot snapshot)
         {
             return TranslateTo(snapshot, TextOffsetTrackingMode.Negative);
