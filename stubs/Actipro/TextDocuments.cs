@@ -303,6 +303,7 @@ namespace ActiproSoftware.Text.Implementation
         private readonly CodeDocument _document;
         private TextSnapshotLine[] _lines;
         private Token[] _tokens;
+        private IMergableLexer _tokensLexer;
 
         public TextSnapshot(CodeDocument document, int version, string text)
         {
@@ -419,10 +420,11 @@ namespace ActiproSoftware.Text.Implementation
         {
             get
             {
-                if (_tokens == null)
+                IMergableLexer lexer = (_document.Language != null ? _document.Language.GetService<ILexer>() : null) as IMergableLexer;
+                if (_tokens == null || _tokensLexer != lexer)
                 {
-                    ILexer lexer = _document.Language != null ? _document.Language.GetService<ILexer>() : null;
-                    _tokens = Lexer.Tokenize(Text, lexer as IMergableLexer, this).ToArray();
+                    _tokens = Lexer.Tokenize(Text, lexer, this).ToArray();
+                    _tokensLexer = lexer;
                 }
                 return _tokens;
             }
