@@ -496,11 +496,6 @@ namespace ActiproSoftware.Text.Implementation
             EndOffset = endOffset;
         }
 
-        public ITextSnapshot Snapshot
-        {
-            get { return _snapshot; }
-        }
-
         public int Index { get; }
 
         public int StartOffset { get; }
@@ -515,11 +510,6 @@ namespace ActiproSoftware.Text.Implementation
         public string Text
         {
             get { return _snapshot.Text.Substring(StartOffset, Length); }
-        }
-
-        public TextRange TextRange
-        {
-            get { return new TextRange(StartOffset, EndOffset); }
         }
 
         public int FirstNonWhitespaceCharacterOffset

@@ -38,12 +38,16 @@ namespace ActiproSoftware.Text
         event EventHandler<StringPropertyChangedEventArgs> FileNameChanged;
 
         /// <summary>
-        /// Replaces the whole text; the change can be undone.
+        /// Replaces the whole text, also in a read-only document. It clears the undo history and
+        /// leaves IsModified as it is.
         /// </summary>
         void SetText(string text);
 
         ITextChange CreateTextChange(TextChangeTypes type, TextChangeOptions options);
 
+        /// <summary>
+        /// The stand-in replaces nothing and returns no results.
+        /// </summary>
         ISearchResultSet ReplaceAll(ISearchOptions options, params TextRange[] ranges);
 
         void SaveFile(string path, Encoding encoding, LineTerminator lineTerminator);
@@ -100,6 +104,9 @@ namespace ActiproSoftware.Text
 
         ITextSnapshotReader GetReader(int offset);
 
+        /// <summary>
+        /// The stand-in finds nothing.
+        /// </summary>
         ISearchResultSet FindAll(ISearchOptions options, params TextRange[] ranges);
 
         TextStatistics GetTextStatistics();
@@ -120,8 +127,6 @@ namespace ActiproSoftware.Text
 
     public interface ITextSnapshotLine
     {
-        ITextSnapshot Snapshot { get; }
-
         int Index { get; }
 
         int StartOffset { get; }
@@ -134,8 +139,6 @@ namespace ActiproSoftware.Text
         int Length { get; }
 
         string Text { get; }
-
-        TextRange TextRange { get; }
 
         int FirstNonWhitespaceCharacterOffset { get; }
 
