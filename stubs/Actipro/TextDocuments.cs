@@ -303,6 +303,7 @@ namespace ActiproSoftware.Text.Implementation
         private readonly CodeDocument _document;
         private TextSnapshotLine[] _lines;
         private Token[] _tokens;
+        private IMergableLexer _tokensLexer;
 
         public TextSnapshot(CodeDocument document, int version, string text)
         {
@@ -419,10 +420,11 @@ namespace ActiproSoftware.Text.Implementation
         {
             get
             {
-                if (_tokens == null)
+                IMergableLexer lexer = (_document.Language != null ? _document.Language.GetService<ILexer>() : null) as IMergableLexer;
+                if (_tokens == null || _tokensLexer != lexer)
                 {
-                    ILexer lexer = _document.Language != null ? _document.Language.GetService<ILexer>() : null;
-                    _tokens = Lexer.Tokenize(Text, lexer as IMergableLexer, this).ToArray();
+                    _tokens = Lexer.Tokenize(Text, lexer, this).ToArray();
+                    _tokensLexer = lexer;
                 }
                 return _tokens;
             }
@@ -494,11 +496,6 @@ namespace ActiproSoftware.Text.Implementation
             EndOffset = endOffset;
         }
 
-        public ITextSnapshot Snapshot
-        {
-            get { return _snapshot; }
-        }
-
         public int Index { get; }
 
         public int StartOffset { get; }
@@ -513,11 +510,6 @@ namespace ActiproSoftware.Text.Implementation
         public string Text
         {
             get { return _snapshot.Text.Substring(StartOffset, Length); }
-        }
-
-        public TextRange TextRange
-        {
-            get { return new TextRange(StartOffset, EndOffset); }
         }
 
         public int FirstNonWhitespaceCharacterOffset
@@ -580,11 +572,6 @@ namespace ActiproSoftware.Text.Implementation
         public bool IsLineEnd(int offset)
         {
             return offset == EndOffset;
-        }
-
-        public override string ToString()
-        {
-            return Text;
         }
     }
 
