@@ -93,7 +93,7 @@ namespace RobotStudio.UI.Rapid
 
                     if (viewLine != null)
                     {
-                        if (viewLine.Visibility != TextViewLineVisibility.NotVisible)
+                        if (viewLine.Visibility != TextViewLineVisibility.Invisible)
                         {
                             double width = (textBoundsLength.Left - textBoundsIndex.Left);
                             // A zero-length range, or one whose end maps to the same x position,

@@ -1,6 +1,5 @@
 using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
-using ActiproSoftware.SyntaxEditor;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Utility;
 using RobotStudio.UI.Controller;

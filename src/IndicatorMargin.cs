@@ -219,7 +219,7 @@ namespace RobotStudio.UI.Rapid
                     {
                         var viewLine = _view.GetViewLine(new TextPosition(ind.Line, 0));
                         // Lines inside collapsed outlining are hidden and get no indicator.
-                        if (viewLine.Visibility != TextViewLineVisibility.Hidden)
+                        if (viewLine.Visibility != TextViewLineVisibility.Invisible)
                         {
                             // Centres the image horizontally in the margin and vertically on the
                             // view line; with width 22 and size 14 the image spans x 4 to 18.

@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 
 using ActiproSoftware.Text;
+using ActiproSoftware.Text.Utility;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation;

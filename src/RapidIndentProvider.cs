@@ -1,6 +1,5 @@
 using ActiproSoftware.Text;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Commands;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using Text = ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;

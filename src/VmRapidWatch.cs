@@ -1,6 +1,5 @@
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using ActiproSoftware.Text;
-using ActiproSoftware.Text.LanguageElements;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;

@@ -2,7 +2,6 @@ using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using ActiproSoftware.Text;
-using ActiproSoftware.Text.LanguageElements;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;

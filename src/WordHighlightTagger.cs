@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
+using ActiproSoftware.Text.Parsing;
 using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Tagging.Implementation;
 using ActiproSoftware.Text.Utility;

@@ -11,7 +11,6 @@ using RobotStudio.Services.Rapid;
 using System.Windows.Data;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.UI;
-using ActiproSoftware.Windows.Controls.Docking;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System.Windows.Input;
 

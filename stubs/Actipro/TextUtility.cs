@@ -21,6 +21,22 @@ namespace ActiproSoftware.Text.Utility
         public int Max { get; }
     }
 
+    public static class StringHelper
+    {
+        /// <summary>
+        /// Whitespace that indents by the given number of columns: spaces only, or as many tabs as
+        /// fit followed by spaces.
+        /// </summary>
+        public static string GetIndentText(bool convertTabsToSpaces, int tabSize, int indentAmount)
+        {
+            if (convertTabsToSpaces || tabSize <= 0)
+            {
+                return new string(' ', indentAmount);
+            }
+            return new string('\t', indentAmount / tabSize) + new string(' ', indentAmount % tabSize);
+        }
+    }
+
     public interface IKeyedObject
     {
         string Key { get; }
