@@ -110,14 +110,22 @@ namespace DRAVEVIOInternal.GUISupport
         Task<bool> ApplyAsync();
     }
 
-    // Shows a dialog page. On OK it applies the page as the host's OK button does.
+    // Shows a dialog page: User plays the user on the page, then Answer closes it. OK is only
+    // taken while the page can apply, and then applies the page as the host's OK button does.
     public static class DialogBox
     {
         public static DialogResult? Answer { get; set; }
 
+        public static Action<Control> User { get; set; }
+
         public static DialogResult Show(Control page)
         {
+            User?.Invoke(page);
             var result = Answer ?? DialogResult.OK;
+            if (result == DialogResult.OK && page is IDialogPageBase basePage && !basePage.CanApply)
+            {
+                return DialogResult.Cancel;
+            }
             var asyncPage = page as IDialogPageAsync;
             if (result == DialogResult.OK && asyncPage != null && !asyncPage.ApplyAsync().GetAwaiter().GetResult())
             {

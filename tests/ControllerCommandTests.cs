@@ -1,0 +1,196 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
+using DRAVEVIO.Robotics.RobotStudio.Selection;
+using DRAVEVIOInternal.GUISupport;
+using RobotStudio.Services.Rapid;
+using RobotStudio.Services.RobApi;
+using RobotStudio.Services.RobApi.Retained;
+using RobotStudio.UI.Controller;
+using RobotStudio.UI.Rapid.Commands;
+using Xunit;
+
+// The host, the selection and the dialogs are shared state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Plays the host's part for the controller commands: a controller with one task and one
+/// module, a node of it selected in the controller browser, and a command registered on its
+/// button as Setup registers it.
+/// </summary>
+public abstract class ControllerTestBase
+{
+    protected const string MainModule = "MODULE MainModule\n  PROC main()\n    MoveL p10,v100,fine,tool0;\n  ENDPROC\n  PROC other()\n  ENDPROC\nENDMODULE\n";
+
+    protected readonly RobControllerConnection Conn = new RobControllerConnection();
+    protected readonly RobRetainedRapidTask Task;
+    protected readonly ControllerObjectReference Root;
+
+    protected ControllerTestBase()
+    {
+        Task = Conn.AddTask("T_ROB1");
+        Task.AddModule("MainModule", MainModule);
+        Root = new ControllerObjectReference(Conn, Conn.ControllerInfo.SystemId, "System");
+        Root.ControllerType = ControllerType.Virtual;
+        ShellTaskDialog.Answer = null;
+        DialogBox.Answer = null;
+        DialogBox.User = null;
+        ShellFileDialog.Answer = DialogResult.Cancel;
+        Select(ControllerObjectType.Task, "/RAPID/T_ROB1");
+    }
+
+    protected ControllerObjectReference Select(ControllerObjectType type, string url)
+    {
+        var node = new ControllerObjectReference(Root, type, url, url.Split('/').Last());
+        SelectedObjects.Clear();
+        SelectedObjects.Add(node);
+        return node;
+    }
+
+    protected static CommandBarButton Register(string id, CommandHandlerBase handler)
+    {
+        var button = CommandBarButton.FromID(id);
+        handler.Register(button);
+        return button;
+    }
+
+    /// <summary>Clicks the button as the host does: only when its update enabled it.</summary>
+    protected static async Task Click(CommandBarButton button)
+    {
+        Assert.True(button.UpdateUI().Enabled, button.Id + " is disabled: " + button.DisabledReason);
+        await button.Execute();
+    }
+}
+
+public class ControllerCommandTests : ControllerTestBase
+{
+    [Fact]
+    public async Task RapidStopStopsWhatTheDebuggerStartedAndStopAllEverySelectedTask()
+    {
+        var stop = Register("RapidStop", new RapidStop(false));
+        var stopAll = Register("RapidStopAllSelected", new RapidStop(true));
+        await Conn.Rapid.StartExecution("T_ROB1", RobRegainMode.Continue, RobExecutionMode.Continuous, -3, false, true, false);
+        Assert.False(stop.UpdateUI().Enabled);
+
+        await Click(stopAll);
+        Assert.Equal(RobExecutionState.Stopped, Task.ExecutionState);
+
+        await RapidDebugger.GetDebugger(Conn).Start(RobExecutionMode.Continuous, new string[0]);
+        await Click(stop);
+        Assert.Equal(RobExecutionState.Stopped, Task.ExecutionState);
+    }
+
+    [Fact]
+    public async Task RunModeButtonsSetAndShowTheExecutionCycle()
+    {
+        var single = Register("ControllerRunModeSingleCycle", new RunMode());
+        var continuous = Register("ControllerRunModeContinuous", new RunMode());
+
+        await Click(single);
+        Assert.Equal(RobRapidExecutionCycle.Once, Conn.GetRetained().Rapid.ExecutionCycle);
+        Assert.True(single.UpdateUI().Checked);
+        Assert.False(continuous.UpdateUI().Checked);
+
+        await Click(continuous);
+        Assert.Equal(RobRapidExecutionCycle.Forever, Conn.GetRetained().Rapid.ExecutionCycle);
+    }
+
+    [Fact]
+    public async Task TaskButtonsActivateStartAndStopOnOlderControllers()
+    {
+        Conn.ControllerInfo.Version = new System.Version(5, 15, 0);
+        var activate = Register("RapidTaskActive", new ActivateRapidTask());
+        var start = Register("RapidTaskStart", new StartRapidTask());
+        var stop = Register("RapidTaskStop", new StopRapidTask());
+
+        await Click(activate);
+        Assert.Equal(RobTaskSelectionState.Unselected, Task.SelectionState);
+        Assert.False(start.UpdateUI().Enabled);
+        await Click(activate);
+        Assert.Equal(RobTaskSelectionState.Selected, Task.SelectionState);
+
+        await Click(start);
+        Assert.Equal(RobExecutionState.Running, Task.ExecutionState);
+        await Click(stop);
+        Assert.Equal(RobExecutionState.Stopped, Task.ExecutionState);
+
+        Conn.ControllerInfo.Version = new System.Version(6, 0, 0);
+        Assert.False(start.UpdateUI().Enabled);
+    }
+
+    [Fact]
+    public async Task SetProgramPointerToMainAsksFirstOnAVirtualController()
+    {
+        var button = Register("ProgramSetPPMain", new SetProgramPointerToMain());
+
+        ShellTaskDialog.Answer = DialogResult.No;
+        await Click(button);
+        Assert.Null(Task.PCP);
+
+        ShellTaskDialog.Answer = DialogResult.Yes;
+        await Click(button);
+        Assert.Equal("main", Task.PCP.RoutineName);
+    }
+
+    [Fact]
+    public async Task SetProgramPointerToRoutineSetsItOnTheSelectedRoutine()
+    {
+        var button = Register("ProgramSetPPRoutine", new SetProgramPointerToRoutine());
+        Assert.False(button.UpdateUI().Enabled);
+
+        Select(ControllerObjectType.Routine, "/RAPID/T_ROB1/MainModule/other");
+        await Click(button);
+
+        Assert.Equal("other", Task.PCP.RoutineName);
+        Assert.Equal("MainModule", Task.PCP.ModuleName);
+    }
+
+    [Fact]
+    public async Task RenameProgramTakesTheNewNameAndRefusesInvalidOnes()
+    {
+        var button = Register("ProgramRenameProgram", new RenameProgram());
+        string refusal = "";
+        DialogBox.User = page =>
+        {
+            var rename = (RenameCtrl)page;
+            refusal = rename.Validate(new string('x', 33));
+            rename.NewName = "Welding";
+        };
+
+        await Click(button);
+
+        Assert.Equal("Welding", Task.ProgramName);
+        Assert.NotNull(refusal);
+    }
+
+    [Fact]
+    public async Task IgnoreBreakpointsTogglesStoppingAtBreakpoints()
+    {
+        var button = Register("RapidIgnoreBreakpoints", new IgnoreBreakpoints());
+        Assert.False(button.UpdateUI().Checked);
+
+        await Click(button);
+
+        Assert.False(RapidDebugger.GetDebugger(Conn).StopAtBreakpoints);
+        Assert.True(button.UpdateUI().Checked);
+    }
+
+    [Fact]
+    public async Task FollowAndUpdateProgramPointerButtons()
+    {
+        var follow = Register("ProgramFollowPP", new FollowProgramPointer());
+        var update = Register("ProgramUpdatePP", new UpdateProgramPointer());
+
+        await Click(follow);
+        Assert.True(RapidDebugger.GetDebugger(Conn).IsProgramPointerFollowed("T_ROB1"));
+        Assert.True(follow.UpdateUI().Checked);
+
+        Conn.LowBandwidthConnection = true;
+        Assert.False(follow.UpdateUI().Enabled);
+        await Click(update);
+    }
+}
