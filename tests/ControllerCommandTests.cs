@@ -194,3 +194,21 @@ public class ControllerCommandTests : ControllerTestBase
         await Click(update);
     }
 }
+
+public class RapidCommandHelperTests : ControllerTestBase
+{
+    [Fact]
+    public void SelectedModuleComesFromTheRapidUrlOrTheSelectedModuleFile()
+    {
+        string module;
+        Assert.True(RapidCommandHelper.GetSelectedModuleName(Select(ControllerObjectType.Module, "/RAPID/T_ROB1/MainModule"), out module));
+        Assert.Equal("MainModule", module);
+
+        // With one task, a module file selected elsewhere on the controller names the module.
+        Assert.True(RapidCommandHelper.GetSelectedModuleName(Select(ControllerObjectType.Module, "/HOME/Welding.mod"), out module));
+        Assert.Equal("Welding", module);
+
+        Conn.AddTask("T_ROB2");
+        Assert.False(RapidCommandHelper.GetSelectedModuleName(Select(ControllerObjectType.Module, "/HOME/Welding.mod"), out module));
+    }
+}
