@@ -75,7 +75,9 @@ namespace RobotStudio.UI.Rapid.IODataEditor
             panel.Children.Add(_grid);
             Content = panel;
 
-            DataContextChanged += IODataEditorControl_DataContextChanged;
+            // The grid's own event, so its columns find the view model as their owner's
+            // DataContext when they are made.
+            _grid.DataContextChanged += Grid_DataContextChanged;
         }
 
         /// <summary>
@@ -162,11 +164,11 @@ namespace RobotStudio.UI.Rapid.IODataEditor
             }
         }
 
-        private void IODataEditorControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Grid_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (_vm != null)
                 _vm.PropertyChanged -= Vm_PropertyChanged;
-            _vm = DataContext as VmIODataEditor;
+            _vm = _grid.DataContext as VmIODataEditor;
             if (_vm != null)
             {
                 _vm.PropertyChanged += Vm_PropertyChanged;
