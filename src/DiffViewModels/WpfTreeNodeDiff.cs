@@ -44,6 +44,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
         public Diff Diff { get; set; }
 
         /// <summary>
+        /// Gets or sets the full path of the file this node shows; null for a folder or an empty row.
+        /// </summary>
+        public string FilePath { get; set; }
+
+        /// <summary>
         /// Counts completed children. The node finishes only when this equals Diff.NumChildren, so
         /// a child reporting twice or never would keep the node waiting forever.
         /// </summary>

@@ -64,19 +64,24 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         }
 
         #region Command methods
+        /// <summary>
+        /// The folder view hides the next and previous buttons (ShowNextDifferanceButton), so
+        /// these two commands have nothing to step through.
+        /// </summary>
         private void NextDiffMethod(object obj)
         {
-
         }
 
         private void PreviusDiffMethod(object obj)
         {
-
         }
 
+        /// <summary>
+        /// Compares the two chosen folders again, for instance after files changed on disk.
+        /// </summary>
         private void RundDiffMethod(object obj)
         {
-
+            SetPathsAndCompare();
         }
         #endregion
 

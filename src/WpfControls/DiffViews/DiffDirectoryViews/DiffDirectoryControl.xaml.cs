@@ -1,6 +1,8 @@
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIO.Robotics.RobotStudio.UI;
 using RobotStudio.Services.Rapid;
+using DRAVEVIO.Robotics.RobotStudio.Selection;
+using RobotStudio.UI.Rapid.DiffViewModels;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -33,6 +35,19 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffDirectoryViews
             {
                 if (_leftScroll.VerticalOffset != scrollViewer.VerticalOffset)
                     _leftScroll.ScrollToVerticalOffset(scrollViewer.VerticalOffset);
+            }
+        }
+
+        /// <summary>
+        /// A chosen file node becomes the selection, so that the commands that open it in an
+        /// editor can run; any other node clears the selection.
+        /// </summary>
+        private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            SelectedObjects.Clear();
+            if (e.NewValue is WpfTreeNodeDiff node && node.FilePath != null)
+            {
+                SelectedObjects.Add(CompareFolderModuleBase.FromFile(node.FilePath));
             }
         }
     }
