@@ -11,6 +11,7 @@ using RobotStudio.Services.Rapid;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
 using RobotStudio.UI.Controller;
+using RobotStudio.UI.Rapid;
 using RobotStudio.UI.Rapid.Commands;
 using Xunit;
 
@@ -150,6 +151,22 @@ public class ControllerCommandTests : ControllerTestBase
     }
 
     [Fact]
+    public async Task DeleteProgramUnloadsTheProgramOnlyWhenConfirmed()
+    {
+        Task.AddModule("Base", "MODULE Base(SYSMODULE)\nENDMODULE\n").Attributes = RobModuleAttributes.Sys;
+        var button = Register("ProgramDeleteProgram", new DeleteProgram());
+
+        ShellTaskDialog.Answer = DialogResult.No;
+        await Click(button);
+        Assert.NotNull(Task.FindModule("MainModule"));
+
+        ShellTaskDialog.Answer = DialogResult.Yes;
+        await Click(button);
+        Assert.Null(Task.FindModule("MainModule"));
+        Assert.NotNull(Task.FindModule("Base"));
+    }
+
+    [Fact]
     public async Task RenameProgramTakesTheNewNameAndRefusesInvalidOnes()
     {
         var button = Register("ProgramRenameProgram", new RenameProgram());
@@ -177,6 +194,23 @@ public class ControllerCommandTests : ControllerTestBase
 
         Assert.False(RapidDebugger.GetDebugger(Conn).StopAtBreakpoints);
         Assert.True(button.UpdateUI().Checked);
+    }
+
+    [Fact]
+    public async Task CheckProgramLogsTheStartAndTheResult()
+    {
+        // The command's own update reads the editor windows, whose types need WPF; the check
+        // itself is run as the command runs it for each task.
+        Logger.Messages.Clear();
+
+        Assert.True(await RapidDebugManager.CheckProgram(Conn, "T_ROB1", true));
+
+        var messages = Logger.Messages.Select(m => (m.Severity, m.Text)).ToList();
+        Assert.Equal(new[]
+        {
+            (LogMessageSeverity.Information, string.Format(Resource.RapidCheckProgramStarted, "System/RAPID/T_ROB1")),
+            (LogMessageSeverity.Success, string.Format(Resource.RapidCheckProgramNoneError, "System/RAPID/T_ROB1")),
+        }, messages);
     }
 
     [Fact]
