@@ -41,6 +41,7 @@ public abstract class ControllerTestBase
         DialogBox.Answer = null;
         DialogBox.User = null;
         ShellFileDialog.Answer = DialogResult.Cancel;
+        MessageBoxEx.Answer = null;
         Select(ControllerObjectType.Task, "/RAPID/T_ROB1");
     }
 
