@@ -42,7 +42,8 @@ namespace DRAVEVIOInternal.GUISupport
 
         public static string DataDirectory => AppDomain.CurrentDomain.BaseDirectory;
 
-        public static string UserProjectDirectory => System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+        // The user's documents folder, which holds the document folders (snippets, programs...).
+        public static string UserProjectDirectory { get; set; } = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
         public static string FindLocalizedFile(string directory, string fileName)
         {
