@@ -1,6 +1,8 @@
 // Stand-in for the third-party code-editor control and its text framework (see README).
-// Search options and results. The stand-in keeps the options and finds nothing.
+// Search options and results, and the text search that snapshots and documents run.
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using ActiproSoftware.Text.Searching;
 
 namespace ActiproSoftware.Text.Searching
@@ -55,6 +57,53 @@ namespace ActiproSoftware.Text.Searching
     internal sealed class SearchResultSet : ISearchResultSet
     {
         public IList<ISearchResult> Results { get; } = new List<ISearchResult>();
+    }
+
+    internal sealed class SearchResult : ISearchResult
+    {
+        public SearchResult(TextSnapshotRange range)
+        {
+            FindSnapshotRange = range;
+        }
+
+        public TextSnapshotRange FindSnapshotRange { get; }
+    }
+
+    internal static class TextSearch
+    {
+        /// <summary>
+        /// The matches of the options' find text (a regular expression, or plain text, then
+        /// optionally as a whole word) that lie inside one of the ranges, or anywhere without ranges.
+        /// </summary>
+        public static IEnumerable<Match> Find(string text, ISearchOptions options, TextRange[] ranges)
+        {
+            if (string.IsNullOrEmpty(options.FindText))
+            {
+                return Enumerable.Empty<Match>();
+            }
+            bool regex = options.PatternProvider == SearchPatternProviders.RegularExpression;
+            string pattern = regex ? options.FindText : Regex.Escape(options.FindText);
+            if (options.MatchWholeWord && !regex)
+            {
+                pattern = @"\b" + pattern + @"\b";
+            }
+            var matches = Regex.Matches(text, pattern, options.MatchCase ? RegexOptions.None : RegexOptions.IgnoreCase).Cast<Match>();
+            if (ranges == null || ranges.Length == 0)
+            {
+                return matches;
+            }
+            return matches.Where(m => ranges.Any(r => m.Index >= r.FirstOffset && m.Index + m.Length <= r.LastOffset));
+        }
+
+        public static ISearchResultSet Results(ITextSnapshot snapshot, IEnumerable<Match> matches)
+        {
+            var set = new SearchResultSet();
+            foreach (var m in matches)
+            {
+                set.Results.Add(new SearchResult(new TextSnapshotRange(snapshot, m.Index, m.Index + m.Length)));
+            }
+            return set;
+        }
     }
 }
 

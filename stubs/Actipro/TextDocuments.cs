@@ -132,7 +132,19 @@ namespace ActiproSoftware.Text.Implementation
 
         public ISearchResultSet ReplaceAll(ISearchOptions options, params TextRange[] ranges)
         {
-            return new SearchResultSet();
+            var snapshot = _currentSnapshot;
+            var matches = TextSearch.Find(snapshot.Text, options, ranges).ToList();
+            var change = CreateTextChange(TextChangeTypes.TextReplacement, null);
+            foreach (var m in matches)
+            {
+                string replacement = options.PatternProvider == SearchPatternProviders.RegularExpression ? m.Result(options.ReplaceText ?? "") : options.ReplaceText ?? "";
+                change.ReplaceText(new TextRange(m.Index, m.Index + m.Length), replacement);
+            }
+            if (matches.Count > 0)
+            {
+                change.Apply();
+            }
+            return TextSearch.Results(snapshot, matches);
         }
 
         public void SaveFile(string path, Encoding encoding, LineTerminator lineTerminator)
@@ -399,7 +411,7 @@ namespace ActiproSoftware.Text.Implementation
 
         public ISearchResultSet FindAll(ISearchOptions options, params TextRange[] ranges)
         {
-            return new SearchResultSet();
+            return TextSearch.Results(this, TextSearch.Find(Text, options, ranges));
         }
 
         public TextStatistics GetTextStatistics()
