@@ -132,7 +132,19 @@ namespace ActiproSoftware.Text.Implementation
 
         public ISearchResultSet ReplaceAll(ISearchOptions options, params TextRange[] ranges)
         {
-            return new SearchResultSet();
+            var snapshot = _currentSnapshot;
+            var matches = TextSearch.Find(snapshot.Text, options, ranges).ToList();
+            var change = CreateTextChange(TextChangeTypes.TextReplacement, null);
+            foreach (var m in matches)
+            {
+                string replacement = options.PatternProvider == SearchPatternProviders.RegularExpression ? m.Result(options.ReplaceText ?? "") : options.ReplaceText ?? "";
+                change.ReplaceText(new TextRange(m.Index, m.Index + m.Length), replacement);
+            }
+            if (matches.Count > 0)
+            {
+                change.Apply();
+            }
+            return TextSearch.Results(snapshot, matches);
         }
 
         public void SaveFile(string path, Encoding encoding, LineTerminator lineTerminator)
@@ -303,6 +315,7 @@ namespace ActiproSoftware.Text.Implementation
         private readonly CodeDocument _document;
         private TextSnapshotLine[] _lines;
         private Token[] _tokens;
+        private IMergableLexer _tokensLexer;
 
         public TextSnapshot(CodeDocument document, int version, string text)
         {
@@ -398,7 +411,7 @@ namespace ActiproSoftware.Text.Implementation
 
         public ISearchResultSet FindAll(ISearchOptions options, params TextRange[] ranges)
         {
-            return new SearchResultSet();
+            return TextSearch.Results(this, TextSearch.Find(Text, options, ranges));
         }
 
         public TextStatistics GetTextStatistics()
@@ -419,10 +432,11 @@ namespace ActiproSoftware.Text.Implementation
         {
             get
             {
-                if (_tokens == null)
+                IMergableLexer lexer = (_document.Language != null ? _document.Language.GetService<ILexer>() : null) as IMergableLexer;
+                if (_tokens == null || _tokensLexer != lexer)
                 {
-                    ILexer lexer = _document.Language != null ? _document.Language.GetService<ILexer>() : null;
-                    _tokens = Lexer.Tokenize(Text, lexer as IMergableLexer, this).ToArray();
+                    _tokens = Lexer.Tokenize(Text, lexer, this).ToArray();
+                    _tokensLexer = lexer;
                 }
                 return _tokens;
             }
@@ -494,11 +508,6 @@ namespace ActiproSoftware.Text.Implementation
             EndOffset = endOffset;
         }
 
-        public ITextSnapshot Snapshot
-        {
-            get { return _snapshot; }
-        }
-
         public int Index { get; }
 
         public int StartOffset { get; }
@@ -513,11 +522,6 @@ namespace ActiproSoftware.Text.Implementation
         public string Text
         {
             get { return _snapshot.Text.Substring(StartOffset, Length); }
-        }
-
-        public TextRange TextRange
-        {
-            get { return new TextRange(StartOffset, EndOffset); }
         }
 
         public int FirstNonWhitespaceCharacterOffset
@@ -580,11 +584,6 @@ namespace ActiproSoftware.Text.Implementation
         public bool IsLineEnd(int offset)
         {
             return offset == EndOffset;
-        }
-
-        public override string ToString()
-        {
-            return Text;
         }
     }
 
