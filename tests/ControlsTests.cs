@@ -13,7 +13,6 @@ using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.Controls;
 using Xunit;
 
-[Collection("Host")]
 public class ControlsTests
 {
   [Fact]

@@ -11,7 +11,6 @@ using RobotStudio.UI.Rapid.Commands;
 using RobotStudio.UI.Rapid.Controls;
 using Xunit;
 
-[Collection("Host")]
 public class ProfilerTests
 {
   public ProfilerTests()
