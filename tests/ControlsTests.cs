@@ -42,37 +42,39 @@ public class ControlsTests
   }
 
   [Fact]
-  public async Task NewModuleDialogRefusesAnInvalidNameAndAcceptsAValidOne()
+  public async Task NewModuleDialogRefusesAnInvalidNameAndCreatesTheModule()
   {
     var conn = new RobControllerConnection();
-    conn.AddTask("T_ROB1");
+    var task = conn.AddTask("T_ROB1");
     var controller = new ControllerObjectReference(conn, conn.ControllerInfo.SystemId, "Controller");
     SelectedObjects.Clear();
     SelectedObjects.Add(controller);
-    var command = new NewModule();
-    var button = CommandBarButton.FromID("RapidNewModule");
-    command.Register(button);
-    DialogBox.Answer = DialogResult.Cancel;
+    var button = CommandBarButton.FromID("ProgramNewModule");
+    new NewModule().Register(button);
+    string refusal = null;
+    DialogBox.Answer = null;
+    DialogBox.User = page =>
+    {
+      // The user types a name that is refused, then a good one, and presses OK.
+      var dialog = (NewModuleControl)page;
+      var errors = (ErrorProvider)typeof(NewModuleControl).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+      var name = dialog.Controls.OfType<TextBox>().Single();
+      name.Text = "1st";
+      Assert.False(dialog.CanApply);
+      refusal = errors.GetError(name);
+      name.Text = "First";
+      Assert.True(dialog.CanApply);
+    };
     try
     {
       await button.Execute();
     }
     finally
     {
-      DialogBox.Answer = null;
+      DialogBox.User = null;
     }
 
-    // The dialog that the command showed, still wired to the command's own check.
-    var dialog = (NewModuleControl)typeof(NewModule).GetField("_newModuleCtrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(command);
-    var errors = (ErrorProvider)typeof(NewModuleControl).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
-    var name = dialog.Controls.OfType<TextBox>().Single();
-
-    name.Text = "1st";
-    Assert.False(dialog.CanApply);
-    Assert.Equal(string.Format(Resource.NON_VALID_MODULE_NAME, "1st"), errors.GetError(name));
-
-    name.Text = "First";
-    Assert.True(dialog.CanApply);
-    Assert.Equal("", errors.GetError(name));
+    Assert.Equal(string.Format(Resource.NON_VALID_MODULE_NAME, "1st"), refusal);
+    Assert.NotNull(task.FindModule("First"));
   }
 }
