@@ -300,11 +300,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
         public event EventHandler UpdateContent;
 
         // As when the host is about to open the popup.
-        public void RaiseUpdateContent()
-        {
-            UpdateContent?.Invoke(this, EventArgs.Empty);
-        }
-
         // Popups are not shown.
         public void Show(int x, int y)
         {

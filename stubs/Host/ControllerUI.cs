@@ -132,8 +132,6 @@ namespace RobotStudio.UI.Controller
 
         public string ObjectType { get; }
 
-        public static List<ControllerFileItemRoot> Roots => _roots;
-
         public static ControllerFileItemRoot FindControllerFileItemRoot(string systemId, string documentId)
         {
             return _roots.FirstOrDefault(r => string.Equals(r.SystemId, systemId, StringComparison.OrdinalIgnoreCase) && r.GetControllerFileItem(documentId) != null);

@@ -81,15 +81,6 @@ namespace DRAVEVIO.Robotics.RobotStudio
         {
             Messages.Add(message);
         }
-
-        // As when the user double-clicks a message in the output window.
-        public static void ActivateMessage(LogMessage message)
-        {
-            if (message.CanActivate)
-            {
-                MessageActivated?.Invoke(null, new LogMessageActivatedEventArgs(message));
-            }
-        }
     }
 
     // The options store, in memory. Options that the plug-in reads with a cast have the host's default.

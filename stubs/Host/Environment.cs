@@ -34,25 +34,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
         public static void ShowContextMenu(object[] contextIds, int x, int y)
         {
         }
-
-        // As when the host's message loop goes idle.
-        public static void RaiseIdle()
-        {
-            Idle?.Invoke(null, EventArgs.Empty);
-        }
-
-        // As when the application closes; returns false when a listener cancels.
-        public static bool Exit()
-        {
-            var args = new CancelEventArgs();
-            Exiting?.Invoke(null, args);
-            if (args.Cancel)
-            {
-                return false;
-            }
-            Exited?.Invoke(null, EventArgs.Empty);
-            return true;
-        }
     }
 
     public class RibbonTab
