@@ -77,4 +77,20 @@ public class ControlsTests
     Assert.Equal(string.Format(Resource.NON_VALID_MODULE_NAME, "1st"), refusal);
     Assert.NotNull(task.FindModule("First"));
   }
+
+  [Fact]
+  public void NewModuleDialogIsActivatedWhenItsDialogShowsIt()
+  {
+    var dialog = new NewModuleControl("T_ROB1", name => Task.FromResult<string>(null), (name, attributes) => Task.FromResult<string>(null));
+    bool activated = false;
+    dialog.Activated += (s, e) => activated = true;
+
+    using (var form = new Form())
+    {
+      form.Controls.Add(dialog);
+      form.Show();
+    }
+
+    Assert.True(activated);
+  }
 }
