@@ -54,6 +54,39 @@ public class ProfilerTests
   }
 
   [Fact]
+  public async Task StartAndStopRunTheSpyAndALowMemoryMessageStopsIt()
+  {
+    var conn = new RobControllerConnection();
+    Options.SetValue("RobotStudio", "RapidProfiler.SpyFileName", "spy.log");
+    Options.SetValue("RobotStudio", "RapidProfiler.AutoAnalyze", false);
+    var profiler = new RapidProfiler();
+    var start = CommandBarButton.FromID("RapidProfilerStart");
+    var stop = CommandBarButton.FromID("RapidProfilerStop");
+    profiler.Register(start);
+    profiler.Register(stop);
+    var controller = new ControllerObjectReference(conn, conn.ControllerInfo.SystemId, "Controller");
+    ControllerManager.AddController(controller);
+    SelectedObjects.Clear();
+    SelectedObjects.Add(controller);
+
+    Assert.False(stop.UpdateUI().Enabled);
+    await start.Execute();
+    Assert.Equal("ctrl:spy.log", conn.Rapid.SpyFile);
+    Assert.False(start.UpdateUI().Enabled);
+
+    await stop.Execute();
+    Assert.Null(conn.Rapid.SpyFile);
+    Assert.True(start.UpdateUI().Enabled);
+
+    // The controller's "memory low" message stops a running spy.
+    await start.Execute();
+    Logger.Messages.Clear();
+    (await conn.GetRetained().EventLog).Add(2, 179);
+    Assert.Null(conn.Rapid.SpyFile);
+    Assert.Equal(RobotStudio.UI.Rapid.Resource.RAPID_PROFILER_STOPPED_MEMORY_LOW, Logger.Messages.Single().Text);
+  }
+
+  [Fact]
   public async Task LoadDataRefusesALineWithoutItsTimes()
   {
     string path = Path.GetTempFileName();
