@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Lexing;
@@ -54,5 +55,14 @@ public class CfgLexerTests
             (CfgTokenId.Whitespace, " "), (CfgTokenId.StringLiteral, "\"a\"\"b\""), (CfgTokenId.Whitespace, " "),
             (CfgTokenId.KeywordEndOfType, "end_of_type"),
         }, tokens);
+    }
+
+    [Fact]
+    public void EachClassificationHasItsOwnKey()
+    {
+        var keys = new[] { CfgClassificationTypeProvider.Default, CfgClassificationTypeProvider.Comment, CfgClassificationTypeProvider.MigrationComment,
+            CfgClassificationTypeProvider.Type, CfgClassificationTypeProvider.Attrib, CfgClassificationTypeProvider.StringLiteral }.Select(t => t.Key);
+
+        Assert.Equal(new[] { "CfgDefault", "CfgComment", "CfgMigrationComment", "CfgType", "CfgAttrib", "CfgStringLiteral" }, keys);
     }
 }
