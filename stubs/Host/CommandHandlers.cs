@@ -50,7 +50,7 @@ namespace RobotStudio.UI.Controller.Commands
 
     // Runs the handler for the selected controller object and its controller's connection.
     // With nothing selected in the controller browser the button is disabled.
-    public abstract class ControllerCommandHandlerBaseSync : CommandHandlerBase
+    public abstract class ControllerCommandHandlerBase : CommandHandlerBase
     {
         public sealed override void OnUpdateUi(string id, UpdateCommandUIEventArgs e)
         {
@@ -67,6 +67,11 @@ namespace RobotStudio.UI.Controller.Commands
             e.DisabledReason = disabledReason;
         }
 
+        protected abstract bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked);
+    }
+
+    public abstract class ControllerCommandHandlerBaseSync : ControllerCommandHandlerBase
+    {
         public sealed override void OnExecuteCommand(ExecuteCommandEventArgs e)
         {
             var sel = ControllerManager.SelectedControllerObject;
@@ -76,28 +81,11 @@ namespace RobotStudio.UI.Controller.Commands
             }
         }
 
-        protected abstract bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked);
-
         protected abstract void OnExecute(string id, ControllerObjectReference sel, RobControllerConnection conn);
     }
 
-    public abstract class ControllerCommandHandlerBaseAsync : CommandHandlerBase
+    public abstract class ControllerCommandHandlerBaseAsync : ControllerCommandHandlerBase
     {
-        public sealed override void OnUpdateUi(string id, UpdateCommandUIEventArgs e)
-        {
-            var sel = ControllerManager.SelectedControllerObject;
-            if (sel == null)
-            {
-                e.Enabled = false;
-                return;
-            }
-            string disabledReason = null;
-            bool btnChecked = false;
-            e.Enabled = OnUpdateUi(id, sel, sel.RobControllerConnection, ref disabledReason, ref btnChecked);
-            e.Checked = btnChecked;
-            e.DisabledReason = disabledReason;
-        }
-
         public sealed override void OnExecuteCommand(ExecuteCommandEventArgs e)
         {
             var sel = ControllerManager.SelectedControllerObject;
@@ -106,8 +94,6 @@ namespace RobotStudio.UI.Controller.Commands
                 e.CompletionTask = OnExecuteAsync(e.Id, sel, sel.RobControllerConnection, CancellationToken.None);
             }
         }
-
-        protected abstract bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked);
 
         protected abstract Task OnExecuteAsync(string id, ControllerObjectReference sel, RobControllerConnection conn, CancellationToken cancellationToken);
     }
