@@ -714,8 +714,10 @@ namespace RobotStudio.UI.Rapid
                     if (!fileParts.Last().Equals("rapid", StringComparison.OrdinalIgnoreCase)
                      && !fileParts.Last().Equals("editor", StringComparison.OrdinalIgnoreCase)) 
                     {
-                        // Files with another extension get no count.
-                        return moduleCC;
+                        // Files with another extension get no count when their middle part
+                        // holds a non-digit.
+                        if(fileParts[1].Any(c => c < '0' || c > '9'))
+                            return moduleCC;
                     }
                     if (!Int32.TryParse(fileParts[1], out moduleCC))
                         moduleCC = -1;
@@ -745,8 +747,10 @@ namespace RobotStudio.UI.Rapid
                     var fileParts = Path.GetFileName(files.Last()).Split('.');
                     if (fileParts.Length != 2)
                     {
-                        // A marker with extra dots is not accepted.
-                        return taskCC;//Filename format is not correct, there can not be more than one dot in the filename
+                        // A marker with extra dots gets no count when its second part holds a
+                        // non-digit.
+                        if(fileParts[1].Any(c => c < '0' || c > '9'))
+                            return taskCC;//Filename format is not correct, there is a change count but when there can not be more than two dots in the filename
                     }
                     if (!Int32.TryParse(fileParts[1], out taskCC))
                         taskCC = -1;

@@ -125,9 +125,9 @@ namespace RobotStudio.UI.Rapid
         }
 
         /// <summary>
-        /// For each open controller editor, calls TrySyncPers with its task and module. This runs
-        /// only when execution is halted and motion mastership is available, and does nothing
-        /// without a resolved URL.
+        /// For each open editor of this item's controller, calls TrySyncPers with its task and
+        /// module. This runs only when execution is halted and motion mastership is available,
+        /// and does nothing without a resolved URL.
         /// </summary>
         async Task UpdatePersistentData()
         {

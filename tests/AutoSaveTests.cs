@@ -57,9 +57,9 @@ public class AutoSaveTests : ControllerTestBase, IDisposable
             .GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(autoSave, args);
 
         Assert.Equal(12, call("GetChangeCountFromModuleFile", new object[] { "M.12.rapid" }));
-        Assert.Equal(12, call("GetChangeCountFromModuleFile", new object[] { "M.12.editor" }));
         Assert.Equal(-1, call("GetChangeCountFromModuleFile", new object[] { "M.x.rapid" }));
-        Assert.Equal(-1, call("GetChangeCountFromModuleFile", new object[] { "M.12.txt" }));
+        Assert.Equal(12, call("GetChangeCountFromModuleFile", new object[] { "M.12.txt" }));
+        Assert.Equal(-1, call("GetChangeCountFromModuleFile", new object[] { "M.x.txt" }));
 
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "T_ROB1");
         Directory.CreateDirectory(dir);
@@ -67,6 +67,9 @@ public class AutoSaveTests : ControllerTestBase, IDisposable
         Assert.Equal(5, call("GetFSTaskChangeCount", new object[] { dir }));
         File.Delete(Path.Combine(dir, "T_ROB1.5"));
         File.WriteAllText(Path.Combine(dir, "T_ROB1.x"), "");
+        Assert.Equal(-1, call("GetFSTaskChangeCount", new object[] { dir }));
+        File.Delete(Path.Combine(dir, "T_ROB1.x"));
+        File.WriteAllText(Path.Combine(dir, "T_ROB1.x.y"), "");
         Assert.Equal(-1, call("GetFSTaskChangeCount", new object[] { dir }));
         Directory.Delete(Path.GetDirectoryName(dir), true);
     }

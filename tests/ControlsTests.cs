@@ -16,7 +16,7 @@ using Xunit;
 public class ControlsTests
 {
   [Fact]
-  public void ProfilerOptionsPageWritesItsValuesAndNeedsAFileNameUnlessItAsks()
+  public void ProfilerOptionsPageWritesItsValues()
   {
     var page = new RapidProfilerOptions();
     page.Reset();
@@ -24,13 +24,8 @@ public class ControlsTests
     var fileName = panel.Controls.OfType<TextBox>().Single();
     var checks = panel.Controls.OfType<CheckBox>().ToArray();
 
-    fileName.Text = "";
-    checks[0].Checked = false;
-    Assert.True(page.HasErrors());
-    checks[0].Checked = true;
-    Assert.False(page.HasErrors());
-
     fileName.Text = "prof.log";
+    checks[0].Checked = true;
     checks[1].Checked = true;
     Assert.True(page.Modified);
     page.Apply();

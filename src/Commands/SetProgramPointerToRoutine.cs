@@ -48,9 +48,9 @@ namespace RobotStudio.UI.Rapid.Commands
                 try
                 {
                     RobExecutionState taskState = await conn.Rapid.GetTaskExecutionState(taskName);
-                    // Only a Ready execution state counts as having a program pointer; any
+                    // Only an Initialized execution state counts as having a program pointer; any
                     // other state leads to the question about proceeding.
-                    ppExist = taskState == RobExecutionState.Ready;
+                    ppExist = taskState == RobExecutionState.Initialized;
 
                 }
                 catch (RobApiException) { }

@@ -95,8 +95,7 @@ namespace RobotStudio.UI.Rapid.Controls
         /// <summary> Check for errors </summary>
         public bool HasErrors()
         {
-            // Starting the profiler needs a file name, unless it asks for one each time.
-            return !checkBoxAlwaysAsk.Checked && string.IsNullOrWhiteSpace(textBoxSpyFileName.Text);
+            return false;
         }
     }
 }

@@ -16,7 +16,8 @@ namespace RobotStudio.Services.RobApi
         Ready,
         Running,
         Stopped,
-        RapidRunStopped
+        RapidRunStopped,
+        Initialized = Stopped
     }
 
     public enum RobControllerExecutionState

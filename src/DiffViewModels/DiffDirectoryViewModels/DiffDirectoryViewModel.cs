@@ -70,10 +70,12 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         /// </summary>
         private void NextDiffMethod(object obj)
         {
+
         }
 
         private void PreviusDiffMethod(object obj)
         {
+
         }
 
         /// <summary>

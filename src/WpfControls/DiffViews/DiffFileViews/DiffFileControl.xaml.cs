@@ -971,9 +971,36 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
         private void NextDiffMethod()
         {
-            int line = _leftEditor.ActiveView.Selection.EndPosition.Line;
-            if (!DiffRowNavigation.FindNext(_diffLines, line, out int startSelectionLine, out int endSelectionLine))
+            if (_diffLines.Count == 0)
                 return;
+
+            int line = _leftEditor.ActiveView.Selection.EndPosition.Line;
+            // The search starts at the first diff row after the selection end and wraps to the
+            // first diff when none is left.
+            int i = _diffLines.FindIndex(l => l > line); // Hitta nästa diff-line
+
+            // Gå till början om vi är i slutet
+            if (i < 0)
+                i = 0;
+
+            // Find the first error
+            int startSelectionLine = _diffLines[i];
+
+            // The run grows over consecutive rows so that a whole block is selected. For example,
+            // with diffs 3, 4, 5, 9 and the caret on 1, rows 3 to 5 are selected.
+            line = startSelectionLine - 1;
+
+            while (i < _diffLines.Count)
+            {
+                if (_diffLines[i] != line + 1)
+                    break;
+
+                i++;
+                line++;
+            }
+            i--; // Det steg vi gick för mycket
+
+            int endSelectionLine = _diffLines[i];
 
             // Rows hold the same index in both documents, so one range fits both editors. The end
             // is taken at the length of the last row.
@@ -988,9 +1015,40 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
         private void PreviusDiffMethod()
         {
-            int line = _leftEditor.ActiveView.Selection.StartPosition.Line;
-            if (!DiffRowNavigation.FindPrevious(_diffLines, line, out int startSelectionLine, out int endSelectionLine))
+            if (_diffLines.Count == 0)
                 return;
+
+            // This mirrors NextDiffMethod, searching backwards from the selection start and
+            // wrapping to the last diff. For example, with diffs 3, 4, 5, 9 and the caret on 9,
+            // rows 3 to 5 are selected.
+            int line = _leftEditor.ActiveView.Selection.StartPosition.Line;
+
+            int i = this._diffLines.Count - 1;
+
+            while (i >= 0 && _diffLines[i] >= line) // Hitta nästa diff-line
+                i--;
+
+            // Gå till slutet om vi är i slutet
+            if (i < 0)
+                i = this._diffLines.Count - 1;
+
+            // Find the first error
+            int endSelectionLine = _diffLines[i];
+
+            // Here the run grows downwards over consecutive rows to find the start of the block.
+            line = endSelectionLine + 1;
+
+            while (i >= 0)
+            {
+                if (_diffLines[i] != line - 1)
+                    break;
+
+                i--;
+                line--;
+            }
+            i++; // Det steg vi gick för mycket
+
+            int startSelectionLine = _diffLines[i];
 
             _leftEditor.ActiveView.Selection.SelectRange(new TextPosition(startSelectionLine, 0), new TextPosition(endSelectionLine, _leftEditor.Document.CurrentSnapshot.Lines[endSelectionLine].Length));
             _rightEditor.ActiveView.Selection.SelectRange(new TextPosition(startSelectionLine, 0), new TextPosition(endSelectionLine, _rightEditor.Document.CurrentSnapshot.Lines[endSelectionLine].Length));
