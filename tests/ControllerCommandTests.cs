@@ -122,6 +122,8 @@ public class ControllerCommandTests : ControllerTestBase
 
         Conn.ControllerInfo.Version = new System.Version(6, 0, 0);
         Assert.False(start.UpdateUI().Enabled);
+        Select(ControllerObjectType.Task, "/RAPID/T_ROB1");
+        Assert.False(activate.UpdateUI().Visible);
     }
 
     [Fact]
@@ -198,7 +200,7 @@ public class ControllerCommandTests : ControllerTestBase
     }
 
     [Fact]
-    public async Task CheckProgramLogsTheStartAndTheResult()
+    public async Task CheckProgramLogsTheStartAndTheResultOrEachError()
     {
         // The command's own update reads the editor windows, whose types need WPF; the check
         // itself is run as the command runs it for each task.
@@ -211,6 +213,21 @@ public class ControllerCommandTests : ControllerTestBase
         {
             (LogMessageSeverity.Information, string.Format(Resource.RapidCheckProgramStarted, "System/RAPID/T_ROB1")),
             (LogMessageSeverity.Success, string.Format(Resource.RapidCheckProgramNoneError, "System/RAPID/T_ROB1")),
+        }, messages);
+
+        Task.AddModule("Other", "MODULE Other\nENDMODULE\n");
+        Task.BuildErrors.Add(new RobBuildErrorMsg { TaskName = "T_ROB1", ModuleName = "MainModule", Pos = new RobPos(3, 11), ElogMsg = new RobEventLogMessage(3, 40504) });
+        Task.BuildErrors.Add(new RobBuildErrorMsg { TaskName = "T_ROB1", ModuleName = "Other", Pos = new RobPos(1, 1), ElogMsg = new RobEventLogMessage(3, 40010) });
+        Logger.Messages.Clear();
+
+        Assert.False(await RapidDebugManager.CheckProgram(Conn, "T_ROB1", true, false));
+
+        messages = Logger.Messages.Select(m => (m.Severity, m.Text)).ToList();
+        Assert.Equal(new[]
+        {
+            (LogMessageSeverity.Error, "System/RAPID/T_ROB1/MainModule(3,11): 3:40504(40504): "),
+            (LogMessageSeverity.Error, "System/RAPID/T_ROB1/Other(1,1): 3:40010(40010): "),
+            (LogMessageSeverity.Error, string.Format(Resource.RapidCheckProgramSemanticErrors, "System/RAPID/T_ROB1", 2)),
         }, messages);
     }
 

@@ -50,12 +50,14 @@ public class FileCommandTests : ControllerTestBase
     public async Task LoadProgramReplacesTheProgram()
     {
         LocalFile("Welding.mod", Welding);
+        LocalFile("Spare.mod", Welding.Replace("Welding", "Spare"));
         Answer(LocalFile("Welding.pgf", "Welding.mod\n"));
 
         await Click(Register("ProgramLoadProgram", new LoadProgram()));
 
         Assert.Null(Task.FindModule("MainModule"));
         Assert.NotNull(Task.FindModule("Welding"));
+        Assert.Null(Task.FindModule("Spare"));
         Assert.Equal("Welding", Task.ProgramName);
     }
 

@@ -84,6 +84,10 @@ public class ProfilerTests
     (await conn.GetRetained().EventLog).Add(2, 179);
     Assert.Null(conn.Rapid.SpyFile);
     Assert.Equal(RobotStudio.UI.Rapid.Resource.RAPID_PROFILER_STOPPED_MEMORY_LOW, Logger.Messages.Single().Text);
+
+    // The spy needs controller version 5.14 or later.
+    conn.ControllerInfo.Version = new System.Version(5, 13, 0);
+    Assert.False(start.UpdateUI().Enabled);
   }
 
   [Fact]

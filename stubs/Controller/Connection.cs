@@ -89,7 +89,7 @@ namespace RobotStudio.Services.RobApi
 
         public RobServices GetRobServices()
         {
-            return new RobServices();
+            return new RobServices(this);
         }
 
         // True when the controller's version is at least the one given.
@@ -262,6 +262,13 @@ namespace RobotStudio.Services.RobApi
 
     public class RobServices
     {
+        private readonly RobControllerConnection _conn;
+
+        internal RobServices(RobControllerConnection conn)
+        {
+            _conn = conn;
+        }
+
         public bool MastershipAvailable(RobMastershipResource resource)
         {
             return true;
@@ -270,6 +277,11 @@ namespace RobotStudio.Services.RobApi
         public RobDisableReason CheckAvailability(string[] grants, RobMastershipResource[] resources, bool checkMastership,
             bool checkControllerState, bool checkOperatingMode, bool checkExecutionState)
         {
+            // Only the execution state is kept here: a running program makes the action unavailable.
+            if (checkExecutionState && _conn.GetRetained().Rapid.ControllerExecutionState == RobControllerExecutionState.Running)
+            {
+                return RobDisableReason.ExecutionState;
+            }
             return RobDisableReason.Available;
         }
     }

@@ -96,7 +96,8 @@ namespace RobotStudio.Services.RobApi
 
     public enum RobDisableReason
     {
-        Available
+        Available,
+        ExecutionState
     }
 
     [Flags]
@@ -180,7 +181,8 @@ namespace RobotStudio.Services.RobApi
     public enum RobRapidError
     {
         ERR_NONE,
-        ERR_PATH_SYNTAX
+        ERR_PATH_SYNTAX,
+        ERR_SEMANTIC
     }
 
     public enum RobApiResult

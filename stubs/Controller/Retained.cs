@@ -164,6 +164,9 @@ namespace RobotStudio.Services.RobApi.Retained
         // Goes up by one each time a module is loaded, created or removed through the connection.
         public int StructuralChangeCount { get; set; }
 
+        // The errors that building the program finds; a caller sets them, as it sets the modules.
+        public List<RobBuildErrorMsg> BuildErrors { get; } = new List<RobBuildErrorMsg>();
+
         public RobExecutionState ExecutionState
         {
             get { return _executionState; }

@@ -96,13 +96,12 @@ namespace RobotStudio.Services.RobApi
 
         public Task<RobRapidError> Build(string taskName)
         {
-            GetTask(taskName);
-            return Task.FromResult(RobRapidError.ERR_NONE);
+            return Task.FromResult(GetTask(taskName).BuildErrors.Any() ? RobRapidError.ERR_SEMANTIC : RobRapidError.ERR_NONE);
         }
 
         public Task<RobBuildErrorMsg[]> GetLastBuildErrors(string taskName)
         {
-            return Task.FromResult(new RobBuildErrorMsg[0]);
+            return Task.FromResult(GetTask(taskName).BuildErrors.ToArray());
         }
 
         // ---- Program pointer ----
@@ -244,16 +243,17 @@ namespace RobotStudio.Services.RobApi
             return Done();
         }
 
-        // Loads every .mod file in the program file's folder in place of the program.
+        // Loads the modules that the program file lists, one file per line beside it, in place of
+        // the program.
         public Task LoadProgram(string taskName, string fileName, RobRapidLoadMode loadMode, bool option)
         {
             var task = GetTask(taskName);
             string local = _conn.ResolveFile(fileName);
-            string folder = Directory.Exists(local) ? local : Path.GetDirectoryName(local);
+            string[] files = File.ReadAllLines(local).Where(l => l.Trim().Length > 0).ToArray();
             UnloadProgramModules(task);
-            foreach (string file in Directory.GetFiles(folder, "*.mod").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            foreach (string file in files)
             {
-                LoadModule(task, file, true);
+                LoadModule(task, Path.Combine(Path.GetDirectoryName(local), file.Trim()), true);
             }
             task.ProgramName = Path.GetFileNameWithoutExtension(local);
             return Done();

@@ -17,6 +17,11 @@ namespace RobotStudio.Services.RobApi
         public int Line { get; }
 
         public int Column { get; }
+
+        public override string ToString()
+        {
+            return $"{Line},{Column}";
+        }
     }
 
     public class RobPosExt

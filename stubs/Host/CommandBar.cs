@@ -48,7 +48,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
         public bool Enabled { get; set; }
 
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; set; }
 
         public bool Checked { get; set; }
 
@@ -138,7 +138,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
 
         public UpdateCommandUIEventArgs UpdateUI()
         {
-            var args = new UpdateCommandUIEventArgs(Id, Caption, DefaultEnabled);
+            var args = new UpdateCommandUIEventArgs(Id, Caption, DefaultEnabled) { Visible = Visible };
             UpdateCommandUI?.Invoke(this, args);
             Caption = args.Caption;
             Enabled = args.Enabled;

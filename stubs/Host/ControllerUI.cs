@@ -46,12 +46,17 @@ namespace RobotStudio.UI.Controller
 
         public static bool CheckCtrlVersion(RobControllerConnection conn, int major, int minor, ref string disabledReason)
         {
-            if (conn != null)
+            if (conn == null)
             {
-                return true;
+                disabledReason = "The controller is not connected.";
+                return false;
             }
-            disabledReason = "The controller is not connected.";
-            return false;
+            if (!conn.CheckVersion(major, minor, 0))
+            {
+                disabledReason = $"The command needs controller version {major}.{minor} or later.";
+                return false;
+            }
+            return true;
         }
     }
 

@@ -100,6 +100,7 @@ namespace DRAVEVIO.Robotics.RobotStudio
             { "RobotStudio/RapidEditor.AutoSave", false },
             { "RobotStudio/Program.ShowSyncDialogAfterLoad", false },
             { "RobotStudio/RapidProfiler.AutoAnalyze", false },
+            { "RobotStudio/RapidProfiler.SpyFileName", "spy.log" },
             { "RobotStudio/RapidProfiler.SpyFileName.AlwaysAsk", false },
         };
 
