@@ -60,7 +60,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
     public enum ExecuteCommandReason
     {
         Button,
-        Shortcut,
         Programmatic,
     }
 

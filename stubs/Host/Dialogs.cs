@@ -257,19 +257,12 @@ namespace DRAVEVIOInternal.GUISupport
         public FileDialogPlace[] Places { get; set; }
     }
 
-    // The colour dialog's answer: null cancels. On OK the control's BackColor takes the colour.
+    // The colour dialog: the stand-in shows none, so it is always cancelled.
     public static class Services
     {
-        public static Color? ColorAnswer { get; set; }
-
         public static bool ShowColorDialog(Control control, bool fullOpen)
         {
-            if (ColorAnswer == null)
-            {
-                return false;
-            }
-            control.BackColor = ColorAnswer.Value;
-            return true;
+            return false;
         }
     }
 }

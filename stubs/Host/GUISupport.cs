@@ -18,8 +18,6 @@ namespace DRAVEVIOInternal.GUISupport
         None,
         Rapid,
         RapidConfigFile,
-        RapidModule,
-        RapidSysModule,
     }
 
     public enum FolderType
