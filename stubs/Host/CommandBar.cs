@@ -148,13 +148,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
             return args;
         }
 
-        public TrackCommandBarControlEventArgs Track()
-        {
-            var args = new TrackCommandBarControlEventArgs(Id, Enabled);
-            TrackCommandBarControl?.Invoke(this, args);
-            return args;
-        }
-
         // Runs the execute handlers one by one, each with its own event args, and waits for
         // the work each one started.
         public async Task Execute()
@@ -250,19 +243,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Environment
         public event EventHandler<DisplayCommandGroupEventArgs> DisplayCommandGroup;
 
         public event EventHandler<CommandGroupExecuteCommandEventArgs> ExecuteCommand;
-
-        // As when the host shows the group: returns the items the handlers added.
-        public List<CommandBarControl> Display()
-        {
-            var args = new DisplayCommandGroupEventArgs(Id);
-            DisplayCommandGroup?.Invoke(this, args);
-            return args.Items;
-        }
-
-        public void Execute(CommandBarControl item)
-        {
-            ExecuteCommand?.Invoke(this, new CommandGroupExecuteCommandEventArgs(Id, item));
-        }
     }
 
     public enum CommandBarPopupEnableMode

@@ -248,17 +248,6 @@ namespace RobotStudio.UI.Controller.Commands
     public static class RestartHandler
     {
         public static event Func<ControllerObjectReference, RobRestartMode, Task> RestartStationController;
-
-        // As when the user restarts a station controller.
-        public static Task Restart(ControllerObjectReference controller, RobRestartMode mode)
-        {
-            var handlers = RestartStationController;
-            if (handlers == null)
-            {
-                return Task.FromResult(0);
-            }
-            return Task.WhenAll(handlers.GetInvocationList().Cast<Func<ControllerObjectReference, RobRestartMode, Task>>().Select(h => h(controller, mode)));
-        }
     }
 
     // The controller browser's restore command, which tells its listeners when a backup was restored.
