@@ -1,10 +1,13 @@
 // Stand-in for the third-party code-editor control and its text framework (see README).
-// The LL-parser grammar engine: grammars keep the productions built on them; nothing parses.
+// The LL-parser grammar engine: grammars keep the productions built on them, and a parser
+// matches its grammar's root by recursive descent, trying alternatives in order, and builds the
+// syntax tree the productions' tree builders describe.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Lexing;
+using ActiproSoftware.Text.Parsing.Implementation;
 
 namespace ActiproSoftware.Text.Parsing.LLParser
 {
@@ -62,14 +65,20 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
             return new Term("OneOrMore", this);
         }
 
+        // a + b + c is one sequence of three terms, and a | b | c one choice of three.
         public static Term operator +(Term first, Term second)
         {
-            return new Term("Sequence", first, second);
+            return new Term("Sequence", Join("Sequence", first, second));
         }
 
         public static Term operator |(Term first, Term second)
         {
-            return new Term("Alternation", first, second);
+            return new Term("Alternation", Join("Alternation", first, second));
+        }
+
+        private static object[] Join(string kind, Term first, Term second)
+        {
+            return (first.Kind == kind ? first.Parts : new object[] { first }).Concat(new object[] { second }).ToArray();
         }
 
         public static Term operator >(Term term, IAstNodeBuilder builder)
@@ -168,7 +177,7 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
             return new AstNodeBuilder("AstChildrenFrom", label, startIndex);
         }
 
-        private sealed class AstNodeBuilder : IAstNodeBuilder
+        internal sealed class AstNodeBuilder : IAstNodeBuilder
         {
             public AstNodeBuilder(string kind, params object[] arguments)
             {
@@ -179,6 +188,63 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
             public string Kind { get; }
 
             public object[] Arguments { get; }
+
+            /// <summary>
+            /// The nodes this builder makes from the nodes under the production's labels. A node
+            /// made by Ast spans the given offsets, or else its children.
+            /// </summary>
+            public IEnumerable<IAstNode> Build(Dictionary<string, IAstNode> labels, int? start, int? end)
+            {
+                if (Kind == "Ast")
+                {
+                    var children = ((IAstNodeBuilder[])Arguments[1]).Cast<AstNodeBuilder>().SelectMany(b => b.Build(labels, null, null)).ToList();
+                    return new[] { new AstNode((string)Arguments[0], start ?? children.Min(c => c?.StartOffset), end ?? children.Max(c => c?.EndOffset), children) };
+                }
+                IAstNode labelled;
+                labels.TryGetValue((string)Arguments[0], out labelled);
+                if (Kind == "AstFrom")
+                {
+                    return new[] { labelled };
+                }
+                if (Kind == "AstChildFrom")
+                {
+                    return new[] { labelled?.Children.FirstOrDefault() };
+                }
+                return labelled == null ? Enumerable.Empty<IAstNode>() : labelled.Children.Skip(Arguments.Length > 1 ? (int)Arguments[1] : 0);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A syntax tree node: a token's text, a node a tree builder made, or the node of a sequence,
+    /// choice or repetition, which holds the nodes of what it matched.
+    /// </summary>
+    internal sealed class AstNode : IAstNode
+    {
+        public AstNode(string value, int? startOffset, int? endOffset, IEnumerable<IAstNode> children)
+        {
+            Value = value;
+            StartOffset = startOffset;
+            EndOffset = endOffset;
+            Children = children.ToList();
+        }
+
+        public string Value { get; }
+
+        public IList<IAstNode> Children { get; }
+
+        public bool HasChildren
+        {
+            get { return Children.Count > 0; }
+        }
+
+        public int? StartOffset { get; }
+
+        public int? EndOffset { get; }
+
+        public int Length
+        {
+            get { return (EndOffset - StartOffset) ?? 0; }
         }
     }
 
@@ -192,7 +258,8 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
     }
 
     /// <summary>
-    /// A parser for a grammar. The stand-in's dispatcher runs no parse, so these are only kept.
+    /// A parser for a grammar: it reads the snapshot's tokens through its token reader, matches
+    /// them against the grammar's root and hands the tree and the errors to CreateParseData.
     /// </summary>
     public abstract class LLParserBase : IParser
     {
@@ -205,9 +272,187 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
 
         public abstract ITokenReader CreateTokenReader(ITextBufferReader reader);
 
+        public IParseData Parse(IParseRequest request)
+        {
+            var reader = (MergableTokenReader)CreateTokenReader(new TextBufferReader(request.Snapshot.Text, 0));
+            return CreateParseData(request, new LLMatcher(request.Snapshot, reader).Run(Grammar.Root));
+        }
+
         protected virtual IParseData CreateParseData(IParseRequest request, IParserState state)
         {
-            return new LLParseData();
+            var parserState = (LLParserState)state;
+            return new LLParseData { Ast = parserState.Ast, Snapshot = request.Snapshot, Errors = parserState.ParseErrors };
+        }
+    }
+
+    internal sealed class LLParserState : IParserState
+    {
+        public IAstNode Ast { get; set; }
+
+        public IEnumerable<IParseError> ParseErrors { get; set; }
+    }
+
+    /// <summary>
+    /// Matches terms against a token list by recursive descent. Alternatives are tried in order
+    /// and the first that matches is taken; repetitions take all that match; a term that fails
+    /// gives back the tokens it read. Past the last token comes the end of the document, id -1.
+    /// </summary>
+    internal sealed class LLMatcher
+    {
+        private readonly ITextSnapshot _snapshot;
+        private readonly List<IToken> _tokens = new List<IToken>();
+        private readonly List<string> _expected = new List<string>();
+        private int _errorIndex;
+
+        public LLMatcher(ITextSnapshot snapshot, MergableTokenReader reader)
+        {
+            _snapshot = snapshot;
+            IToken token;
+            while ((token = reader.ReadToken()).EndOffset > token.StartOffset)
+            {
+                _tokens.Add(token);
+            }
+            _tokens.Add(new Token(-1, token.StartOffset, token.StartOffset, null));
+        }
+
+        /// <summary>
+        /// Matches the root. Where the text does not match, the error names the terminals expected
+        /// at the furthest token reached, and the tree holds the root's terms matched before the
+        /// first that failed (none when the first failed).
+        /// </summary>
+        public LLParserState Run(NonTerminal root)
+        {
+            int index = 0;
+            IAstNode ast;
+            if (Match(root, ref index, null, out ast))
+            {
+                return new LLParserState { Ast = ast, ParseErrors = Enumerable.Empty<IParseError>() };
+            }
+            var labels = new Dictionary<string, IAstNode>();
+            ast = null;
+            index = 0;
+            foreach (Term term in ((Term)root.Production.Parts[0]).Parts)
+            {
+                IAstNode node;
+                if (!Match(term, ref index, labels, out node))
+                {
+                    break;
+                }
+            }
+            if (index > 0)
+            {
+                ast = ((Grammar.AstNodeBuilder)root.Production.Parts[1]).Build(labels, TokenAt(0).StartOffset, TokenAt(index - 1).EndOffset).First();
+            }
+            IToken token = TokenAt(_errorIndex);
+            var range = new TextPositionRange(_snapshot.OffsetToPosition(token.StartOffset), _snapshot.OffsetToPosition(token.EndOffset));
+            var error = new ParseError("Expected " + string.Join(" or ", _expected.Distinct()), range);
+            return new LLParserState { Ast = ast, ParseErrors = new IParseError[] { error } };
+        }
+
+        private IToken TokenAt(int index)
+        {
+            return _tokens[Math.Min(index, _tokens.Count - 1)];
+        }
+
+        private bool Match(Term term, ref int index, Dictionary<string, IAstNode> labels, out IAstNode node)
+        {
+            int start = index;
+            var nodes = new List<IAstNode>();
+            IAstNode part;
+            node = null;
+            switch (term.Kind)
+            {
+                case "Terminal":
+                    IToken token = TokenAt(index);
+                    if (token.Id != ((Terminal)term).TokenId)
+                    {
+                        Expect(index, ((Terminal)term).ErrorAlias);
+                        return false;
+                    }
+                    index++;
+                    node = new AstNode(_snapshot.GetSubstring(token.StartOffset, token.EndOffset - token.StartOffset), token.StartOffset, token.EndOffset, nodes);
+                    return true;
+                case "NonTerminal":
+                    return Match(((NonTerminal)term).Production, ref index, new Dictionary<string, IAstNode>(), out node);
+                case "Label":
+                    if (!Match((Term)term.Parts[0], ref index, labels, out node))
+                    {
+                        return false;
+                    }
+                    labels[(string)term.Parts[1]] = node;
+                    return true;
+                case "Optional":
+                    Match((Term)term.Parts[0], ref index, labels, out node);
+                    return true;
+                case "Ast":
+                    var scope = new Dictionary<string, IAstNode>();
+                    if (!Match((Term)term.Parts[0], ref index, scope, out node))
+                    {
+                        return false;
+                    }
+                    node = ((Grammar.AstNodeBuilder)term.Parts[1]).Build(scope, Start(start, index), End(start, index)).FirstOrDefault();
+                    return true;
+                case "Alternation":
+                    foreach (Term alternative in term.Parts)
+                    {
+                        if (Match(alternative, ref index, labels, out part))
+                        {
+                            nodes.Add(part);
+                            break;
+                        }
+                    }
+                    if (nodes.Count == 0)
+                    {
+                        return false;
+                    }
+                    break;
+                case "Sequence":
+                    foreach (Term item in term.Parts)
+                    {
+                        if (!Match(item, ref index, labels, out part))
+                        {
+                            index = start;
+                            return false;
+                        }
+                        nodes.Add(part);
+                    }
+                    break;
+                default:
+                    while (Match((Term)term.Parts[0], ref index, labels, out part))
+                    {
+                        nodes.Add(part);
+                    }
+                    if (term.Kind == "OneOrMore" && nodes.Count == 0)
+                    {
+                        return false;
+                    }
+                    break;
+            }
+            node = new AstNode("", Start(start, index), End(start, index), nodes.Where(n => n != null));
+            return true;
+        }
+
+        private int? Start(int start, int end)
+        {
+            return end > start ? TokenAt(start).StartOffset : (int?)null;
+        }
+
+        private int? End(int start, int end)
+        {
+            return end > start ? TokenAt(end - 1).EndOffset : (int?)null;
+        }
+
+        private void Expect(int index, string alias)
+        {
+            if (index > _errorIndex)
+            {
+                _errorIndex = index;
+                _expected.Clear();
+            }
+            if (index == _errorIndex)
+            {
+                _expected.Add(alias);
+            }
         }
     }
 
@@ -230,6 +475,11 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
         public bool IsAtEnd
         {
             get { return _pending == null && _reader.IsAtEnd; }
+        }
+
+        internal IToken ReadToken()
+        {
+            return GetNextToken();
         }
 
         /// <summary>

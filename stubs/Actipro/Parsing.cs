@@ -1,9 +1,11 @@
 // Stand-in for the third-party code-editor control and its text framework (see README).
-// Parsing: parse data, syntax trees, parsers and the parse-request dispatcher. Nothing parses
-// by itself; parse data is what is set on a document.
+// Parsing: parse data, syntax trees, parsers and the parse-request dispatcher. A document runs
+// its language's parser when its text or language changes, through the ambient dispatcher when
+// one is set, else at once.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Lexing;
 
@@ -15,10 +17,14 @@ namespace ActiproSoftware.Text.Parsing
 
     public interface IParser
     {
+        IParseData Parse(IParseRequest request);
     }
 
     public interface IParseRequest
     {
+        IParser Parser { get; }
+
+        ITextSnapshot Snapshot { get; }
     }
 
     public interface IParserState
@@ -60,6 +66,10 @@ namespace ActiproSoftware.Text.Parsing
 
     public interface IParseRequestDispatcher
     {
+        /// <summary>
+        /// Runs the request's parser; the task ends with the parse data it made.
+        /// </summary>
+        Task<IParseData> QueueRequest(IParseRequest request);
     }
 
     public static class AmbientParseRequestDispatcherProvider
@@ -84,10 +94,43 @@ namespace ActiproSoftware.Text.Parsing
 namespace ActiproSoftware.Text.Parsing.Implementation
 {
     /// <summary>
-    /// Would run parse requests on worker threads; the stand-in runs none.
+    /// Runs parse requests on worker threads, one after another, so results come in the order
+    /// asked.
     /// </summary>
     public class ThreadedParseRequestDispatcher : IParseRequestDispatcher
     {
+        private Task<IParseData> _last = Task.FromResult<IParseData>(null);
+
+        public Task<IParseData> QueueRequest(IParseRequest request)
+        {
+            return _last = _last.ContinueWith(_ => request.Parser.Parse(request), TaskScheduler.Default);
+        }
+    }
+
+    internal sealed class ParseRequest : IParseRequest
+    {
+        public ParseRequest(IParser parser, ITextSnapshot snapshot)
+        {
+            Parser = parser;
+            Snapshot = snapshot;
+        }
+
+        public IParser Parser { get; }
+
+        public ITextSnapshot Snapshot { get; }
+    }
+
+    internal sealed class ParseError : IParseError
+    {
+        public ParseError(string message, TextPositionRange positionRange)
+        {
+            Message = message;
+            PositionRange = positionRange;
+        }
+
+        public string Message { get; }
+
+        public TextPositionRange PositionRange { get; }
     }
 }
 

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ActiproSoftware.Text.Lexing;
 using ActiproSoftware.Text.Parsing;
+using ActiproSoftware.Text.Parsing.Implementation;
 using ActiproSoftware.Text.Searching;
 using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Tagging.Implementation;
@@ -41,6 +42,8 @@ namespace ActiproSoftware.Text.Implementation
         private string _fileName;
         private bool _isModified;
         private IParseData _parseData;
+        private SyntaxLanguage _language;
+        private Task<IParseData> _parse;
 
         public CodeDocument()
         {
@@ -95,7 +98,18 @@ namespace ActiproSoftware.Text.Implementation
             get { return _undoHistory; }
         }
 
-        public SyntaxLanguage Language { get; set; }
+        public SyntaxLanguage Language
+        {
+            get { return _language; }
+            set
+            {
+                if (_language != value)
+                {
+                    _language = value;
+                    Parse();
+                }
+            }
+        }
 
         public IParseData ParseData
         {
@@ -164,7 +178,24 @@ namespace ActiproSoftware.Text.Implementation
 
         public Task<IParseData> WaitForCurrentParseData()
         {
-            return Task.FromResult(ParseData);
+            return _parse ?? Task.FromResult(ParseData);
+        }
+
+        /// <summary>
+        /// Runs the language's parser on the current snapshot and sets ParseData to its result.
+        /// </summary>
+        private void Parse()
+        {
+            IParser parser = Language?.GetService<IParser>();
+            if (parser == null)
+            {
+                return;
+            }
+            var request = new ParseRequest(parser, _currentSnapshot);
+            IParseRequestDispatcher dispatcher = AmbientParseRequestDispatcherProvider.Dispatcher;
+            _parse = dispatcher == null
+                ? Task.FromResult(ParseData = parser.Parse(request))
+                : dispatcher.QueueRequest(request).ContinueWith(t => ParseData = t.Result, TaskContinuationOptions.ExecuteSynchronously);
         }
 
         internal static string NormalizeLineTerminators(string text)
@@ -190,6 +221,7 @@ namespace ActiproSoftware.Text.Implementation
             builder.Append(oldText, position, oldText.Length - position);
             _changes.Add(operations);
             _currentSnapshot = new TextSnapshot(this, _currentSnapshot.Version.Number + 1, builder.ToString());
+            Parse();
         }
 
         /// <summary>

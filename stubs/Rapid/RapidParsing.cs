@@ -14,9 +14,14 @@ namespace RobotStudio.Services.Rapid.Language
     {
     }
 
-    /// <summary>The RAPID parser. The stand-in yields no parse data.</summary>
+    /// <summary>The RAPID parser. The stand-in gives parse data with no tree and no errors.</summary>
     public class RapidParser : IParser
     {
+        public IParseData Parse(IParseRequest request)
+        {
+            return new RapidParseData { Snapshot = request.Snapshot };
+        }
+
         public enum Tokens
         {
             UnrestrictedIdentifier = RapidTokenId.Identifier,
