@@ -157,10 +157,7 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Margins
 {
     public enum EditorViewMarginPlacement
     {
-        Left,
-        Right,
-        Top,
-        Bottom
+        Left
     }
 
     public interface IEditorViewMargin : IKeyedObject

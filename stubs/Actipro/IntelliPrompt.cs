@@ -18,8 +18,7 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt
     public enum IntelliPromptSessionTypes
     {
         Completion,
-        ParameterInfo,
-        QuickInfo
+        ParameterInfo
     }
 
     public interface IIntelliPromptSession
@@ -96,7 +95,6 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementa
 {
     public enum CompletionSelectionState
     {
-        Partial,
         Selected
     }
 

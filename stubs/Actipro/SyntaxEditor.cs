@@ -513,14 +513,11 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
 
     public enum SelectionModes
     {
-        ContinuousStream,
-        Block
+        ContinuousStream
     }
 
     public enum CutCopyDragAction
     {
-        Cut,
-        Copy,
         Drag
     }
 

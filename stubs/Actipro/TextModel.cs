@@ -303,8 +303,6 @@ namespace ActiproSoftware.Text
 
     public enum IndentMode
     {
-        None,
-        Block,
         Smart
     }
 

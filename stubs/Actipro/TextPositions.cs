@@ -381,7 +381,6 @@ namespace ActiproSoftware.Text
 
     public enum TextRangeTrackingModes
     {
-        Default,
         ExpandBothEdges
     }
 }

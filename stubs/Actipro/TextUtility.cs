@@ -45,9 +45,7 @@ namespace ActiproSoftware.Text.Utility
     public enum OrderPlacement
     {
         Before,
-        After,
-        First,
-        Last
+        First
     }
 
     /// <summary>

@@ -9,13 +9,11 @@ namespace RobotStudio.Services.Rapid.Language
     {
         public const int Error = 1;
         public const int Whitespace = 2;
-        public const int LineTerminator = 3;
         public const int Assignment = 4;
         public const int Colon = 6;
         public const int Backslash = 8;
         public const int Comma = 9;
         public const int Semicolon = 10;
-        public const int Dot = 11;
         public const int OpenParenthesis = 13;
         public const int CloseParenthesis = 14;
         public const int OpenCurlyBrace = 15;
@@ -36,10 +34,6 @@ namespace RobotStudio.Services.Rapid.Language
         public const int THEN = 45;
         public const int WHILE = 48;
         public const int RECORD = 55;
-        public const int LOCAL = 57;
-        public const int CONST = 59;
-        public const int PERS = 60;
-        public const int VAR = 61;
         public const int Identifier = 130;
         public const int Comment = 150;
         public const int LineContinuation = 151;
