@@ -23,12 +23,14 @@ public class IODataEditorTests
     "#\n" +
     "EIO_DEVICE:\n" +
     "\n" +
-    "      -Name \"d651\" -VendorName \"ABB\" -Address 10\n" +
+    "      -Name \"d651\" -VendorName \"Acme\" -Address 10\n" +
     "\n" +
     "#\n" +
     "EIO_SIGNAL:\n" +
     "\n" +
-    "      -Name \"di1\" -SignalType \"DI\" -Device \"d651\" -DeviceMap \"0\" -FiltAct 5,10 -Access All -Invert\n" +
+    "      -Name \"di1\" -SignalType \"DI\" \\\n" +
+    "      -Device \"d651\" -DeviceMap \"0\" \\\n" +
+    "      -FiltAct 5,10 -Access All -Invert\n" +
     "\n" +
     "      -Name \"do1\" -SignalType \"DO\" -Device \"d651\" -DeviceMap \"1\"\n";
 
@@ -98,7 +100,7 @@ public class IODataEditorTests
     var parseData = (ILLParseData)document.ParseData;
 
     IParseError error = Assert.Single(parseData.Errors);
-    Assert.Equal(13, error.PositionRange.FirstPosition.DisplayLine);
+    Assert.Equal(15, error.PositionRange.FirstPosition.DisplayLine);
     Assert.Contains("newline", error.Message);
     Assert.Equal(2, Types(parseData).Count);
     Assert.Equal(new[] { "di1", "do1" },

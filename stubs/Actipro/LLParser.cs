@@ -170,11 +170,12 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
         }
 
         /// <summary>
-        /// The children of the node the labelled term built, from the given child index on.
+        /// The nodes the given number of levels below the children of the node the labelled term
+        /// built: for 1, the children of each of its children, in order.
         /// </summary>
-        protected IAstNodeBuilder AstChildrenFrom(string label, int startIndex)
+        protected IAstNodeBuilder AstChildrenFrom(string label, int depth)
         {
-            return new AstNodeBuilder("AstChildrenFrom", label, startIndex);
+            return new AstNodeBuilder("AstChildrenFrom", label, depth);
         }
 
         internal sealed class AstNodeBuilder : IAstNodeBuilder
@@ -210,7 +211,12 @@ namespace ActiproSoftware.Text.Parsing.LLParser.Implementation
                 {
                     return new[] { labelled?.Children.FirstOrDefault() };
                 }
-                return labelled == null ? Enumerable.Empty<IAstNode>() : labelled.Children.Skip(Arguments.Length > 1 ? (int)Arguments[1] : 0);
+                var nodes = labelled == null ? Enumerable.Empty<IAstNode>() : labelled.Children;
+                for (int depth = Arguments.Length > 1 ? (int)Arguments[1] : 0; depth > 0; depth--)
+                {
+                    nodes = nodes.SelectMany(n => n.Children);
+                }
+                return nodes;
             }
         }
     }
