@@ -52,7 +52,6 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             // Find current transaction, or create new one
             //
             ICodeDocument codeDoc = (ICodeDocument)domElem.DomDocument.Snapshot.Document;
-            RapidEditTransaction transaction = EnsureTransaction(domElem.DomDocument, codeDoc);
 
             //
             // Check if parse data used to get element DomDocument is still valid
@@ -60,6 +59,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             //
             if (domElem.DomDocument.Snapshot != codeDoc.CurrentSnapshot)
                 return false;
+            RapidEditTransaction transaction = EnsureTransaction(domElem.DomDocument, codeDoc);
 
             //
             // Edit module variable numeric value, maybe flag document for edit?
@@ -305,7 +305,6 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         internal static bool ReplaceDeclaration(RapidDomDataDeclaration decl, RapidDomDataDeclaration newDecl)
         {
             ICodeDocument codeDoc = (ICodeDocument)decl.DomDocument.Snapshot.Document;
-            RapidEditTransaction transaction = EnsureTransaction(decl.DomDocument, codeDoc);
 
             //
             // Check if parse data used to get element DomDocument is still valid
@@ -313,6 +312,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             //
             if (decl.DomDocument.Snapshot != codeDoc.CurrentSnapshot)
                 return false;
+            RapidEditTransaction transaction = EnsureTransaction(decl.DomDocument, codeDoc);
 
             //
             // Replace domdec with new domdec
