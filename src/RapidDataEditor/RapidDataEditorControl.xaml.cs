@@ -250,8 +250,8 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                 string text = System.Windows.Clipboard.GetText();
                 // Rows fill downward from the anchor row and fields fill rightward from the anchor
                 // column. For "1\t2\r\n3\t4", rows r and r+1 get 1,2 and 3,4. The Trim removes the
-                // '\r'.
-                var lines = text.Trim().Split('\n').Select(l => l.Trim()).ToArray();
+                // '\r' and the closing line break only, so a leading tab keeps an empty first field.
+                var lines = text.TrimEnd('\r', '\n').Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
                 for(int i = 0; i < lines.Length; i++)
                 {
                     // A blank line inside the text still uses up a row, so that row is left
