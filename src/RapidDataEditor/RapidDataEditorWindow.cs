@@ -174,6 +174,8 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             {
                 btn.UpdateCommandUI += btn_UpdateCommandUI;
                 btn.ExecuteCommand += btn_ExecuteCommand;
+                // The shared button must not keep a closed window alive and calling it.
+                Closed += (s, e) => { btn.UpdateCommandUI -= btn_UpdateCommandUI; btn.ExecuteCommand -= btn_ExecuteCommand; };
             }
         }
 
@@ -358,6 +360,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             {
                 grp.DisplayCommandGroup += grp_DisplayCommandGroup;
                 grp.ExecuteCommand += grp_ExecuteCommand;
+                Closed += (s, e) => { grp.DisplayCommandGroup -= grp_DisplayCommandGroup; grp.ExecuteCommand -= grp_ExecuteCommand; };
             }
         }
 
@@ -397,9 +400,8 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         {
             var con = wnd is RapidControllerTextEditorWindow ? (wnd as RapidControllerTextEditorWindow).Connection : null;
 
-            // Throws if _moduleName is null, which is the case while the window shows a whole
-            // task.
-            if (ReferenceEquals(con, _taskCtx.RobControllerConnection) && wnd.SyntaxEditor.Document.GetDocumentId().ToLowerInvariant() == _moduleName.ToLowerInvariant())
+            // A window that shows a whole task (_moduleName null) matches no editor.
+            if (ReferenceEquals(con, _taskCtx.RobControllerConnection) && wnd.SyntaxEditor.Document.GetDocumentId().ToLowerInvariant() == _moduleName?.ToLowerInvariant())
             {
                 //if controller is removed from ControllerManager, close data editor
                 if(con != null && ControllerManager.ControllerReferences[con.ControllerInfo.SystemId] == null)
