@@ -93,6 +93,9 @@ namespace RobotStudio.UI.Rapid.IODataEditor
             var btn = CommandBarButton.FromID(id);
             btn.UpdateCommandUI += btn_UpdateCommandUI;
             btn.ExecuteCommand += btn_ExecuteCommand;
+            // The shared button must not keep a closed window alive and calling its disposed
+            // control.
+            this.Closed += (s, e) => { btn.UpdateCommandUI -= btn_UpdateCommandUI; btn.ExecuteCommand -= btn_ExecuteCommand; };
         }
 
         void btn_UpdateCommandUI(object sender, UpdateCommandUIEventArgs e)

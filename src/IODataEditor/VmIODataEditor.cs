@@ -65,11 +65,13 @@ namespace RobotStudio.UI.Rapid.IODataEditor
         }
 
         /// <summary>
-        /// Only the idle handler is detached here; the ParseDataChanged subscription stays.
+        /// Detaches the idle and ParseDataChanged handlers, so the document no longer holds this
+        /// view model.
         /// </summary>
         public void Dispose()
         {
             UIEnvironment.Idle -= UIEnvironment_Idle;
+            _doc.ParseDataChanged -= _doc_ParseDataChanged;
         }
 
         public ObservableCollection<VmIOSignal> Signals { get; private set; }
