@@ -49,6 +49,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         public override void Dispose()
         {
+            // A comparison still running is stopped, and its nodes drop the results still to come.
+            if (_folderCompare != null && _folderCompare.IsWorking)
+                _folderCompare.Cancel();
+            _cancellationSource.Cancel();
+            _cancellationSource.Dispose();
             DisposeMembers();
         }
         private void DisposeMembers()
@@ -379,7 +384,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         private void ComparisonCanceled(object sender, EventArgs arg)
         {
-            DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(Resource.CompareFoldersFinished);
+            DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(Resource.CompareFoldersCanceled);
         }
 
         private void ComparisonCompleted(object sender, EventArgs arg)
