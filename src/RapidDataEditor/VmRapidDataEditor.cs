@@ -442,6 +442,9 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                     {
                         _urlToType.Remove(rapidDataType.Url);
                         _types.Remove(vmType);
+                        // As for a removed type below, the selection of the dropped one is cleared.
+                        if (ActiveType == vmType)
+                            ActiveType = null;
                         vmType = null;
                     }
                 }
