@@ -442,9 +442,6 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                     {
                         _urlToType.Remove(rapidDataType.Url);
                         _types.Remove(vmType);
-                        // As for a removed type below, the selection of the dropped one is cleared.
-                        if (ActiveType == vmType)
-                            ActiveType = null;
                         vmType = null;
                     }
                 }
@@ -452,6 +449,9 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                 if (vmType == null)
                 {
                     vmType = AddDataType(rapidDataType);
+                    // A type rebuilt for a new component list keeps the selection of the one it replaces.
+                    if (ActiveType != null && ActiveType.Url == vmType.Url)
+                        ActiveType = vmType;
                 }
 
                 // Only top-level declarations are matched by URL here; array elements are rebuilt
