@@ -191,9 +191,9 @@ namespace RobotStudio.UI.Rapid
                     {
                         if (_updateInstruction)
                         {
-                            // oldTool is used as a regular expression pattern, and every match
-                            // inside that argument is replaced.
-                            splitted[i] = System.Text.RegularExpressions.Regex.Replace(splitted[i], oldTool, newTool, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                            // oldTool is used as a regular expression pattern, and only its first
+                            // match, the tool that starts the argument, is replaced.
+                            splitted[i] = new System.Text.RegularExpressions.Regex(oldTool, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant).Replace(splitted[i], newTool, 1);
                         }
                         found = true;
                     }
@@ -280,7 +280,8 @@ namespace RobotStudio.UI.Rapid
                         {
                             if (_updateInstruction)
                             {
-                                splitted[i] = System.Text.RegularExpressions.Regex.Replace(splitted[i], oldWobj, newWobj, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                                // Only the name right after "wobj:=" is replaced.
+                                splitted[i] = System.Text.RegularExpressions.Regex.Replace(splitted[i], "(?<=wobj:=)" + oldWobj, newWobj, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
                             }
                             found = true;
                         }
@@ -398,7 +399,11 @@ namespace RobotStudio.UI.Rapid
                     }
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                // A queued target whose value cannot be read here is not recalculated; say so.
+                DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new ExceptionLogMessage("Target not recalculated: " + line.Trim(), exc));
+            }
 
             return false;
         }
@@ -532,13 +537,17 @@ namespace RobotStudio.UI.Rapid
         {
             _conn = conn;
             _url = new RapidUrl(sel.RelativeUrl);
-            // Task is taken from the selection. Module is set only for a module selection, and
-            // otherwise keeps any earlier value.
+            // Task is taken from the selection. Module is set for a module selection, and is
+            // cleared for a task selection so that every module is offered.
             Task = _url.TaskName;
 
             if (sel.ObjectType == ControllerObjectType.Module)
             {
                 Module = _url.ModuleName;
+            }
+            else
+            {
+                Module = null;
             }
 
             DRAVEVIO.Robotics.RobotStudio.ToolControlServices.ShowToolControl(new RobtargetAdjustControl(this), "RobtargetAdjust", "RAPID");

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using DRAVEVIO.Robotics.Math;
 using DRAVEVIO.Robotics.RobotStudio;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
+using DRAVEVIO.Robotics.RobotStudio.Environment;
 using RobotStudio.Services.RobApi;
 using RobotStudio.UI.Rapid;
 using RobotStudio.UI.Rapid.Controls;
@@ -64,6 +65,33 @@ public class RobtargetAdjustTests : ControllerTestBase
         args = new object[] { "Tools", oldTool, newTool, "  CONST robtarget p10:=[[100,0,0],[1,0,0,0],[0,0,0,0],[9E9,9E9,9E9,9E9,9E9,9E9]]; ! home", false };
         Assert.True((bool)Call("ToolAdjustRobtarget", args));
         Assert.Equal("  CONST robtarget p10:=[[100,0,100],[1,0,0,0],[0,0,0,0],[9E9,9E9,9E9,9E9,9E9,9E9]]; ! home", args[3]);
+
+        // A queued target whose value does not follow on its own line is reported, not skipped in silence.
+        Logger.Messages.Clear();
+        args = new object[] { "Tools", oldTool, newTool, "  CONST robtarget p10:=", false };
+        Assert.False((bool)Call("ToolAdjustRobtarget", args));
+        Assert.Contains(Logger.Messages, m => m.Severity == LogMessageSeverity.Error && m.Text.Contains("p10"));
+
+        // Only the tool argument is renamed, not a work object whose name holds the tool's name.
+        args = new object[] { "MainModule", "toolA", "toolB", "    MoveL p10,v100,fine,toolA\\WObj:=toolAFrame;" };
+        Assert.True((bool)Call("ToolAdjustLine", args));
+        Assert.Equal("    MoveL p10,v100,fine,toolB\\WObj:=toolAFrame;", args[3]);
+
+        // Run again on the task node: the module of the earlier run is not preselected.
+        Select(ControllerObjectType.Task, "/RAPID/T_ROB1");
+        await Click(CommandBarButton.FromID("RobtargetAdjust"));
+        Assert.Equal("<ALL>", ToolControlServices.ActiveToolControl.Controls.Find("comboModule", true)[0].Text);
+    }
+
+    [Fact]
+    public async Task WorkObjectChangeRewritesOnlyTheWorkObjectArgument()
+    {
+        await Start();
+
+        // The old work object's name also occurs in the tool's name.
+        var args = new object[] { "MainModule", "Gun", "Gun2", "    MoveL p10,v100,fine,tGun\\WObj:=Gun;" };
+        Assert.True((bool)Call("WobjAdjustLine", args));
+        Assert.Equal("    MoveL p10,v100,fine,tGun\\WObj:=Gun2;", args[3]);
     }
 
     [Fact]
