@@ -172,7 +172,8 @@ namespace RobotStudio.UI.Rapid
 
         /// <summary>
         /// Clears every row, then asks each debugger to reload. The rows return through
-        /// BreakpointsChanged rather than being added here.
+        /// BreakpointsChanged rather than being added here; a controller that fails to reload is
+        /// logged and gets back the rows its debugger last read.
         /// </summary>
         internal async void ForceRefreh()
         {
@@ -180,7 +181,17 @@ namespace RobotStudio.UI.Rapid
             foreach (var conn in ControllerManager.ControllerReferences)
             {
                 if (conn.RobControllerConnection != null)
-                    await RapidDebugger.GetDebugger(conn.RobControllerConnection).UpdateBreakpoints(null);
+                {
+                    try
+                    {
+                        await RapidDebugger.GetDebugger(conn.RobControllerConnection).UpdateBreakpoints(null);
+                    }
+                    catch (Exception ex)
+                    {
+                        ApplicationLogger.LogException(ex);
+                        UpdateBreakpointList(RapidDebugger.GetDebugger(conn.RobControllerConnection));
+                    }
+                }
             }
 
         }
