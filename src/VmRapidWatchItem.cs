@@ -91,11 +91,12 @@ namespace RobotStudio.UI.Rapid
                     // shown meanwhile.
                     this.Type = null;
                     this.Source = "";
+                    string name = this.Name;
                     var sym = await this.ResolveSymbol();
-                    if (sym != null)
+                    if (sym != null && name == this.Name)
                     {
                         // Cached so later updates read the symbol directly without searching
-                        // again.
+                        // again. A search for a name that was renamed meanwhile is not cached.
                         _symbolUrl = (RapidUrl)((RobSymbol)sym).Url;
                     }
                 }
