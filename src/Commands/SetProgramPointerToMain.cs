@@ -51,7 +51,7 @@ namespace RobotStudio.UI.Rapid.Commands
                 ).ToList();
             await Task.WhenAll(tasks.Select(grp => grp.StateTask));
 
-            await conn.Mastership.ExecuteWithResourceAsync(RobMastershipResource.Task1, async () =>
+            await conn.Mastership.ExecuteWithResourceAsync(RobMastershipResource.Execution, async () =>
             {
                 // Set pp to main next
                 foreach (var grp in tasks)
