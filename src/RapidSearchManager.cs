@@ -648,8 +648,12 @@ namespace RobotStudio.UI.Rapid
                 }
               }
             }
-            catch
+            catch (UnauthorizedAccessException)
             {
+            }
+            catch (Exception ex)
+            {
+              ApplicationLogger.LogException(ex);
             }
           }
         }

@@ -38,8 +38,11 @@ namespace RobotStudio.UI.Rapid.Commands
       string left = controllerModule;
       string leftTitle = string.Format(Resource.CompareControllerVersion, sel.ToString());
 
-      // The window is looked up again because it may have closed since the UI update.
-      string right = GetWindow(conn, sel).SyntaxEditor.Document.CurrentSnapshot.Text;
+      // The window is looked up again because it may have closed since the UI update; then
+      // there is nothing to compare.
+      string right = GetWindow(conn, sel)?.SyntaxEditor.Document.CurrentSnapshot.Text;
+      if (right == null)
+        return;
       string rightTitle = string.Format(Resource.CompareEditorVersion, sel.ToString());
 
       Cursor.Current = Cursors.WaitCursor;

@@ -279,6 +279,7 @@ namespace RobotStudio.UI.Rapid.Commands
                 }
                 catch (Exception)
                 {
+                    File.Delete(localFile);
                     DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage("Log file does not exist");
                     return;
                 }
@@ -300,18 +301,23 @@ namespace RobotStudio.UI.Rapid.Commands
             }
             DocumentWindow.ActiveDocumentWindow = (DocumentWindow)window;
 
-            await ((RAPIDProfilerCtrl)window.Control).LoadData(localFile, fileName);
-
-            // Only the downloaded temp file is deleted; local and virtual controller files are
-            // kept, and delete failures are ignored.
-            if (deleteFile)
+            try
             {
-                try
+                await ((RAPIDProfilerCtrl)window.Control).LoadData(localFile, fileName);
+            }
+            finally
+            {
+                // Only the downloaded temp file is deleted, also when loading fails; local and
+                // virtual controller files are kept, and delete failures are ignored.
+                if (deleteFile)
                 {
-                    File.Delete(localFile);
-                }
-                catch 
-                {
+                    try
+                    {
+                        File.Delete(localFile);
+                    }
+                    catch 
+                    {
+                    }
                 }
             }
         }

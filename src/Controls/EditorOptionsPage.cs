@@ -99,6 +99,8 @@ namespace RobotStudio.UI.Rapid.Controls
             {
 				Options.SetValue("RobotStudio", "TextEditor.TabSize", tabsize);
 			}
+			else
+				tabsize = (int)Options.GetValue("RobotStudio", "TextEditor.TabSize");
 
 			// Only tab size and tab conversion are pushed to editor windows that are already open.
 			// The other settings are only stored.
@@ -163,9 +165,8 @@ namespace RobotStudio.UI.Rapid.Controls
 		/// <summary> Check for errors </summary>
 		public bool HasErrors()
 		{
-			// Tab size is checked by the Validating handler instead, so this always reports no
-			// errors.
-			return false;
+			// The tab size must be a positive whole number.
+			return !int.TryParse(textBoxTabSize.Text, out int sz) || sz < 1;
 		}
 
 		private void comboBoxStyles_SelectedIndexChanged(object sender, EventArgs e)

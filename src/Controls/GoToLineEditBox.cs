@@ -27,6 +27,14 @@ namespace RobotStudio.UI.Rapid.Controls
             Enabled = DocumentWindow.ActiveDocumentWindow is TextEditorWindow;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The static event would otherwise keep a disposed box alive and call it.
+            if (disposing)
+                DocumentWindow.ActiveDocumentWindowChanged -= DocumentWindow_ActiveDocumentWindowChanged;
+            base.Dispose(disposing);
+        }
+
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);

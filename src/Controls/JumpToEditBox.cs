@@ -29,6 +29,14 @@ namespace RobotStudio.UI.Rapid.Controls
             Enabled = DocumentWindow.ActiveDocumentWindow is TextEditorWindow;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The static event would otherwise keep a disposed box alive and call it.
+            if (disposing)
+                DocumentWindow.ActiveDocumentWindowChanged -= DocumentWindow_ActiveDocumentWindowChanged;
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// The list is read from the module's last parse each time it drops down. A document that
         /// is not a parsed RAPID module gives an empty list.

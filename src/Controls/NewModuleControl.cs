@@ -54,9 +54,9 @@ namespace RobotStudio.UI.Rapid.Controls
         // The delegate returns null for a valid name, otherwise an error message.
         str1 = await this._verifyApply(this.m_textBoxModuleName.Text);
       }
-      catch
+      catch (Exception ex)
       {
-        str1 = "";
+        str1 = ex.Message;
       }
       this.CanApply = str1 == null;
       this.errorProvider1.Clear();

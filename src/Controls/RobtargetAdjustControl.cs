@@ -50,8 +50,8 @@ namespace RobotStudio.UI.Rapid.Controls
 				}
 			}
 
-			// Closes this control when the project closes. Nothing is subscribed if no project is
-			// active at construction.
+			// Closes this control when the project closes; Dispose unsubscribes. Nothing is
+			// subscribed if no project is active at construction.
 			if(Project.ActiveProject != null)
 			{
 				Project.ActiveProject.Closed += new EventHandler(ActiveProject_Closed);
@@ -148,6 +148,11 @@ namespace RobotStudio.UI.Rapid.Controls
 			if(disposing && (components != null))
 			{
 				components.Dispose();
+			}
+			// A closed control no longer closes tool controls when the project closes.
+			if(disposing && Project.ActiveProject != null)
+			{
+				Project.ActiveProject.Closed -= ActiveProject_Closed;
 			}
 			base.Dispose(disposing);
 		}
