@@ -413,13 +413,14 @@ namespace RobotStudio.UI.Rapid
             }
 
             // Trailing whitespace after the last token is dropped unless it is exactly one line
-            // break.
+            // break. Where text follows it, its line breaks stay, so the next line is not joined on.
             if (textToDelete != null && spaceText != "\n")
             {
                 // remove the trailing space
                 if (reader.Offset >= snapshotRange.StartOffset)
                 {
-                    textChange.DeleteText(textToDelete.Value);
+                    int lineBreak = spaceText.IndexOf('\n');
+                    textChange.DeleteText(lineBreak >= 0 && textToDelete.Value.EndOffset < snapshot.SnapshotRange.EndOffset ? new TextRange(textToDelete.Value.StartOffset, textToDelete.Value.StartOffset + lineBreak) : textToDelete.Value);
                 }
                 // Add a newline if the whole file is formatted
                 if (snapshot.SnapshotRange.StartOffset == snapshotRange.StartOffset)
