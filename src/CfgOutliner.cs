@@ -42,7 +42,7 @@ namespace RobotStudio.UI.Rapid
             // Translate the outlining source to the desired snapshot (if necessary)
             result.TranslateTo(snapshot);
 
-            // Recalculated on every text change, per UpdateTrigger.
+            // Recalculated whenever the parse data changes, per UpdateTrigger.
             return result;
         }
 
@@ -52,7 +52,7 @@ namespace RobotStudio.UI.Rapid
         /// <value>A <see cref="AutomaticOutliningUpdateTrigger"/> that determines when <see cref="OutliningManager"/> should automatically update the outlining.</value>
         public AutomaticOutliningUpdateTrigger UpdateTrigger
         {
-            get { return AutomaticOutliningUpdateTrigger.TextChanged; }
+            get { return AutomaticOutliningUpdateTrigger.ParseDataChanged; }
         }
         #endregion
 
