@@ -590,7 +590,7 @@ namespace RobotStudio.UI.Rapid
                             ctx.AssignmentExpressionType = rapidSymbolRecordType.Components[num4].FindDataType(symbolTable);
                             // ElementName is the dotted path of record type names from the
                             // outermost record down to the component the cursor is in.
-                            ctx.ElementName = string.Join("", from r in stack2
+                            ctx.ElementName = string.Join("", from r in stack2.Reverse()
                             select r.Name + ".") + rapidSymbolRecordType.Name + "." + rapidSymbolRecordType.Components[num4].Name;
                             break;
                         }
