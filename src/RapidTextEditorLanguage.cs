@@ -557,7 +557,7 @@ namespace RobotStudio.UI.Rapid
                     }
                 }
 
-                else if (reader.Token.Id == RapidTokenId.Identifier)
+                else if (reader.Token.Id == RapidTokenId.Identifier && taskCtx != null)
                 {
                     var syms = taskCtx.SymbolTable.GetSymbolsFromName(reader.TokenText);
                     // When only one symbol has this name and its spelling already matches, the
@@ -575,7 +575,7 @@ namespace RobotStudio.UI.Rapid
                     // this offset of the snapshot taken before the edits began, so that scope
                     // decides which spelling applies.
                     var ctx = RapidCodeContext.Create(new TextSnapshotOffset(snapShot, reader.Offset));
-                    var sym = ctx.Symbol;
+                    var sym = ctx?.Symbol;
                     if ((sym != null) && (reader.TokenText != sym.Name))
                         change.ReplaceText(reader.Token.TextRange, sym.Name);
                 }
@@ -953,7 +953,8 @@ namespace RobotStudio.UI.Rapid
             }
 
             //Adjust the program pointer scope, if it has changed to the routine where the cursor has its new position
-            if (changePpScope)
+            //(without a code context there is no routine to move to, so only the position is set)
+            if (changePpScope && ctx != null)
             {
                 // Moving the pointer needs mastership of the task. Each step takes and releases it
                 // on its own.
