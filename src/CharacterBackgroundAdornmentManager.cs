@@ -72,6 +72,8 @@ namespace RobotStudio.UI.Rapid
 
         void UpdateAdornment()
         {
+            AdornmentLayer.RemoveAllAdornments();
+
             // Shading is opt-in: a document without a CharacterHighlightData property, or with a
             // value of another type, gets nothing drawn.
             if (!View.SyntaxEditor.Document.Properties.ContainsKey("CharacterHighlightData"))
