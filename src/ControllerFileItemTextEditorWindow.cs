@@ -73,7 +73,7 @@ namespace RobotStudio.UI.Rapid
                         var id = doc.GetDocumentId();
                         // Sends the current text to the controller, then marks this text as
                         // matching the controller's copy. A failure is logged and the next editor
-                        // is still tried.
+                        // is still tried; Cancel is returned, so a closing window keeps its edits.
                         await wnd.Connection.FileTransfer.PutText(id, txt);
                         doc.SetText(txt);
                         doc.SetControllerSnapshotToCurrent();
@@ -81,6 +81,7 @@ namespace RobotStudio.UI.Rapid
                     catch (Exception exc)
                     {
                         ApplicationLogger.LogException(exc);
+                        res = DialogResult.Cancel;
                     }
                 }
             }
