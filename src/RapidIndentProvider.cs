@@ -179,10 +179,11 @@ namespace RobotStudio.UI.Rapid
                     var reader = e.NewSnapshot.GetReader(e.ChangedSnapshotRange.StartOffset);
                     bool found = false;
                     // Each possible opener is tried in order, and the first one found wins. For
-                    // UNDO that order is PROC, then FUNC, then TRAP.
+                    // UNDO that order is PROC, then FUNC, then TRAP. An IF is matched past nested
+                    // IF...ENDIF blocks, for ELSE and ELSEIF as for ENDIF.
                     for (int i = 0; i < beginTokenIds.Length && !found; i++)
                     {
-                        found = reader.GoToPreviousMatchingTokenById(reader.Token.Id, beginTokenIds[i]);
+                        found = reader.GoToPreviousMatchingTokenById(beginTokenIds[i] == (int)RapidTokens.KwIF ? (int)RapidTokens.KwENDIF : reader.Token.Id, beginTokenIds[i]);
                     }
                     if (found)
                     {

@@ -29,6 +29,7 @@ namespace RobotStudio.Services.Rapid.Language
         public const int DEFAULT = 30;
         public const int DO = 31;
         public const int ELSE = 32;
+        public const int ENDIF = 35;
         public const int FOR = 39;
         public const int IF = 40;
         public const int TEST = 44;
@@ -71,6 +72,7 @@ namespace RobotStudio.Services.Rapid.Language
         KwDEFAULT = RapidTokenId.DEFAULT,
         KwDO = RapidTokenId.DO,
         KwELSE = RapidTokenId.ELSE,
+        KwENDIF = RapidTokenId.ENDIF,
         KwFOR = RapidTokenId.FOR,
         KwIF = RapidTokenId.IF,
         KwTEST = RapidTokenId.TEST,
