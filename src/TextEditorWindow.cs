@@ -169,7 +169,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     _parseDataUpdated = false;
                     ILLParseData parseData = ((ICodeDocument)SyntaxEditor.Document).ParseData as ILLParseData;
-                    _parseSnapshot = parseData.Snapshot;
+                    _parseSnapshot = parseData?.Snapshot;
                 }
                 _textEditorLanguage.OnRefreshSelectedObjects();
             };
@@ -777,9 +777,10 @@ namespace RobotStudio.UI.Rapid
             if (!string.IsNullOrEmpty (insertText))
             {       
                 var languageIndent = doc.Language.GetIndentProvider();
-                // If the caret sits in the leading whitespace before code, a trailing newline
-                // pushes the existing code onto its own line after the inserted statement.
-                if (caretPosition.Offset < caretPosition.Line.FirstNonWhitespaceCharacterOffset)
+                // If the caret sits in the leading whitespace before code or on its first character,
+                // a trailing newline pushes the existing code onto its own line after the inserted
+                // statement.
+                if (caretPosition.Offset <= caretPosition.Line.FirstNonWhitespaceCharacterOffset && !caretPosition.Line.IsLineEnd(caretPosition.Offset))
                 {
                     insertText += "\n";
                 }
