@@ -93,8 +93,8 @@ namespace RobotStudio.UI.Rapid
                         // A comment runs to the end of the line; the newline is given back unless
                         // the text ended first, so the line still gets its LineTerminator.
                         reader.ReadThrough('\n');
-                        if (!reader.IsAtEnd)
-                            reader.ReadReverse();
+                        if (reader.ReadReverse() != '\n')
+                            reader.Read();
 
                         tokenID = CfgTokenId.Comment;
                         break;

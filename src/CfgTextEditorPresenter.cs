@@ -45,9 +45,9 @@ namespace RobotStudio.UI.Rapid
             var lang = new CfgTextEditorLanguage();
 
             window = new FileTextEditorWindow(lang);
-            // The tag stores the name as passed, which is what the lookup above matches against
-            // later opens.
-            window.Tag = fileName;
+            // The tag stores the name in the form that the lookup above matches against later
+            // opens.
+            window.Tag = tag;
             window.SyntaxEditor.Document.Language = new CfgSyntaxLanguage();
             window.SyntaxEditor.Text = File.ReadAllText(fileName, lang.GetEncoding());
             window.SyntaxEditor.Document.FileName = fileName;
@@ -60,8 +60,8 @@ namespace RobotStudio.UI.Rapid
             }
 
             // A file inside a backup folder is grouped under that folder's name; the first backup
-            // whose path is a prefix wins.
-            var backup = FileManager.Backups.FirstOrDefault(p => fileName.StartsWith(p.FolderPath, StringComparison.InvariantCultureIgnoreCase));
+            // whose folder holds the file wins.
+            var backup = FileManager.Backups.FirstOrDefault(p => fileName.StartsWith(p.FolderPath + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase));
             if (backup != null)
             {
                 window.Category = Path.GetFileName(backup.FolderPath);

@@ -76,6 +76,7 @@ namespace RobotStudio.UI.Rapid
 
 				if (pair.Value == null || pair.Value == Brushes.Transparent)
 				{
+					currentIndex++;
 					continue;
 				}
 

@@ -39,6 +39,7 @@ namespace RobotStudio.UI.Rapid
     {
       // The Scan loop checks this flag, so it stops within about one second of closing.
       _closed = true;
+      Document.ParseDataChanged -= this.Document_ParseDataChanged;
       base.OnClosed();
     }
 
@@ -89,11 +90,11 @@ namespace RobotStudio.UI.Rapid
             // they are moved onto the snapshot being asked about.
             int persStartOffset = new TextSnapshotOffset(pd.Snapshot, (int)data.Value.AstNode.StartOffset).TranslateTo(snapshotRange.Snapshot, TextOffsetTrackingMode.Negative).Offset;
             int persEndOffset = new TextSnapshotOffset(pd.Snapshot, (int)data.Value.AstNode.EndOffset).TranslateTo(snapshotRange.Snapshot, TextOffsetTrackingMode.Negative).Offset;
-            // A value that only starts or only ends inside the range still gets a tag.
-            if (snapshotRange.Contains(persStartOffset) || snapshotRange.Contains(persEndOffset))
+            // A value that only starts, only ends or runs across the range still gets a tag.
+            if (persStartOffset < snapshotRange.EndOffset && persEndOffset >= snapshotRange.StartOffset)
             {
               PersDataTag perstag = new PersDataTag(data);
-              TagSnapshotRange<PersDataTag> tag = new TagSnapshotRange<PersDataTag>(TextSnapshotRange.FromSpan(snapshotRange.Snapshot, persStartOffset, data.Value.AstNode.Length), perstag);
+              TagSnapshotRange<PersDataTag> tag = new TagSnapshotRange<PersDataTag>(TextSnapshotRange.FromSpan(snapshotRange.Snapshot, persStartOffset, persEndOffset - persStartOffset), perstag);
               yield return tag;
             }
           }
