@@ -4,36 +4,14 @@ using System.Collections.Generic;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Lexing;
-using ActiproSoftware.Text.Lexing.Implementation;
-using ActiproSoftware.Text.RegularExpressions;
 using ActiproSoftware.Text.Parsing;
 using ActiproSoftware.Text.Parsing.LLParser.Implementation;
 
 namespace RobotStudio.Services.Rapid.Language
 {
-    /// <summary>
-    /// The RAPID lexer. The stand-in yields only blanks, line breaks, semicolons and words (every
-    /// word an identifier); the editor fills the rest with tokens of id 0.
-    /// </summary>
-    public class RapidLexer : MergableLexerBase
+    /// <summary>The RAPID lexer. The stand-in yields no tokens.</summary>
+    public class RapidLexer : ILexer
     {
-        public RapidLexer()
-        {
-            DefaultLexicalStateCore = new ProgrammaticLexicalState(1, "Default");
-        }
-
-        public override MergableLexerResult GetNextToken(ITextBufferReader reader, ILexicalState lexicalState)
-        {
-            char ch = reader.Read();
-            int id = ch == '\n' ? RapidTokenId.LineTerminator : ch == ';' ? RapidTokenId.Semicolon
-                : char.IsWhiteSpace(ch) ? RapidTokenId.Whitespace : char.IsLetterOrDigit(ch) || ch == '_' ? RapidTokenId.Identifier : 0;
-            while ((id == RapidTokenId.Whitespace && reader.Peek() != '\n' && char.IsWhiteSpace(reader.Peek()))
-                || (id == RapidTokenId.Identifier && (char.IsLetterOrDigit(reader.Peek()) || reader.Peek() == '_')))
-            {
-                reader.Read();
-            }
-            return id == 0 ? MergableLexerResult.NoMatch : new MergableLexerResult(MatchType.Complete, new LexicalStateTokenData(lexicalState, id));
-        }
     }
 
     /// <summary>The RAPID parser. The stand-in gives parse data with no tree and no errors.</summary>

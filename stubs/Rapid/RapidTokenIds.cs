@@ -9,7 +9,6 @@ namespace RobotStudio.Services.Rapid.Language
     {
         public const int Error = 1;
         public const int Whitespace = 2;
-        public const int LineTerminator = 3;
         public const int Assignment = 4;
         public const int Colon = 6;
         public const int Backslash = 8;
