@@ -2,6 +2,7 @@ using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using DRAVEVIO.Robotics.RobotStudio.Environment;
 using DRAVEVIOInternal.GUISupport;
+using RobotStudio.API.Internal;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
 using System;
@@ -127,7 +128,9 @@ namespace RobotStudio.UI.Rapid
                     return;
                 if (Connection.IsConnected)
                 {
-                    var res = await ApplyChanges(new[] { this }, true);
+                    // Waited for here, as the RAPID editor does, so that a Cancel from a failed
+                    // upload reaches the close before it goes ahead.
+                    var res = ApplyChanges(new[] { this }, true).PumpingResult();
                     e.Cancel = (res == DialogResult.Cancel);
                 }
                 else
