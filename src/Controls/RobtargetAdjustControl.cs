@@ -50,8 +50,8 @@ namespace RobotStudio.UI.Rapid.Controls
 				}
 			}
 
-			// Closes this control when the project closes; Dispose unsubscribes. Nothing is
-			// subscribed if no project is active at construction.
+			// Closes this control when the project closes. Nothing is subscribed if no project is
+			// active at construction.
 			if(Project.ActiveProject != null)
 			{
 				Project.ActiveProject.Closed += new EventHandler(ActiveProject_Closed);
