@@ -124,32 +124,32 @@ namespace RobotStudio.UI.Rapid
                         }
                         RapidCodeContext rapidCodeContext = new RapidCodeContext();
                         rapidCodeContext.WhitespaceOnlyAfterOnLine = textSnapshotReader.BufferReader.IsWhitespaceOnlyAfterOnLine;
-                        bool flag = textSnapshotReader.PrevCharacterIsWhitespace();
+                        bool afterWhitespace = textSnapshotReader.PrevCharacterIsWhitespace();
                         // The reader position is pushed here so the backward scan for the previous
                         // tokens can be undone by the Pop further down.
                         textSnapshotReader.BufferReader.Push();
                         // The cursor counts as being on text when it sits in an identifier or
                         // reserved word, or directly after one with no whitespace between. In that
                         // case CurText holds the partial word.
-                        bool flag2 = textSnapshotReader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id);
-                        if (flag2)
+                        bool isText = textSnapshotReader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id);
+                        if (isText)
                         {
                             textSnapshotReader.GoToCurrentTokenStart();
                         }
-                        else if (!flag)
+                        else if (!afterWhitespace)
                         {
-                            IToken token2 = textSnapshotReader.PeekTokenReverse();
-                            flag2 = (token2 != null && token2.EndOffset == textSnapshotReader.Offset && (token2.Id == 130 || RapidTokenId.IsReservedWordClassificationType(token2.Id)));
-                            if (flag2)
+                            IToken previousToken = textSnapshotReader.PeekTokenReverse();
+                            isText = (previousToken != null && previousToken.EndOffset == textSnapshotReader.Offset && (previousToken.Id == 130 || RapidTokenId.IsReservedWordClassificationType(previousToken.Id)));
+                            if (isText)
                             {
                                 textSnapshotReader.ReadTokenReverse();
                             }
                         }
-                        if (flag2)
+                        if (isText)
                         {
                             rapidCodeContext.CurText = textSnapshotReader.TokenText;
                         }
-                        rapidCodeContext.IsText = flag2;
+                        rapidCodeContext.IsText = isText;
                         while (textSnapshotReader.PrevCharacterIsWhitespace())
                         {
                             textSnapshotReader.ReadCharacterReverse();
@@ -170,13 +170,13 @@ namespace RobotStudio.UI.Rapid
                         textSnapshotReader = snapshotOffset.Snapshot.GetReader(snapshotOffset.Offset);
                         textSnapshotReader.GoToCurrentTokenStart();
                         // True when the offset falls inside a token rather than at its start.
-                        bool flag3 = !(snapshotOffset.Offset == textSnapshotReader.Offset);
+                        bool insideToken = !(snapshotOffset.Offset == textSnapshotReader.Offset);
                         rapidCodeContext.SnapshotOffset = snapshotOffset;
                         rapidCodeContext.Scope = RapidCodeContextScope.None;
                         rapidCodeContext.ModuleId = codeDocument.GetDocumentId();
                         // At a token boundary that is not a word, the reader steps back one token
                         // so that the analysis refers to the token the cursor follows.
-                        if (!flag3 && textSnapshotReader.Token.Id != 130 && !RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id))
+                        if (!insideToken && textSnapshotReader.Token.Id != 130 && !RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id))
                         {
                             textSnapshotReader.ReadTokenReverse();
                         }
@@ -228,15 +228,15 @@ namespace RobotStudio.UI.Rapid
                             // The AST belongs to the snapshot that was parsed, which can be older
                             // than the current one, so the offset is translated to that snapshot
                             // before the tree is traversed.
-                            int offset2 = snapshotOffset.TranslateTo(((LLParseData)rapidParseData).Snapshot, TextOffsetTrackingMode.Negative).Offset;
-                            IEnumerable<IAstNode> enumerable = ((LLParseData)rapidParseData).Ast.TraverseTo(offset2);
-                            if (enumerable.Any<IAstNode>())
+                            int parsedOffset = snapshotOffset.TranslateTo(((LLParseData)rapidParseData).Snapshot, TextOffsetTrackingMode.Negative).Offset;
+                            IEnumerable<IAstNode> nodes = ((LLParseData)rapidParseData).Ast.TraverseTo(parsedOffset);
+                            if (nodes.Any<IAstNode>())
                             {
                                 // Nodes are visited from the outside in. Each symbol node found
                                 // overwrites Scope and ScopeUrl, so the innermost module, routine
                                 // or record wins. A FOR symbol changes only ScopeUrl, which lets
                                 // lookups see the loop variable.
-                                foreach (IAstNode node in enumerable)
+                                foreach (IAstNode node in nodes)
                                 {
                                     RapidSymbol rapidSymbol;
                                     if (rapidParseData.AstNodeToSymbolMap.TryGetValue(node, out rapidSymbol))
@@ -251,22 +251,22 @@ namespace RobotStudio.UI.Rapid
                                             rapidCodeContext.ScopeUrl = rapidSymbol.Url;
                                             rapidCodeContext.Scope = RapidCodeContextScope.Routine;
                                             rapidCodeContext.RoutineSymbol = (RapidSymbolRoutine)rapidSymbol;
-                                            IAstNode astNode = node.ChildNode("ParameterList");
+                                            IAstNode parameterList = node.ChildNode("ParameterList");
                                             // A cursor inside the parameter list stops the walk,
                                             // so no statement or block scope is added on top of
                                             // ParameterList.
-                                            if (astNode != null && offset2 >= astNode.StartOffset && offset2 <= astNode.EndOffset)
+                                            if (parameterList != null && parsedOffset >= parameterList.StartOffset && parsedOffset <= parameterList.EndOffset)
                                             {
                                                 rapidCodeContext.Scope |= RapidCodeContextScope.ParameterList;
                                                 break;
                                             }
-                                            IAstNode astNode2 = node.ChildNode("StatementList");
+                                            IAstNode statementList = node.ChildNode("StatementList");
                                             // The routine's local data declarations area runs
                                             // between the parameter list and the statement list.
                                             // It also covers a cursor at or after the statement
                                             // list start whose previous token still ends before
                                             // that start, which is the first statement position.
-                                            if (astNode2 != null && astNode != null && ((offset2 > astNode.EndOffset) && (offset2 < astNode2.StartOffset) || (offset2 >= astNode2.StartOffset) && (rapidCodeContext.PrevToken != null) && (rapidCodeContext.PrevToken.EndOffset < astNode2.StartOffset)))
+                                            if (statementList != null && parameterList != null && ((parsedOffset > parameterList.EndOffset) && (parsedOffset < statementList.StartOffset) || (parsedOffset >= statementList.StartOffset) && (rapidCodeContext.PrevToken != null) && (rapidCodeContext.PrevToken.EndOffset < statementList.StartOffset)))
                                             {
                                                 rapidCodeContext.Scope |= RapidCodeContextScope.RoutineDataDeclarationsArea;
                                             }
@@ -299,23 +299,23 @@ namespace RobotStudio.UI.Rapid
                                 // only RoutineDeclarationsArea.
                                 if (rapidCodeContext.Scope == RapidCodeContextScope.Module)
                                 {
-                                    IAstNode astNode3 = ((LLParseData)rapidParseData).Ast.ChildNode("TypeDefinitions");
-                                    IAstNode astNode4 = ((LLParseData)rapidParseData).Ast.ChildNode("DataDeclarations");
-                                    IAstNode astNode5 = ((LLParseData)rapidParseData).Ast.ChildNode("RoutineDeclarations");
+                                    IAstNode typeDefinitions = ((LLParseData)rapidParseData).Ast.ChildNode("TypeDefinitions");
+                                    IAstNode dataDeclarations = ((LLParseData)rapidParseData).Ast.ChildNode("DataDeclarations");
+                                    IAstNode routineDeclarations = ((LLParseData)rapidParseData).Ast.ChildNode("RoutineDeclarations");
                                     rapidCodeContext.Scope |= (RapidCodeContextScope.TypeDefinitionsArea | RapidCodeContextScope.DataDeclarationsArea | RapidCodeContextScope.RoutineDeclarationsArea);
-                                    if (astNode3 != null && astNode3.HasChildren && offset2 < astNode3.EndOffset)
+                                    if (typeDefinitions != null && typeDefinitions.HasChildren && parsedOffset < typeDefinitions.EndOffset)
                                     {
                                         rapidCodeContext.Scope &= ~(RapidCodeContextScope.DataDeclarationsArea | RapidCodeContextScope.RoutineDeclarationsArea);
                                     }
-                                    if (astNode5 != null && astNode5.HasChildren && offset2 > astNode5.StartOffset)
+                                    if (routineDeclarations != null && routineDeclarations.HasChildren && parsedOffset > routineDeclarations.StartOffset)
                                     {
                                         rapidCodeContext.Scope &= ~(RapidCodeContextScope.TypeDefinitionsArea | RapidCodeContextScope.DataDeclarationsArea);
                                     }
-                                    if (astNode4 != null && astNode4.HasChildren && offset2 < astNode4.EndOffset)
+                                    if (dataDeclarations != null && dataDeclarations.HasChildren && parsedOffset < dataDeclarations.EndOffset)
                                     {
                                         rapidCodeContext.Scope &= ~RapidCodeContextScope.RoutineDeclarationsArea;
                                     }
-                                    if (astNode4 != null && astNode4.HasChildren && offset2 > astNode4.StartOffset)
+                                    if (dataDeclarations != null && dataDeclarations.HasChildren && parsedOffset > dataDeclarations.StartOffset)
                                     {
                                         rapidCodeContext.Scope &= ~RapidCodeContextScope.TypeDefinitionsArea;
                                     }
@@ -328,11 +328,11 @@ namespace RobotStudio.UI.Rapid
                                 // of setting If.
                                 if (rapidCodeContext.Scope.HasFlag(RapidCodeContextScope.Routine) && rapidCodeContext.IsStatementStart)
                                 {
-                                    int offset3 = textSnapshotReader.Offset;
-                                    int num = 0;
-                                    int num2 = 0;
-                                    int num3 = 0;
-                                    int num4 = 0;
+                                    int savedOffset = textSnapshotReader.Offset;
+                                    int closedIfs = 0;
+                                    int closedWhiles = 0;
+                                    int closedFors = 0;
+                                    int closedTests = 0;
                                     textSnapshotReader.ReadTokenReverse();
                                     while (!textSnapshotReader.IsAtSnapshotStart)
                                     {
@@ -348,55 +348,55 @@ namespace RobotStudio.UI.Rapid
                                             }
                                             if (id == 45)
                                             {
-                                                if (num == 0)
+                                                if (closedIfs == 0)
                                                 {
                                                     rapidCodeContext.Scope |= RapidCodeContextScope.If;
                                                     break;
                                                 }
-                                                num--;
+                                                closedIfs--;
                                             }
                                             else if (id == 48)
                                             {
-                                                if (num2 == 0)
+                                                if (closedWhiles == 0)
                                                 {
                                                     rapidCodeContext.Scope |= RapidCodeContextScope.While;
                                                     break;
                                                 }
-                                                num2--;
+                                                closedWhiles--;
                                             }
                                             else if (id == 39)
                                             {
-                                                if (num3 == 0)
+                                                if (closedFors == 0)
                                                 {
                                                     rapidCodeContext.Scope |= RapidCodeContextScope.For;
                                                     break;
                                                 }
-                                                num3--;
+                                                closedFors--;
                                             }
                                             else if (id == 44)
                                             {
-                                                if (num4 == 0)
+                                                if (closedTests == 0)
                                                 {
                                                     rapidCodeContext.Scope |= RapidCodeContextScope.Test;
                                                     break;
                                                 }
-                                                num4--;
+                                                closedTests--;
                                             }
                                             else if (id == 35)
                                             {
-                                                num++;
+                                                closedIfs++;
                                             }
                                             else if (id == 37)
                                             {
-                                                num2++;
+                                                closedWhiles++;
                                             }
                                             else if (id == 34)
                                             {
-                                                num3++;
+                                                closedFors++;
                                             }
                                             else if (id == 36)
                                             {
-                                                num4++;
+                                                closedTests++;
                                             }
                                         }
                                         textSnapshotReader.ReadTokenReverse();
@@ -404,7 +404,7 @@ namespace RobotStudio.UI.Rapid
                                     // The reader is put back to the position it had before the
                                     // block scan, so the assignment analysis and symbol lookup
                                     // start from the same token.
-                                    textSnapshotReader.Offset = offset3;
+                                    textSnapshotReader.Offset = savedOffset;
                                 }
                             }
                         }
@@ -457,12 +457,12 @@ namespace RobotStudio.UI.Rapid
                     // analysis stops.
                     if (reader.GetTokenId() == 16)
                     {
-                        int num = AnalyzeArray(reader);
-                        if (num == 0)
+                        int dimensions = AnalyzeArray(reader);
+                        if (dimensions == 0)
                         {
                             break;
                         }
-                        ctx.AssignmentArrayDimensions = num;
+                        ctx.AssignmentArrayDimensions = dimensions;
                         reader.SkipWhitespaceBackwards();
                         reader.ReadTokenReverse();
                         token = reader.Token;
@@ -512,67 +512,67 @@ namespace RobotStudio.UI.Rapid
                     reader.ReadToken();
                     RapidSymbolRecordType rapidSymbolRecordType = rapidSymbolDataType as RapidSymbolRecordType;
                     // For a record type, the aggregate brackets between the operator and the
-                    // cursor are tracked. num3 is the bracket depth; depths up to
-                    // AssignmentArrayDimensions belong to array levels. num4 is the component
-                    // index, which the separators raise. Parentheses (num2) hide their contents.
+                    // cursor are tracked. bracketDepth counts their depth; depths up to
+                    // AssignmentArrayDimensions belong to array levels. componentIndex counts the
+                    // components, and the separators raise it. Parentheses (parenDepth) hide their contents.
                     // Example: a record with components a and b, with the cursor after one
                     // separator inside the first record bracket, gives component b.
                     if (rapidSymbolRecordType != null)
                     {
-                        int num2 = 0;
-                        int num3 = 0;
-                        Stack<int> stack = new Stack<int>();
-                        Stack<RapidSymbolRecordType> stack2 = new Stack<RapidSymbolRecordType>();
-                        int num4 = 0;
+                        int parenDepth = 0;
+                        int bracketDepth = 0;
+                        Stack<int> componentIndexStack = new Stack<int>();
+                        Stack<RapidSymbolRecordType> recordTypeStack = new Stack<RapidSymbolRecordType>();
+                        int componentIndex = 0;
                         while (reader.Offset <= offset)
                         {
                             int tokenId = reader.GetTokenId();
                             if (tokenId == 13)
                             {
-                                num2++;
+                                parenDepth++;
                             }
                             else if (tokenId == 14)
                             {
-                                num2--;
+                                parenDepth--;
                             }
-                            else if (num2 == 0)
+                            else if (parenDepth == 0)
                             {
-                                if (tokenId == 9 && num3 > ctx.AssignmentArrayDimensions)
+                                if (tokenId == 9 && bracketDepth > ctx.AssignmentArrayDimensions)
                                 {
-                                    num4++;
+                                    componentIndex++;
                                 }
                                 else if (tokenId == 17)
                                 {
-                                    if (num3 > ctx.AssignmentArrayDimensions)
+                                    if (bracketDepth > ctx.AssignmentArrayDimensions)
                                     {
-                                        stack2.Push(rapidSymbolRecordType);
-                                        stack.Push(num4);
-                                        // Opening a bracket for component num4 steps into that
+                                        recordTypeStack.Push(rapidSymbolRecordType);
+                                        componentIndexStack.Push(componentIndex);
+                                        // Opening a bracket for the component at componentIndex steps into that
                                         // component's record type. The parent and index are pushed
                                         // so the closing bracket can restore them. Too many
                                         // components, or a component that is not a record, ends
                                         // the search.
-                                        if (num4 >= rapidSymbolRecordType.Components.Count)
+                                        if (componentIndex >= rapidSymbolRecordType.Components.Count)
                                         {
                                             rapidSymbolRecordType = null;
                                             break;
                                         }
-                                        rapidSymbolRecordType = (rapidSymbolRecordType.Components[num4].FindDataType(symbolTable) as RapidSymbolRecordType);
+                                        rapidSymbolRecordType = (rapidSymbolRecordType.Components[componentIndex].FindDataType(symbolTable) as RapidSymbolRecordType);
                                         if (rapidSymbolRecordType == null)
                                         {
                                             break;
                                         }
-                                        num4 = 0;
+                                        componentIndex = 0;
                                     }
-                                    num3++;
+                                    bracketDepth++;
                                 }
                                 else if (tokenId == 18)
                                 {
-                                    num3--;
-                                    if (num3 > ctx.AssignmentArrayDimensions)
+                                    bracketDepth--;
+                                    if (bracketDepth > ctx.AssignmentArrayDimensions)
                                     {
-                                        rapidSymbolRecordType = stack2.Pop();
-                                        num4 = stack.Pop();
+                                        rapidSymbolRecordType = recordTypeStack.Pop();
+                                        componentIndex = componentIndexStack.Pop();
                                     }
                                 }
                             }
@@ -580,18 +580,18 @@ namespace RobotStudio.UI.Rapid
                         }
                         // A cursor that is not inside any record bracket expects the whole record
                         // type.
-                        if (num3 <= ctx.AssignmentArrayDimensions)
+                        if (bracketDepth <= ctx.AssignmentArrayDimensions)
                         {
                             ctx.AssignmentExpressionType = rapidSymbolRecordType;
                             break;
                         }
-                        if (rapidSymbolRecordType != null && num4 < rapidSymbolRecordType.Components.Count && num3 > ctx.AssignmentArrayDimensions)
+                        if (rapidSymbolRecordType != null && componentIndex < rapidSymbolRecordType.Components.Count && bracketDepth > ctx.AssignmentArrayDimensions)
                         {
-                            ctx.AssignmentExpressionType = rapidSymbolRecordType.Components[num4].FindDataType(symbolTable);
+                            ctx.AssignmentExpressionType = rapidSymbolRecordType.Components[componentIndex].FindDataType(symbolTable);
                             // ElementName is the dotted path of record type names from the
                             // outermost record down to the component the cursor is in.
-                            ctx.ElementName = string.Join("", from r in stack2.Reverse()
-                            select r.Name + ".") + rapidSymbolRecordType.Name + "." + rapidSymbolRecordType.Components[num4].Name;
+                            ctx.ElementName = string.Join("", from r in recordTypeStack.Reverse()
+                            select r.Name + ".") + rapidSymbolRecordType.Name + "." + rapidSymbolRecordType.Components[componentIndex].Name;
                             break;
                         }
                         ctx.AssignmentExpressionType = null;
@@ -619,7 +619,7 @@ namespace RobotStudio.UI.Rapid
         /// </summary>
         private static int AnalyzeArray(ITextSnapshotReader rdr)
         {
-            int num = 1;
+            int dimensions = 1;
             while (!rdr.IsAtSnapshotStart)
             {
                 IToken token = rdr.ReadTokenReverse();
@@ -629,7 +629,7 @@ namespace RobotStudio.UI.Rapid
                 }
                 else if (token.Id == 9)
                 {
-                    num++;
+                    dimensions++;
                 }
                 else if (token.Id == 15)
                 {
@@ -647,7 +647,7 @@ namespace RobotStudio.UI.Rapid
             }
             else
             {
-                result = num;
+                result = dimensions;
             }
             return result;
         }
