@@ -129,15 +129,15 @@ namespace RobotStudio.UI.Rapid
             // Loop until we find a title that isn't in use. Since this method won't be
             // called very often there is no need for fancy logic here.
 
-            int num = 0;
+            int suffix = 0;
 
             do
             {
                 title =
                     String.Format(Services.Rapid.Language.Resources.Resource.NEW_TITLE, template.Tag) +
-                    (num > 0 ? String.Format(" ({0})", num) : "");
+                    (suffix > 0 ? String.Format(" ({0})", suffix) : "");
 
-                num++;
+                suffix++;
 
             } while (windows.Any(w => w.SyntaxEditor.Document.Properties.TryGetValue("DocumentId", out string winTitle) && winTitle == title));
 

@@ -30,38 +30,38 @@ namespace RobotStudio.UI.Rapid
         {
             if (!rootNode.HasChildren)
                 return;
-            IAstNode astNode = rootNode.ChildNode("TypeDefinitions");
-            foreach (IAstNode child in astNode.Children)
+            IAstNode typeDefinitions = rootNode.ChildNode("TypeDefinitions");
+            foreach (IAstNode child in typeDefinitions.Children)
             {
                 if (child.HasChildren && child.Value == "RecordDefinition")
                     this.AddNode(child);
             }
             this.AddNode(rootNode.ChildNode("DataDeclarations"));
-            IAstNode astNode2 = rootNode.ChildNode("RoutineDeclarations");
-            foreach (IAstNode item in astNode2.Children)
+            IAstNode routineDeclarations = rootNode.ChildNode("RoutineDeclarations");
+            foreach (IAstNode routine in routineDeclarations.Children)
             {
-                this.AddNode(item);
+                this.AddNode(routine);
 
                 // Nested statements are searched recursively per routine, so inner blocks get
                 // their own fold regions inside the routine's region.
-                foreach (IAstNode item2 in item.FindNodesRec("WhileStatement"))
+                foreach (IAstNode statement in routine.FindNodesRec("WhileStatement"))
                 {
-                    this.AddNode(item2);
+                    this.AddNode(statement);
                 }
 
-                foreach (IAstNode item2 in item.FindNodesRec("IfStatement"))
+                foreach (IAstNode statement in routine.FindNodesRec("IfStatement"))
                 {
-                    this.AddNode(item2);
+                    this.AddNode(statement);
                 }
 
-                foreach (IAstNode item2 in item.FindNodesRec("TestStatement"))
+                foreach (IAstNode statement in routine.FindNodesRec("TestStatement"))
                 {
-                    this.AddNode(item2);
+                    this.AddNode(statement);
                 }
 
-                foreach (IAstNode item2 in item.FindNodesRec("ForStatement"))
+                foreach (IAstNode statement in routine.FindNodesRec("ForStatement"))
                 {
-                    this.AddNode(item2);
+                    this.AddNode(statement);
                 }
             }
         }
