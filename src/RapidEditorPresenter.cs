@@ -237,7 +237,7 @@ namespace RobotStudio.UI.Rapid
                     }
                     catch (RobApiException ex)
                     {
-                        if ((int)ex.RobHResult == -1073445866 || (int)ex.RobHResult == -1073445879)
+                        if (ex.RobHResult == RobHResult.RAPID_SYMBOL_NOT_FOUND || ex.RobHResult == RobHResult.E_RAPID_NOTFOUND)
                         {
                             Logger.AddMessage(new LogMessage(string.Format(
                                                                  System.Globalization.CultureInfo.CurrentCulture,
