@@ -200,7 +200,7 @@ namespace RobotStudio.UI.Rapid
             {
                 dc.DrawRectangle(_backBrush, null, new Rect(0, 0, ActualWidth, ActualHeight));
 
-                var indicatorProvider = ((ICodeDocument)_view.SyntaxEditor.Document).GetServices<IRapidIndicatorProvider>().FirstOrDefault();
+                var indicatorProvider = _view.SyntaxEditor.Document.GetServices<IRapidIndicatorProvider>().FirstOrDefault();
                 if (indicatorProvider != null)
                 {
                     // The task context is resolved lazily on first render and the debugger

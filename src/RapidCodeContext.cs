@@ -223,13 +223,13 @@ namespace RobotStudio.UI.Rapid
                             textSnapshotReader.GoToPreviousToken();
                         }
                         RapidParseData rapidParseData = codeDocument.ParseData as RapidParseData;
-                        if (rapidParseData != null && ((LLParseData)rapidParseData).Ast != null)
+                        if (rapidParseData != null && rapidParseData.Ast != null)
                         {
                             // The AST belongs to the snapshot that was parsed, which can be older
                             // than the current one, so the offset is translated to that snapshot
                             // before the tree is traversed.
-                            int parsedOffset = snapshotOffset.TranslateTo(((LLParseData)rapidParseData).Snapshot, TextOffsetTrackingMode.Negative).Offset;
-                            IEnumerable<IAstNode> nodes = ((LLParseData)rapidParseData).Ast.TraverseTo(parsedOffset);
+                            int parsedOffset = snapshotOffset.TranslateTo(rapidParseData.Snapshot, TextOffsetTrackingMode.Negative).Offset;
+                            IEnumerable<IAstNode> nodes = rapidParseData.Ast.TraverseTo(parsedOffset);
                             if (nodes.Any<IAstNode>())
                             {
                                 // Nodes are visited from the outside in. Each symbol node found
@@ -299,9 +299,9 @@ namespace RobotStudio.UI.Rapid
                                 // only RoutineDeclarationsArea.
                                 if (rapidCodeContext.Scope == RapidCodeContextScope.Module)
                                 {
-                                    IAstNode typeDefinitions = ((LLParseData)rapidParseData).Ast.ChildNode("TypeDefinitions");
-                                    IAstNode dataDeclarations = ((LLParseData)rapidParseData).Ast.ChildNode("DataDeclarations");
-                                    IAstNode routineDeclarations = ((LLParseData)rapidParseData).Ast.ChildNode("RoutineDeclarations");
+                                    IAstNode typeDefinitions = rapidParseData.Ast.ChildNode("TypeDefinitions");
+                                    IAstNode dataDeclarations = rapidParseData.Ast.ChildNode("DataDeclarations");
+                                    IAstNode routineDeclarations = rapidParseData.Ast.ChildNode("RoutineDeclarations");
                                     rapidCodeContext.Scope |= (RapidCodeContextScope.TypeDefinitionsArea | RapidCodeContextScope.DataDeclarationsArea | RapidCodeContextScope.RoutineDeclarationsArea);
                                     if (typeDefinitions != null && typeDefinitions.HasChildren && parsedOffset < typeDefinitions.EndOffset)
                                     {

@@ -708,7 +708,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     // As a means to speed up and not to spam the controller with requests, we will init with .mod
                     // and check mod module attributes if its an .sys or not.
-                    if ((bool)(await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.Sys))
+                    if ((await Connection.Rapid.GetModuleAttributes(((RapidControllerTextEditorWindow)_editorWnd).TaskName, this._editorWnd.SyntaxEditor.Document.GetControllerModuleName())).HasFlag(RobModuleAttributes.Sys))
                         ext = ".sys";
                 }
                 catch { }
@@ -999,7 +999,7 @@ namespace RobotStudio.UI.Rapid
                 // Retry once at the first non-whitespace character, but only when the caret was
                 // not already moved there and the controller said the pointer cannot be moved
                 // here. A retry that succeeds clears the stored exception.
-                if (!ctrlOffsadjusted && robApiEx != null && (int)robApiEx.RobHResult == (int)RobResult.ProgramPointerCannotBeMovedHere)
+                if (!ctrlOffsadjusted && robApiEx != null && robApiEx.RobHResult == (int)RobResult.ProgramPointerCannotBeMovedHere)
                 {
                     //Cannot be moved to this position, perhaps it is deleted/inserted data/variable declaration. 
                     //Try move to first non-whitespace if possible.
@@ -1021,7 +1021,7 @@ namespace RobotStudio.UI.Rapid
                 // "Cannot be moved here" and "failed to set controller into correct mode" are
                 // outcomes the user can act on, so only other controller errors are logged. None
                 // of them is rethrown.
-                if (robApiEx != null && (int)robApiEx.RobHResult != (int)RobResult.ProgramPointerCannotBeMovedHere && (int)robApiEx.RobHResult != (int)RobResult.FailedToSetControllerIntoCorrectMode)
+                if (robApiEx != null && robApiEx.RobHResult != (int)RobResult.ProgramPointerCannotBeMovedHere && robApiEx.RobHResult != (int)RobResult.FailedToSetControllerIntoCorrectMode)
                     ApplicationLogger.LogException(robApiEx, false);
             });
         }

@@ -168,7 +168,7 @@ namespace RobotStudio.UI.Rapid
                 if (_parseDataUpdated)
                 {
                     _parseDataUpdated = false;
-                    ILLParseData parseData = ((ICodeDocument)SyntaxEditor.Document).ParseData as ILLParseData;
+                    ILLParseData parseData = SyntaxEditor.Document.ParseData as ILLParseData;
                     _parseSnapshot = parseData?.Snapshot;
                 }
                 _textEditorLanguage.OnRefreshSelectedObjects();
@@ -262,9 +262,9 @@ namespace RobotStudio.UI.Rapid
         internal virtual void SetDocument(IEditorDocument doc)
         {
             SyntaxEditor.Document = doc;
-            ((ICodeDocument)SyntaxEditor.Document).ParseDataChanged += delegate(object s, ParseDataPropertyChangedEventArgs e) { _elemHost.FocusElement = SyntaxEditor; };
+            SyntaxEditor.Document.ParseDataChanged += delegate(object s, ParseDataPropertyChangedEventArgs e) { _elemHost.FocusElement = SyntaxEditor; };
 
-            ((ITextDocument)SyntaxEditor.Document).IsModifiedChanged += Document_IsModifiedChanged;
+            SyntaxEditor.Document.IsModifiedChanged += Document_IsModifiedChanged;
             // Options are applied after the document is set because tab settings live on the
             // document.
             ApplyOptions();
