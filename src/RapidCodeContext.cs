@@ -115,7 +115,7 @@ namespace RobotStudio.UI.Rapid
                             // For these token ids, or a "!" token, no context is produced. The
                             // offset is still recorded, but because the cached context is null, a
                             // later call at the same offset does the full analysis again.
-                            if (token.Id == 160 || token.Id == 150 || token.Id == 141 || textSnapshotReader.TokenText == "!")
+                            if (token.Id == 160 || token.Id == RapidTokenId.Comment || token.Id == 141 || textSnapshotReader.TokenText == "!")
                             {
                                 RapidCodeContext._cachedCodeContext = null;
                                 RapidCodeContext._cachedCodeContextOffset = snapshotOffset;
@@ -131,7 +131,7 @@ namespace RobotStudio.UI.Rapid
                         // The cursor counts as being on text when it sits in an identifier or
                         // reserved word, or directly after one with no whitespace between. In that
                         // case CurText holds the partial word.
-                        bool isText = textSnapshotReader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id);
+                        bool isText = textSnapshotReader.Token.Id == RapidTokenId.Identifier || RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id);
                         if (isText)
                         {
                             textSnapshotReader.GoToCurrentTokenStart();
@@ -139,7 +139,7 @@ namespace RobotStudio.UI.Rapid
                         else if (!afterWhitespace)
                         {
                             IToken previousToken = textSnapshotReader.PeekTokenReverse();
-                            isText = (previousToken != null && previousToken.EndOffset == textSnapshotReader.Offset && (previousToken.Id == 130 || RapidTokenId.IsReservedWordClassificationType(previousToken.Id)));
+                            isText = (previousToken != null && previousToken.EndOffset == textSnapshotReader.Offset && (previousToken.Id == RapidTokenId.Identifier || RapidTokenId.IsReservedWordClassificationType(previousToken.Id)));
                             if (isText)
                             {
                                 textSnapshotReader.ReadTokenReverse();
@@ -176,7 +176,7 @@ namespace RobotStudio.UI.Rapid
                         rapidCodeContext.ModuleId = codeDocument.GetDocumentId();
                         // At a token boundary that is not a word, the reader steps back one token
                         // so that the analysis refers to the token the cursor follows.
-                        if (!insideToken && textSnapshotReader.Token.Id != 130 && !RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id))
+                        if (!insideToken && textSnapshotReader.Token.Id != RapidTokenId.Identifier && !RapidTokenId.IsReservedWordClassificationType(textSnapshotReader.Token.Id))
                         {
                             textSnapshotReader.ReadTokenReverse();
                         }
@@ -187,8 +187,8 @@ namespace RobotStudio.UI.Rapid
                         if (rapidCodeContext.Scope.HasFlag(RapidCodeContextScope.RecordDefinition))
                         {
                             textSnapshotReader.BufferReader.Push();
-                            textSnapshotReader.GoToPreviousTokenWithId(10, 55);
-                            if (textSnapshotReader.Token.Id == 55)
+                            textSnapshotReader.GoToPreviousTokenWithId(RapidTokenId.Semicolon, RapidTokenId.RECORD);
+                            if (textSnapshotReader.Token.Id == RapidTokenId.RECORD)
                             {
                                 textSnapshotReader.GoToNextToken();
                                 textSnapshotReader.SkipWhitespace();
@@ -342,11 +342,11 @@ namespace RobotStudio.UI.Rapid
                                             // These reserved words end the search. An unmatched
                                             // opener found after them no longer encloses the
                                             // cursor.
-                                            if (id == 24 || id == 22 || id == 26)
+                                            if (id == RapidTokenId.PROC || id == RapidTokenId.FUNC || id == RapidTokenId.TRAP)
                                             {
                                                 break;
                                             }
-                                            if (id == 45)
+                                            if (id == RapidTokenId.THEN)
                                             {
                                                 if (closedIfs == 0)
                                                 {
@@ -355,7 +355,7 @@ namespace RobotStudio.UI.Rapid
                                                 }
                                                 closedIfs--;
                                             }
-                                            else if (id == 48)
+                                            else if (id == RapidTokenId.WHILE)
                                             {
                                                 if (closedWhiles == 0)
                                                 {
@@ -364,7 +364,7 @@ namespace RobotStudio.UI.Rapid
                                                 }
                                                 closedWhiles--;
                                             }
-                                            else if (id == 39)
+                                            else if (id == RapidTokenId.FOR)
                                             {
                                                 if (closedFors == 0)
                                                 {
@@ -373,7 +373,7 @@ namespace RobotStudio.UI.Rapid
                                                 }
                                                 closedFors--;
                                             }
-                                            else if (id == 44)
+                                            else if (id == RapidTokenId.TEST)
                                             {
                                                 if (closedTests == 0)
                                                 {
@@ -382,7 +382,7 @@ namespace RobotStudio.UI.Rapid
                                                 }
                                                 closedTests--;
                                             }
-                                            else if (id == 35)
+                                            else if (id == RapidTokenId.ENDIF)
                                             {
                                                 closedIfs++;
                                             }
@@ -411,7 +411,7 @@ namespace RobotStudio.UI.Rapid
                         RapidCodeContext.AnalyzeAssignment(codeDocument, textSnapshotReader, rapidCodeContext);
                         // The symbol under the cursor is resolved only for an identifier, and only
                         // when a scope URL was found.
-                        if (textSnapshotReader.Token != null && textSnapshotReader.Token.Id == 130 && rapidCodeContext.ScopeUrl != null)
+                        if (textSnapshotReader.Token != null && textSnapshotReader.Token.Id == RapidTokenId.Identifier && rapidCodeContext.ScopeUrl != null)
                         {
                             rapidCodeContext.Symbol = RapidCodeContext.GetIdentifierSymbol(textSnapshotReader, codeDocument, rapidCodeContext.ScopeUrl);
                         }
@@ -448,14 +448,14 @@ namespace RobotStudio.UI.Rapid
             int offset = reader.Offset;
             while (!reader.IsAtSnapshotStart && reader.Token != null)
             {
-                if (reader.GetTokenId() == 4)
+                if (reader.GetTokenId() == RapidTokenId.Assignment)
                 {
                     reader.SkipWhitespaceBackwards();
                     IToken token = reader.ReadTokenReverse();
                     // A token with id 16 before the operator marks an indexed target. AnalyzeArray
                     // counts its dimensions, and 0 means the target could not be read, so the
                     // analysis stops.
-                    if (reader.GetTokenId() == 16)
+                    if (reader.GetTokenId() == RapidTokenId.CloseCurlyBrace)
                     {
                         int dimensions = AnalyzeArray(reader);
                         if (dimensions == 0)
@@ -467,7 +467,7 @@ namespace RobotStudio.UI.Rapid
                         reader.ReadTokenReverse();
                         token = reader.Token;
                     }
-                    if (token.Id != 130)
+                    if (token.Id != RapidTokenId.Identifier)
                     {
                         break;
                     }
@@ -479,7 +479,7 @@ namespace RobotStudio.UI.Rapid
                     }
                     // The target is resolved as a known variable first. If that fails, it is
                     // treated as a declaration, with the data type name before the target and,
-                    // before that, an optional storage keyword (id 59 sets
+                    // before that, an optional storage keyword (id 60 sets
                     // AssignmentStorageTypeIsPers).
                     IRapidSymbolWithDataType rapidSymbolWithDataType = RapidCodeContext.GetIdentifierSymbol(reader, document, ctx.ScopeUrl) as IRapidSymbolWithDataType;
                     if (rapidSymbolWithDataType != null)
@@ -490,7 +490,7 @@ namespace RobotStudio.UI.Rapid
                     {
                         reader.SkipWhitespaceBackwards();
                         reader.ReadTokenReverse();
-                        if (reader.GetTokenId() == 130)
+                        if (reader.GetTokenId() == RapidTokenId.Identifier)
                         {
                             rapidSymbolDataType = (RapidCodeContext.GetIdentifierSymbol(reader, document, ctx.ScopeUrl) as RapidSymbolDataType);
                             reader.SkipWhitespaceBackwards();
@@ -507,7 +507,7 @@ namespace RobotStudio.UI.Rapid
                     }
                     if (ctx.AssignmentArrayDimensions > 0)
                     {
-                        reader.GoToNextTokenWithId(16);
+                        reader.GoToNextTokenWithId(RapidTokenId.CloseCurlyBrace);
                     }
                     reader.ReadToken();
                     RapidSymbolRecordType rapidSymbolRecordType = rapidSymbolDataType as RapidSymbolRecordType;
@@ -527,21 +527,21 @@ namespace RobotStudio.UI.Rapid
                         while (reader.Offset <= offset)
                         {
                             int tokenId = reader.GetTokenId();
-                            if (tokenId == 13)
+                            if (tokenId == RapidTokenId.OpenParenthesis)
                             {
                                 parenDepth++;
                             }
-                            else if (tokenId == 14)
+                            else if (tokenId == RapidTokenId.CloseParenthesis)
                             {
                                 parenDepth--;
                             }
                             else if (parenDepth == 0)
                             {
-                                if (tokenId == 9 && bracketDepth > ctx.AssignmentArrayDimensions)
+                                if (tokenId == RapidTokenId.Comma && bracketDepth > ctx.AssignmentArrayDimensions)
                                 {
                                     componentIndex++;
                                 }
-                                else if (tokenId == 17)
+                                else if (tokenId == RapidTokenId.OpenSquareBrace)
                                 {
                                     if (bracketDepth > ctx.AssignmentArrayDimensions)
                                     {
@@ -566,7 +566,7 @@ namespace RobotStudio.UI.Rapid
                                     }
                                     bracketDepth++;
                                 }
-                                else if (tokenId == 18)
+                                else if (tokenId == RapidTokenId.CloseSquareBrace)
                                 {
                                     bracketDepth--;
                                     if (bracketDepth > ctx.AssignmentArrayDimensions)
@@ -603,7 +603,7 @@ namespace RobotStudio.UI.Rapid
                     }
                     break;
                 }
-                else if (reader.Token.Id == 10 || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
+                else if (reader.Token.Id == RapidTokenId.Semicolon || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
                 {
                     break;
                 }
@@ -623,15 +623,15 @@ namespace RobotStudio.UI.Rapid
             while (!rdr.IsAtSnapshotStart)
             {
                 IToken token = rdr.ReadTokenReverse();
-                if (token.Id == 14)
+                if (token.Id == RapidTokenId.CloseParenthesis)
                 {
-                    rdr.GoToPreviousMatchingTokenById(14, 13);
+                    rdr.GoToPreviousMatchingTokenById(RapidTokenId.CloseParenthesis, RapidTokenId.OpenParenthesis);
                 }
-                else if (token.Id == 9)
+                else if (token.Id == RapidTokenId.Comma)
                 {
                     dimensions++;
                 }
-                else if (token.Id == 15)
+                else if (token.Id == RapidTokenId.OpenCurlyBrace)
                 {
                     break;
                 }
@@ -660,7 +660,7 @@ namespace RobotStudio.UI.Rapid
         {
             reader.BufferReader.Push();
             reader.GoToPreviousToken();
-            while ((reader.Token.Id == 2 || reader.Token.Id == 3) && !reader.IsAtSnapshotStart)
+            while ((reader.Token.Id == RapidTokenId.Whitespace || reader.Token.Id == 3) && !reader.IsAtSnapshotStart)
             {
                 reader.GoToPreviousToken();
             }

@@ -78,7 +78,7 @@ namespace RobotStudio.UI.Rapid
 
             // Token id 130 is treated as a symbol reference; other tokens only show the element
             // name, if any.
-            if (ctx.Token.Id == 130)
+            if (ctx.Token.Id == RapidTokenId.Identifier)
             {
                 // Regular symbols
                 string s = ctx.Symbol != null ? RapidStringBuilder.FormatSymbolHtml(ctx.Symbol) : null;
