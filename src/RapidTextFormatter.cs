@@ -66,7 +66,7 @@ namespace RobotStudio.UI.Rapid
                 bool retain = false;
                 // Ids 2 and 3 are collected as the whitespace gap; all consecutive ones merge into
                 // a single range to delete.
-                if (reader.Token.Id == 2
+                if (reader.Token.Id == RapidTokenId.Whitespace
                     || reader.Token.Id == 3
                     )
                 {
@@ -82,7 +82,7 @@ namespace RobotStudio.UI.Rapid
                     {
                         case 42:
                         case 47:
-                            if (reader.Token.Id != 10)
+                            if (reader.Token.Id != RapidTokenId.Semicolon)
                             {
                                 replaceString = "\n";
                             }
@@ -90,51 +90,51 @@ namespace RobotStudio.UI.Rapid
                         case 141:
                             replaceString = "\n\n";
                             break;
-                        case 150:
+                        case RapidTokenId.Comment:
                             replaceString = "\n";
                             break;
-                        case 1:
+                        case RapidTokenId.Error:
                         case 72:
-                        case 130:
-                            // A 130 token starts a block only when the line already holds 55, 20
-                            // (unless 13 follows) or 26.
-                            if (previousTokenId == 130
-                                && currentLine.Contains(55))
+                        case RapidTokenId.Identifier:
+                            // An identifier starts a block only when the line already holds RECORD,
+                            // MODULE (unless an opening parenthesis follows) or TRAP.
+                            if (previousTokenId == RapidTokenId.Identifier
+                                && currentLine.Contains(RapidTokenId.RECORD))
                             {
                                 replaceString = "\n";
                                 indentLevel++;
                             }
-                            else if (previousTokenId == 130
-                                && currentLine.Contains(20)
-                                && reader.Token.Id != 13)
+                            else if (previousTokenId == RapidTokenId.Identifier
+                                && currentLine.Contains(RapidTokenId.MODULE)
+                                && reader.Token.Id != RapidTokenId.OpenParenthesis)
                             {
                                 replaceString = "\n";
                                 indentLevel++;
                             }
-                            else if (previousTokenId == 130
-                                && currentLine.Contains(26))
+                            else if (previousTokenId == RapidTokenId.Identifier
+                                && currentLine.Contains(RapidTokenId.TRAP))
                             {
                                 replaceString = "\n";
                                 indentLevel++;
                             }
-                            else if (previousTokenId == 130
+                            else if (previousTokenId == RapidTokenId.Identifier
                                 && reader.Token.Id == 121
                                 && currentLine.Count == 1
-                                && currentLine[0] == 130)
+                                && currentLine[0] == RapidTokenId.Identifier)
                             {
                                 replaceString = " ";
                             }
                             else if (
-                                reader.Token.Id != 10 &&
-                                reader.Token.Id != 14 &&
-                                reader.Token.Id != 13 &&
-                                reader.Token.Id != 18 &&
-                                reader.Token.Id != 9 &&
-                                reader.Token.Id != 4 &&
+                                reader.Token.Id != RapidTokenId.Semicolon &&
+                                reader.Token.Id != RapidTokenId.CloseParenthesis &&
+                                reader.Token.Id != RapidTokenId.OpenParenthesis &&
+                                reader.Token.Id != RapidTokenId.CloseSquareBrace &&
+                                reader.Token.Id != RapidTokenId.Comma &&
+                                reader.Token.Id != RapidTokenId.Assignment &&
                                 reader.Token.Id != 123 &&
-                                reader.Token.Id != 16 &&
-                                reader.Token.Id != 15 &&
-                                reader.Token.Id != 8 &&
+                                reader.Token.Id != RapidTokenId.CloseCurlyBrace &&
+                                reader.Token.Id != RapidTokenId.OpenCurlyBrace &&
+                                reader.Token.Id != RapidTokenId.Backslash &&
                                 reader.Token.Id != 121 &&
                                 reader.Token.Id != 122 &&
                                 reader.Token.Id != 124 &&
@@ -145,32 +145,32 @@ namespace RobotStudio.UI.Rapid
                             {
                                 replaceString = " ";
                             }
-                            else if (previousTokenId == 130
-                                && reader.Token.Id == 13)
+                            else if (previousTokenId == RapidTokenId.Identifier
+                                && reader.Token.Id == RapidTokenId.OpenParenthesis)
                             {
                                 // Keeps the gap untouched even though replaceString stays empty.
                                 retain = true;
                             }
                             break;
-                        case 10:
+                        case RapidTokenId.Semicolon:
                             replaceString = "\n";
-                            if (reader.Token.Id == 24
-                                || reader.Token.Id == 22
-                                || reader.Token.Id == 26)
+                            if (reader.Token.Id == RapidTokenId.PROC
+                                || reader.Token.Id == RapidTokenId.FUNC
+                                || reader.Token.Id == RapidTokenId.TRAP)
                             {
                                 replaceString = "\n\n";
                             }
                             break;
-                        case 31:
-                        case 32:
-                        case 45:
+                        case RapidTokenId.DO:
+                        case RapidTokenId.ELSE:
+                        case RapidTokenId.THEN:
                         case 62:
                         case 65:
                             replaceString = "\n";
                             indentLevel++;
                             break;
                         case 63:
-                            if (reader.Token.Id == 13)
+                            if (reader.Token.Id == RapidTokenId.OpenParenthesis)
                             {
                                 replaceString = " ";
                                 retain = true;
@@ -205,12 +205,12 @@ namespace RobotStudio.UI.Rapid
                                 replaceString = "\n\n";
                             }
                             break;
-                        case 6:
+                        case RapidTokenId.Colon:
                             replaceString = "\n";
                             // An empty list gives 0, which matches neither id, so no indent is
                             // added.
-                            if (currentLine.FirstOrDefault() == 28 ||
-                                currentLine.FirstOrDefault() == 30)
+                            if (currentLine.FirstOrDefault() == RapidTokenId.CASE ||
+                                currentLine.FirstOrDefault() == RapidTokenId.DEFAULT)
                             {
                                 indentLevel++;
                             }
@@ -218,7 +218,7 @@ namespace RobotStudio.UI.Rapid
                         case 36:
                             replaceString = "\n";
                             break;
-                        case 44:
+                        case RapidTokenId.TEST:
                             replaceString = " ";
                             indentLevel++;
                             break;
@@ -255,34 +255,34 @@ namespace RobotStudio.UI.Rapid
                         case 71:
                             replaceString = " ";
                             break;
-                        case 14:
+                        case RapidTokenId.CloseParenthesis:
                             {
                                 // Leading 57 tokens are skipped so the statement keyword behind
                                 // them decides whether a block opens.
                                 int firstStatement = currentLine.FirstOrDefault(t => t != 57);
-                                if (firstStatement == 20
-                                    || firstStatement == 22
-                                    || firstStatement == 24
-                                    || firstStatement == 26
+                                if (firstStatement == RapidTokenId.MODULE
+                                    || firstStatement == RapidTokenId.FUNC
+                                    || firstStatement == RapidTokenId.PROC
+                                    || firstStatement == RapidTokenId.TRAP
                                     || firstStatement == 63)
                                 {
                                     replaceString = "\n";
                                     indentLevel++;
                                 }
-                                else if (reader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
+                                else if (reader.Token.Id == RapidTokenId.Identifier || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
                                 {
                                     replaceString = " ";
                                 }
                             }
                             break;
-                        case 16:
-                            if (reader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
+                        case RapidTokenId.CloseCurlyBrace:
+                            if (reader.Token.Id == RapidTokenId.Identifier || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
                             {
                                 replaceString = " ";
                             }
                             break;
                         case 160:
-                            if (reader.Token.Id == 130 || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
+                            if (reader.Token.Id == RapidTokenId.Identifier || RapidTokenId.IsReservedWordClassificationType(reader.Token.Id))
                             {
                                 replaceString = " ";
                             }
@@ -309,17 +309,17 @@ namespace RobotStudio.UI.Rapid
                             // push indentLevel below zero.
                             indentLevel--;
                             break;
-                        case 28:
-                        case 30:
+                        case RapidTokenId.CASE:
+                        case RapidTokenId.DEFAULT:
                         case 36:
                             replaceString = "\n";
                             indentLevel--;
                             break;
-                        case 31:
-                        case 45:
+                        case RapidTokenId.DO:
+                        case RapidTokenId.THEN:
                         // Ensures at least one space before these tokens when the previous token
                         // asked for nothing.
-                        case 150:
+                        case RapidTokenId.Comment:
                             if (replaceString == "")
                             {
                                 replaceString = " ";
@@ -338,8 +338,8 @@ namespace RobotStudio.UI.Rapid
                         currentLine.Clear();// new line = new statement.
                     }
 
-                    // Never a space before token 6.
-                    if (replaceString == " " && reader.Token.Id == 6)
+                    // Never a space before a colon.
+                    if (replaceString == " " && reader.Token.Id == RapidTokenId.Colon)
                     {
                         replaceString = "";
                     }
@@ -357,13 +357,13 @@ namespace RobotStudio.UI.Rapid
                                 // 2.
                                 int lineaHolder = replaceString.Count(c => c == '\n');
                                 int lineaCount = spaceText.Count(c => c == '\n');
-                                bool lineaAdd = previousTokenId == 150 && first != 150;
+                                bool lineaAdd = previousTokenId == RapidTokenId.Comment && first != RapidTokenId.Comment;
 
                                 if (!retain)
                                 {
                                     // Existing blank lines are kept: when the rule wants no break,
-                                    // or the previous token was 150 and the line did not start
-                                    // with 150, the gap keeps its own line count and last-line
+                                    // or the previous token was a comment and the line did not start
+                                    // with one, the gap keeps its own line count and last-line
                                     // indent, e.g. "\n\n\t" stays "\n\n\t".
                                     if (lineaCount > 0 && (lineaHolder == 0 || lineaAdd))
                                     {
