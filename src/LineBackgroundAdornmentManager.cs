@@ -60,7 +60,7 @@ namespace RobotStudio.UI.Rapid
 			// Not decremented, so this is one past the last visible zero-based line.
 			int lastVisibleLine = View.VisibleViewLines[View.VisibleViewLines.Count - 1].StartPosition.DisplayLine;
 			int firstIndex = BackGroundAdornmentHelper.FindStartIndex(loadedState.Lines, firstVisibleLine);
-			int ignorIndex = BackGroundAdornmentHelper.FindEndIndex(loadedState.Lines, lastVisibleLine);
+			int endIndex = BackGroundAdornmentHelper.FindEndIndex(loadedState.Lines, lastVisibleLine);
 			
 			int currentIndex = 0;
 
@@ -68,7 +68,7 @@ namespace RobotStudio.UI.Rapid
 			{
 				// currentIndex counts entries in the dictionary's enumeration order and is
 				// compared with the positions the helpers return.
-				if (currentIndex < firstIndex || currentIndex >= ignorIndex)
+				if (currentIndex < firstIndex || currentIndex >= endIndex)
 				{
 					currentIndex++;
 					continue;

@@ -82,8 +82,8 @@ namespace RobotStudio.UI.Rapid {
                 return cancelArgs;
             }
 
-            var recult = await ApplyChanges(EditorManagement.GetControllerModifiedEditors(ctrlObjRef.RobControllerConnection).OfType<RapidControllerTextEditorWindow>(), true);
-            return new CancelEventArgs(recult == DialogResult.Cancel);
+            var result = await ApplyChanges(EditorManagement.GetControllerModifiedEditors(ctrlObjRef.RobControllerConnection).OfType<RapidControllerTextEditorWindow>(), true);
+            return new CancelEventArgs(result == DialogResult.Cancel);
         }
 
         async System.Threading.Tasks.Task<CancelEventArgs> BeforeRapidStart(RobControllerConnection conn) {
@@ -92,8 +92,8 @@ namespace RobotStudio.UI.Rapid {
                 return cancelArgs;
             }
 
-            var recult = await ApplyChanges(EditorManagement.GetControllerModifiedEditors(conn).OfType<RapidControllerTextEditorWindow>(), true);
-            return new CancelEventArgs(recult == DialogResult.Cancel);
+            var result = await ApplyChanges(EditorManagement.GetControllerModifiedEditors(conn).OfType<RapidControllerTextEditorWindow>(), true);
+            return new CancelEventArgs(result == DialogResult.Cancel);
         }
 
         protected override async void SyntaxEditor_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
@@ -143,9 +143,9 @@ namespace RobotStudio.UI.Rapid {
         }
 
         public override void OnSimulatorStarting(CancelEventArgs e) {
-            var recult = ApplyChanges(EditorManagement.GetControllerModifiedEditors(this._conn).OfType<RapidControllerTextEditorWindow>(),
+            var result = ApplyChanges(EditorManagement.GetControllerModifiedEditors(this._conn).OfType<RapidControllerTextEditorWindow>(),
                 true).PumpingResult();
-            e.Cancel = recult == DialogResult.Cancel;
+            e.Cancel = result == DialogResult.Cancel;
         }
 
         internal static async System.Threading.Tasks.Task<DialogResult>
@@ -326,9 +326,9 @@ namespace RobotStudio.UI.Rapid {
             string leftText = await this._conn.Rapid.GetModuleText(this.TaskName, moduleName);
             string caption = string.Format(Resource.CompareControllerVersion, moduleName);
             string rightText = this.SyntaxEditor.Document.CurrentSnapshot.Text;
-            string capitonEditor = string.Format(Resource.CompareEditorVersion, moduleName);
+            string captionEditor = string.Format(Resource.CompareEditorVersion, moduleName);
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-            var win = new DiffFileWindow(caption, capitonEditor, leftText, rightText, DiffTextType.Module);
+            var win = new DiffFileWindow(caption, captionEditor, leftText, rightText, DiffTextType.Module);
             win.SetCategoryToCompare();
             UIEnvironment.Windows.Add(win);
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;

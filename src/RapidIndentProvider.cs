@@ -17,29 +17,29 @@ namespace RobotStudio.UI.Rapid
         /// example, UNDO can belong to PROC, FUNC or TRAP. Lookups ignore case, as the language
         /// does.
         /// </summary>
-        private Dictionary<string, int[]> _deintentKeywords = new Dictionary<string, int[]>(System.StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, int[]> _deindentKeywords = new Dictionary<string, int[]>(System.StringComparer.OrdinalIgnoreCase);
         private HashSet<string> _deindentKeywordEnds = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
 
         public RapidIndentProvider()
         {
-            _deintentKeywords.Add("ENDPROC", new int[] { (int)RapidTokens.KwPROC });
-            _deintentKeywords.Add("ENDFUNC", new int[] { (int)RapidTokens.KwFUNC });
-            _deintentKeywords.Add("ENDRECORD", new int[] { (int)RapidTokens.KwRECORD });
-            _deintentKeywords.Add("ENDTRAP", new int[] { (int)RapidTokens.KwTRAP });
-            _deintentKeywords.Add("ENDMODULE", new int[] { (int)RapidTokens.KwMODULE });
-            _deintentKeywords.Add("ELSE", new int[] { (int)RapidTokens.KwIF });
-            _deintentKeywords.Add("ELSEIF", new int[] { (int)RapidTokens.KwIF });
-            _deintentKeywords.Add("ENDIF", new int[] { (int)RapidTokens.KwIF });
-            _deintentKeywords.Add("ENDWHILE", new int[] { (int)RapidTokens.KwWHILE });
-            _deintentKeywords.Add("UNDO", new int[] { (int)RapidTokens.KwPROC, (int)RapidTokens.KwFUNC, (int)RapidTokens.KwTRAP });
-            _deintentKeywords.Add("BACKWARD", new int[] { (int)RapidTokens.KwPROC });
-            _deintentKeywords.Add("ENDTEST", new int[] { (int)RapidTokens.KwTEST });
-            _deintentKeywords.Add("ENDFOR", new int[] { (int)RapidTokens.KwFOR });
+            _deindentKeywords.Add("ENDPROC", new int[] { (int)RapidTokens.KwPROC });
+            _deindentKeywords.Add("ENDFUNC", new int[] { (int)RapidTokens.KwFUNC });
+            _deindentKeywords.Add("ENDRECORD", new int[] { (int)RapidTokens.KwRECORD });
+            _deindentKeywords.Add("ENDTRAP", new int[] { (int)RapidTokens.KwTRAP });
+            _deindentKeywords.Add("ENDMODULE", new int[] { (int)RapidTokens.KwMODULE });
+            _deindentKeywords.Add("ELSE", new int[] { (int)RapidTokens.KwIF });
+            _deindentKeywords.Add("ELSEIF", new int[] { (int)RapidTokens.KwIF });
+            _deindentKeywords.Add("ENDIF", new int[] { (int)RapidTokens.KwIF });
+            _deindentKeywords.Add("ENDWHILE", new int[] { (int)RapidTokens.KwWHILE });
+            _deindentKeywords.Add("UNDO", new int[] { (int)RapidTokens.KwPROC, (int)RapidTokens.KwFUNC, (int)RapidTokens.KwTRAP });
+            _deindentKeywords.Add("BACKWARD", new int[] { (int)RapidTokens.KwPROC });
+            _deindentKeywords.Add("ENDTEST", new int[] { (int)RapidTokens.KwTEST });
+            _deindentKeywords.Add("ENDFOR", new int[] { (int)RapidTokens.KwFOR });
 
             // This collects the last character of every closing keyword (for example 'C' from
             // ENDPROC and 'E' from ELSE). Typing one of these characters triggers the deindent
             // check in NotifyDocumentTextChanged.
-            foreach (var c in _deintentKeywords.Keys.Select(s => s.Last()).ToArray())
+            foreach (var c in _deindentKeywords.Keys.Select(s => s.Last()).ToArray())
             {
                 _deindentKeywordEnds.Add(new string(c, 1));
             }
@@ -69,7 +69,7 @@ namespace RobotStudio.UI.Rapid
                 {
                     // If no indent was found (offset is at beginning of line), 
                     // check if current line has keyword that should 
-                    // deintent in any case and return line indent if so
+                    // deindent in any case and return line indent if so
 
                     reader.BufferReader.Push();
                     // Skip the leading whitespace tokens to reach the first real token. Push and
@@ -79,7 +79,7 @@ namespace RobotStudio.UI.Rapid
                     {
                         reader.GoToNextToken();
                     }
-                    if (_deintentKeywords.ContainsKey(reader.TokenText))
+                    if (_deindentKeywords.ContainsKey(reader.TokenText))
                     {
                         reader.BufferReader.Pop();
                         return reader.SnapshotLine.IndentAmount;
@@ -158,23 +158,23 @@ namespace RobotStudio.UI.Rapid
 
         public void NotifyDocumentTextChanged(SyntaxEditor editor, EditorSnapshotChangedEventArgs e)
         {
-            // Check if autocompelted word may require deintent on the line
+            // Check if autocompleted word may require deindent on the line
             // The typed text is "" if TextChange.Type is Paste, so then we need to check the current word using a dictionary of keywords
             // that require deindent on their line
-            bool autocompletedDeintentKeyword = (e.TextChange.Type == TextChangeTypes.AutoComplete ||
+            bool autocompletedDeindentKeyword = (e.TextChange.Type == TextChangeTypes.AutoComplete ||
                                                  e.TextChange.Type == TextChangeTypes.Paste) &&
-                                                _deintentKeywords.ContainsKey(editor.ActiveView.GetCurrentWordText());
+                                                _deindentKeywords.ContainsKey(editor.ActiveView.GetCurrentWordText());
             var typedText = e.TypedText ?? "";
             // The check runs when the last typed character could end a closing keyword, when a
             // whole keyword was typed, or when one was autocompleted or pasted.
-            if ((_deindentKeywordEnds.Contains(typedText) || autocompletedDeintentKeyword) || _deintentKeywords.ContainsKey(typedText))
+            if ((_deindentKeywordEnds.Contains(typedText) || autocompletedDeindentKeyword) || _deindentKeywords.ContainsKey(typedText))
             {
                 var line = e.ChangedSnapshotRange.StartLine;
                 var lineText = line.Text.Trim();
                 int[] beginTokenIds;
                 // Only a line that consists of the closing keyword alone is realigned. For
                 // example, "ENDIF ! x" is left as it is.
-                if (_deintentKeywords.TryGetValue(lineText, out beginTokenIds))
+                if (_deindentKeywords.TryGetValue(lineText, out beginTokenIds))
                 {
                     var reader = e.NewSnapshot.GetReader(e.ChangedSnapshotRange.StartOffset);
                     bool found = false;

@@ -418,10 +418,10 @@ namespace RobotStudio.UI.Rapid
 					var argument = ArgContext.MetaDataInstruction.GetArgument(parameter.Name);
 					if (argument != null)
 					{
-						var limts = argument.LimitsText;
+						var limits = argument.LimitsText;
 						// Arguments with empty limits text add no line.
-						if(limts != String.Empty)
-							tooltip += "\n" + parameter.Name + ": " + limts.Trim();
+						if(limits != String.Empty)
+							tooltip += "\n" + parameter.Name + ": " + limits.Trim();
 					}
 				}
 			}

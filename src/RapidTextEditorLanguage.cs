@@ -806,12 +806,12 @@ namespace RobotStudio.UI.Rapid
                 // This fetches a reference to a controller file item that normally does not exist in the controller connection tab
                 object objectReference = null;
 
-                var forkudr = (string)activeWnd.Tag;
+                var objectPath = (string)activeWnd.Tag;
 
                 // Check if the document context is a isolated rapid task context
                 if (!(ctx is IsolatedRapidTaskContext))
                 {
-                    objectReference = ControllerManagerInternal.GetObjectReference(forkudr, true);
+                    objectReference = ControllerManagerInternal.GetObjectReference(objectPath, true);
 
                     // We want to get current module/routine selected
                     var codectx = RapidCodeContext.Create(_editorWnd.SyntaxEditor);
@@ -820,8 +820,8 @@ namespace RobotStudio.UI.Rapid
                         // Part 2 of the scope URL is the module name. The routine's module is
                         // selected when it exists, and the task reference is used otherwise.
                         string module = ((RapidUrl)codectx.ScopeUrl).Parts[2];
-                        forkudr = forkudr + "/" + module;
-                        objectReference = ControllerManagerInternal.GetObjectReference(forkudr, false) ?? objectReference;
+                        objectPath = objectPath + "/" + module;
+                        objectReference = ControllerManagerInternal.GetObjectReference(objectPath, false) ?? objectReference;
                     }
                 }
                 else
