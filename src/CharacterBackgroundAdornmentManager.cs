@@ -22,7 +22,7 @@ namespace RobotStudio.UI.Rapid
         /// One shaded range on one line: a start column, a length in characters, and the brush to
         /// fill it with.
         /// </summary>
-        public class ChacterHighLightContainer
+        public class CharacterHighlightContainer
         {
             public Brush Brush { get; }
 
@@ -32,7 +32,7 @@ namespace RobotStudio.UI.Rapid
 
             public int LineNumber { get; set; }
 
-            public ChacterHighLightContainer(Brush brush, int index, int length, int lineNumber)
+            public CharacterHighlightContainer(Brush brush, int index, int length, int lineNumber)
             {
                 this.Brush = brush;
                 this.Index = index;
@@ -47,7 +47,7 @@ namespace RobotStudio.UI.Rapid
             /// The key is not used when drawing; each entry's LineNumber decides where it is
             /// placed.
             /// </summary>
-            public Dictionary<int, ChacterHighLightContainer> Lines = new Dictionary<int, ChacterHighLightContainer>();
+            public Dictionary<int, CharacterHighlightContainer> Lines = new Dictionary<int, CharacterHighlightContainer>();
         }
         #endregion
 

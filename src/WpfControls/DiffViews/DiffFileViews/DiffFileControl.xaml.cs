@@ -875,9 +875,9 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                                         // every highlight gets a distinct key. Start and Length
                                         // are character offsets inside the row given as
                                         // currentRow.
-                                        leftLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
+                                        leftLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
                                         if (c != null)
-                                            rightLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
+                                            rightLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
                                     }
                                 }
                             }
