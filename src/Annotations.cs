@@ -1,3 +1,0 @@
-namespace RobotStudio.UI.Rapid
-{
-}
