@@ -60,7 +60,7 @@ namespace RobotStudio.UI.Rapid
 
             // Zero is CfgTokenId.Invalid and means no match; it is checked below to decide whether
             // to return NoMatch.
-            int tokenID = 0;
+            int tokenID = CfgTokenId.Invalid;
 
             var ch = reader.Read();
             if (Char.IsLetter(ch))
@@ -124,7 +124,7 @@ namespace RobotStudio.UI.Rapid
                 }
             }
 
-            if (tokenID != 0)
+            if (tokenID != CfgTokenId.Invalid)
                 return new MergableLexerResult(MatchType.Complete, new LexicalStateTokenData(lexicalState, tokenID));
 
             // Gives back the unmatched character so the reader is where it was when this method
@@ -214,9 +214,9 @@ namespace RobotStudio.UI.Rapid
             return CfgTokenId.Identifier;
         }
 
-        private bool IsCfgIdentifierChar(char ch2)
+        private bool IsCfgIdentifierChar(char ch)
         {
-            return Char.IsLetterOrDigit(ch2) || ch2 == '_';
+            return Char.IsLetterOrDigit(ch) || ch == '_';
         }
     }
 }
