@@ -97,7 +97,7 @@ namespace RobotStudio.UI.Rapid
 
                 // The reader is reused while the snapshot has not changed. A new snapshot gets a
                 // fresh reader so offsets never refer to stale text.
-                var reader = (object)_view.CurrentSnapshot == (object)_cachedReaderSnapshot
+                var reader = _view.CurrentSnapshot == _cachedReaderSnapshot
                     ? _cachedReader
                     : _view.GetReader();
                 {
