@@ -2,8 +2,8 @@
 namespace RobotStudio.Services.Rapid.Language
 {
     /// <summary>
-    /// The RAPID token ids. The values are the literal numbers that the plug-in's code compares
-    /// against; the other sets below take their values from here.
+    /// The RAPID token ids. The values are the numbers that the plug-in's code compares against,
+    /// by these names or as literals; the other sets below take their values from here.
     /// </summary>
     public static class RapidTokenId
     {
