@@ -364,8 +364,8 @@ namespace RobotStudio.UI.Rapid.IODataEditor
             {
                 // update signal list
                 var signalInstances = _astSignalType.ChildNode("Instances").Children;
-                int num = Signals.Count;
-                int numUpd = Math.Min(signalInstances.Count, num);
+                int numRows = Signals.Count;
+                int numUpd = Math.Min(signalInstances.Count, numRows);
 
                 // Rows are matched to instances by position, not by name, so existing row objects
                 // and grid selection survive a reparse. A pending new row at an index gets its
@@ -379,7 +379,7 @@ namespace RobotStudio.UI.Rapid.IODataEditor
                         sig.Update(signalInstances[i]);
                 }
 
-                if (signalInstances.Count > num)
+                if (signalInstances.Count > numRows)
                 {
                     for (int i = numUpd; i < signalInstances.Count; i++)
                     {
@@ -392,7 +392,7 @@ namespace RobotStudio.UI.Rapid.IODataEditor
                     // Surplus rows are removed from the end backwards so RemoveAt does not shift
                     // the indices still to be visited. Rows not yet written to the text stay in
                     // the grid.
-                    for (int i = num - 1; i >= numUpd; i--)
+                    for (int i = numRows - 1; i >= numUpd; i--)
                     {
                         if (!Signals[i].IsNew)
                             Signals.RemoveAt(i);
