@@ -17,14 +17,14 @@ namespace RobotStudio.UI.Rapid.DiffDocumentWindows
             {
                 // Errors during construction are logged, so the window can still open without a
                 // hosted control.
-                DispatcDiffMainhFolderWindowEmpty();
+                InitEmptyFolderWindow();
             }
             catch (Exception ex)
             {
                 ApplicationLogger.LogException(ex);
             }
         }
-        private void DispatcDiffMainhFolderWindowEmpty()
+        private void InitEmptyFolderWindow()
         {
             //Set the caption;
             Caption = Resource.FolderCompare;
