@@ -500,18 +500,18 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 }
 
                 //Create the complete tree-model.
-                var temMode = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
-                var temMode2 = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
+                var completeTrees = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
+                var differenceTrees = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
 
                 _modelLeftComplete = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelLeftComplete.ClearRootNode();
                 // Moving the children to a new root recalculates their depth relative to that
                 // root.
-                foreach (var child in temMode.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRotNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
                 _modelRightComplete = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelRightComplete.ClearRootNode();
-                foreach (var child in temMode.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRotNode(child);
 
                 // After InitModels these are empty models, and they are replaced by the complete
                 // trees.
@@ -523,11 +523,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 //Create the only differance tree-model.
                 _modelLeftOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelLeftOnlyDifferances.ClearRootNode();
-                foreach (var child in temMode2.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRotNode(child);
+                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRotNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
                 _modelRightOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelRightOnlyDifferances.ClearRootNode();
-                foreach (var child in temMode2.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRotNode(child);
+                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRotNode(child);
 
                 if (BothLeftAndRightSideHasFiles())
                 {
