@@ -459,7 +459,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             // The children are copied with ToList because Remove changes the collection being
             // looped over. Pruning a node drops its whole subtree, so only kept nodes are pushed
             // to be searched.
-            foreach (WpfTreeNodeDiff child in ((DRAVEVIO.Robotics.RobotStudio.UI.WpfTreeNode)model.Root).Children.ToList())
+            foreach (WpfTreeNodeDiff child in model.Root.Children.ToList())
             {
                 if (child.Diff != null && child.Diff.DiffStatus == DiffStatus.FilesExistAndIsSame)
                 {
