@@ -53,7 +53,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         /// <summary>
         /// Moves a node, with its children, from its old parent to the root.
         /// </summary>
-        public void AddRotNode(WpfTreeNode node)
+        public void AddRootNode(WpfTreeNode node)
         {
             node.Remove();
             Root.Children.Add(node);

@@ -36,7 +36,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         {
             NextDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(NextDiffMethod);
             PreviusDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviusDiffMethod);
-            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RundDiffMethod);
+            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
             InitModels();
             BrowseFolder = true;
             ShowNextDifferanceButton = Visibility.Hidden;
@@ -86,7 +86,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         /// <summary>
         /// Compares the two chosen folders again, for instance after files changed on disk.
         /// </summary>
-        private void RundDiffMethod(object obj)
+        private void RunDiffMethod(object obj)
         {
             SetPathsAndCompare();
         }
@@ -391,8 +391,8 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         {
             // Pruning happens after the comparison because node statuses are only known then. The
             // complete trees are left untouched.
-            RemoveNodesTharAreSameOnBothSides(_modelLeftOnlyDifferances);
-            RemoveNodesTharAreSameOnBothSides(_modelRightOnlyDifferances);
+            RemoveNodesThatAreSameOnBothSides(_modelLeftOnlyDifferances);
+            RemoveNodesThatAreSameOnBothSides(_modelRightOnlyDifferances);
             if (ShowOnlyDifferances)
             {
                 ModelLeft = _modelLeftOnlyDifferances;
@@ -453,7 +453,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             SetPathsAndCompare(leftPath, rightPath);
 
         }
-        private void RemoveNodesTharAreSameOnBothSides(DiffDirectoryTreeModel model)
+        private void RemoveNodesThatAreSameOnBothSides(DiffDirectoryTreeModel model)
         {
             Stack<WpfTreeNodeDiff> iteratorNodes = new Stack<WpfTreeNodeDiff>();
             // The children are copied with ToList because Remove changes the collection being
@@ -507,11 +507,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 _modelLeftComplete.ClearRootNode();
                 // Moving the children to a new root recalculates their depth relative to that
                 // root.
-                foreach (var child in completeTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRootNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
                 _modelRightComplete = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelRightComplete.ClearRootNode();
-                foreach (var child in completeTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRootNode(child);
 
                 // After InitModels these are empty models, and they are replaced by the complete
                 // trees.
@@ -523,11 +523,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 //Create the only differance tree-model.
                 _modelLeftOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelLeftOnlyDifferances.ClearRootNode();
-                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRotNode(child);
+                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRootNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
                 _modelRightOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelRightOnlyDifferances.ClearRootNode();
-                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRotNode(child);
+                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRootNode(child);
 
                 if (BothLeftAndRightSideHasFiles())
                 {

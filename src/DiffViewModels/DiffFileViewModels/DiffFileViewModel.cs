@@ -19,7 +19,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
             PreviusDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviusDiffMethod);
             // Each command only flips a bool. The view reacts to the property change, so every
             // press toggles the value instead of setting it to true.
-            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RundDiffMethod);
+            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
             //Update defaultpath
             DefaultPathLeft = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFileLeft");
             DefaultPathRight = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFileRight");
@@ -141,7 +141,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
             PreviusDiffProp = !PreviusDiffProp;
         }
 
-        private void RundDiffMethod(object obj)
+        private void RunDiffMethod(object obj)
         {
             RunDiffProp = !RunDiffProp;
         }
