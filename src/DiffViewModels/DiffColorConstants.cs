@@ -32,7 +32,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
         /// Black, the same as FileIsSame, so a finished identical file and an unfinished one look
         /// alike.
         /// </summary>
-        public static Brush CalculationNotFinnished
+        public static Brush CalculationNotFinished
         {
             get
             {

@@ -125,7 +125,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
         /// <summary>
         /// Deleates a call based on the current setting of diff.DiffStatus.
         /// </summary>
-        private void SetCalculationFinnished()
+        private void SetCalculationFinished()
         {
             // Restoring _nameTmp first removes the calculation postfix, so the status suffix is
             // not appended after it.
@@ -205,8 +205,8 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
                 // are not updated.
                 if (!_cancellationToken.IsCancellationRequested)
                 {
-                    SetCalculationFinnished();
-                    _nodeDiffOnTheOtherSide.SetCalculationFinnished();
+                    SetCalculationFinished();
+                    _nodeDiffOnTheOtherSide.SetCalculationFinished();
                     if (Parent != null && Parent is WpfTreeNodeDiff)
                     {
                         ((WpfTreeNodeDiff)Parent).SetDiffChildCompleted(Diff.DiffStatus);
@@ -250,7 +250,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
                     this.IsExpanded = true; //Expand all tree-nodes that contains changes.
                         _nodeDiffOnTheOtherSide.IsExpanded = true;
                 }
-                SetCalculationFinnished();
+                SetCalculationFinished();
 
                 // The node passes its own Diff status upward, not the children's result. This
                 // requires Diff to be non-null on every interior node.

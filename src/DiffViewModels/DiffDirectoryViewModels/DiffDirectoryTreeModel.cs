@@ -118,7 +118,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             {
                 Text = text ?? "",
                 FilePath = filePath,
-                Foreground = DiffColorConstants.CalculationNotFinnished
+                Foreground = DiffColorConstants.CalculationNotFinished
             };
             // Entries get their diff only when both sides are chosen and matched.
             if (diff != null)
