@@ -58,7 +58,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         public static readonly DependencyProperty LeftPathIsReadOnlyProperty = DependencyProperty.Register("LeftPathIsReadOnly", typeof(bool), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty RightPathIsReadOnlyProperty = DependencyProperty.Register("RightPathIsReadOnly", typeof(bool), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty IgnoreCommentsProperty = DependencyProperty.Register("IgnoreComments", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreCommentsChanged));
-        public static readonly DependencyProperty IgnorePersVariablesProperty = DependencyProperty.Register("IgnorePersVariables", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnorePersVariablessChanged));
+        public static readonly DependencyProperty IgnorePersVariablesProperty = DependencyProperty.Register("IgnorePersVariables", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnorePersVariablesChanged));
         public static readonly DependencyProperty IgnoreWhiteSpaceProperty = DependencyProperty.Register("IgnoreWhiteSpace", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreWhiteSpaceChanged));
         public static readonly DependencyProperty IgnoreBackInfoProperty = DependencyProperty.Register("IgnoreBackInfo", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreBackInfoChanged));
         public static readonly DependencyProperty IgnoreCaseProperty = DependencyProperty.Register("IgnoreCase", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreCaseChanged));
@@ -195,7 +195,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             await ((DiffFileControl)d).RunIgnoreCommentsAndBuildUI();
         }
 
-        private static async void IgnorePersVariablessChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static async void IgnorePersVariablesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             await ((DiffFileControl)d).RunIgnorePersVariablesAndBuildUI();
         }
@@ -385,7 +385,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 }
                 catch (Exception ex)
                 {
-                    LoggReadTextException(LeftPath, ex);
+                    LogReadTextException(LeftPath, ex);
                     // A read failure on either side aborts the whole run, and the previous diff
                     // stays on screen.
                     return false;
@@ -406,7 +406,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 }
                 catch (Exception ex)
                 {
-                    LoggReadTextException(RightPath, ex);
+                    LogReadTextException(RightPath, ex);
                     return false;
                 }
             }
@@ -423,7 +423,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             return true;
         }
 
-        private void LoggReadTextException(string path, Exception ex)
+        private void LogReadTextException(string path, Exception ex)
         {
             DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage("Cannot access file: " + path, ex.Message, string.Empty, LogMessageSeverity.Error, string.Empty));
         }
@@ -549,7 +549,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 return;
             if (IgnorePersVariables)
             {
-                RunIgnorePersVariabels();
+                RunIgnorePersVariables();
                 BuildUIWithOptions();
             }
             else
@@ -558,7 +558,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             }
         }
 
-        private void RunIgnorePersVariabels()
+        private void RunIgnorePersVariables()
         {
             FileResultCreator fileResultCreator = new FileResultCreator(_diffResultSpanLinesAndCharacters);
             RapidPersistantDeclarationFilter persDeclarationFilter = new RapidPersistantDeclarationFilter(fileResultCreator);
@@ -597,7 +597,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 // _diffResultSpanLinesAndCharacters. Running several filters therefore chains
                 // them, pers first, then comments, then back info.
                 if (IgnorePersVariables)
-                    RunIgnorePersVariabels();
+                    RunIgnorePersVariables();
                 // Progress values rise across the steps. 0.9 and 0.95 are above the 0.8 cap used
                 // during the diff, and that cap is raised to 1 once the diff completes.
                 SetProgressBar(0.9);
@@ -728,13 +728,13 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             var rightLineHighlights = ((LineBackgroundAdornmentManager.LineHighlightData)rightDocument.Properties["LineHighlightData"]).Lines;
 
             // Get the line character hightlight data objects and clear them out
-            var leftLineChacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)leftDocument.Properties["CharacterHighlightData"]).Lines;
-            var rightLineChacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)rightDocument.Properties["CharacterHighlightData"]).Lines;
+            var leftLineCharacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)leftDocument.Properties["CharacterHighlightData"]).Lines;
+            var rightLineCharacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)rightDocument.Properties["CharacterHighlightData"]).Lines;
 
             leftLineHighlights.Clear();
             rightLineHighlights.Clear();
-            leftLineChacterHighlights.Clear();
-            rightLineChacterHighlights.Clear();
+            leftLineCharacterHighlights.Clear();
+            rightLineCharacterHighlights.Clear();
 
             // Build up the source for each column, and record any changed lines.
 
@@ -875,9 +875,9 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                                         // every highlight gets a distinct key. Start and Length
                                         // are character offsets inside the row given as
                                         // currentRow.
-                                        leftLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
+                                        leftLineCharacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
                                         if (c != null)
-                                            rightLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
+                                            rightLineCharacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.ChacterHighLightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
                                     }
                                 }
                             }
