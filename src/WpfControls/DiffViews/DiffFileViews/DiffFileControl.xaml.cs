@@ -1102,11 +1102,11 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                     // Each mark is at least 5 px tall, so a one-line difference in a long file
                     // stays visible. For example, with a 500 px track and a 50 px thumb, rH is
                     // 450, and Length 0.05 gives a 22.5 px mark.
-                    double qLewnth = Math.Max(diff.Length * rH, 5);
+                    double markHeight = Math.Max(diff.Length * rH, 5);
                     // The mark is 3 px wide and sits at the right edge of the track. It is centred
                     // on the position: with Pos 0.225 and rH 450 the centre is at 101.25 + 25 =
                     // 126.25 px.
-                    Rect r = new Rect(rW, diff.Pos * rH - qLewnth / 2 + htof, 3, qLewnth);
+                    Rect r = new Rect(rW, diff.Pos * rH - markHeight / 2 + htof, 3, markHeight);
                     dc.DrawRectangle(diff.Brush, null, r);
                 }
             }
