@@ -43,7 +43,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.GUISupport
                 // The repeating gradient stops draw a gray band over 5 % of each period. With
                 // ScaleX and ScaleY of 10 in absolute mapping this gives thin diagonal stripes at
                 // an angle of 39°.
-                var diagonalStripes2 = new LinearGradientBrush(
+                var diagonalStripes = new LinearGradientBrush(
                     new GradientStopCollection
                     {
                         new GradientStop(Colors.Gray, 0.0),
@@ -58,7 +58,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.GUISupport
                 };
                 // This brush is returned unfrozen, unlike the others, so it can only be used on
                 // the thread that reads it.
-                return diagonalStripes2;
+                return diagonalStripes;
             }
         }
     }
