@@ -42,7 +42,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
 
         public ICommand NextDiffCommandViewModel { get; protected set; }
 
-        public ICommand PreviusDiffCommandViewModel { get; protected set; }
+        public ICommand PreviousDiffCommandViewModel { get; protected set; }
 
         public ICommand RunDiffCommandViewModel { get; protected set; }
 

@@ -35,7 +35,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         public DiffDirectoryViewModel() : base()
         {
             NextDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(NextDiffMethod);
-            PreviusDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviusDiffMethod);
+            PreviousDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviousDiffMethod);
             RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
             InitModels();
             BrowseFolder = true;
@@ -78,7 +78,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         }
 
-        private void PreviusDiffMethod(object obj)
+        private void PreviousDiffMethod(object obj)
         {
 
         }

@@ -6,7 +6,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
     public class DiffFileViewModel : DiffViewModelBase
     {
         private bool _nextDiff;
-        private bool _previusDiff;
+        private bool _previousDiff;
         private bool _runDiff;
         private SyntaxLanguage _languageLeft;
         private SyntaxLanguage _languageRight;
@@ -16,7 +16,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
             BrowseFolder = false;
             ShowNextDifferanceButton = Visibility.Visible;
             NextDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(NextDiffMethod);
-            PreviusDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviusDiffMethod);
+            PreviousDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviousDiffMethod);
             // Each command only flips a bool. The view reacts to the property change, so every
             // press toggles the value instead of setting it to true.
             RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
@@ -58,13 +58,13 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
             }
         }
 
-        public bool PreviusDiffProp
+        public bool PreviousDiffProp
         {
-            get { return _previusDiff; }
+            get { return _previousDiff; }
             set
             {
-                _previusDiff = value;
-                RaisePropertyChanged("PreviusDiffProp");
+                _previousDiff = value;
+                RaisePropertyChanged("PreviousDiffProp");
             }
         }
         public bool RunDiffProp
@@ -136,9 +136,9 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
             NextDiffProp = !NextDiffProp;
         }
 
-        private void PreviusDiffMethod(object obj)
+        private void PreviousDiffMethod(object obj)
         {
-            PreviusDiffProp = !PreviusDiffProp;
+            PreviousDiffProp = !PreviousDiffProp;
         }
 
         private void RunDiffMethod(object obj)

@@ -67,7 +67,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         public static readonly DependencyProperty LangLeftProperty = DependencyProperty.Register("LangLeftProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageLeftPropertyChanged));
         public static readonly DependencyProperty LangRightProperty = DependencyProperty.Register("LangRightProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageRightPropertyChanged));
         public static readonly DependencyProperty NextDiffProperty = DependencyProperty.Register("NextDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, NextDiffChanged));
-        public static readonly DependencyProperty PreviusDiffProperty = DependencyProperty.Register("PreviusDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, PreviusDiffChanged));
+        public static readonly DependencyProperty PreviousDiffProperty = DependencyProperty.Register("PreviousDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, PreviousDiffChanged));
         public static readonly DependencyProperty EnableRapidSpecificsProperty = DependencyProperty.Register("EnableRapidSpecifics", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, EnableRapidSpecificsChanged));
 
         #region CLR Properties
@@ -77,10 +77,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             set => SetValue(NextDiffProperty, value);
         }
 
-        public bool PreviusDiff
+        public bool PreviousDiff
         {
-            get => (bool)GetValue(PreviusDiffProperty);
-            set => SetValue(PreviusDiffProperty, value);
+            get => (bool)GetValue(PreviousDiffProperty);
+            set => SetValue(PreviousDiffProperty, value);
         }
 
         public string LeftPath
@@ -234,9 +234,9 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             ((DiffFileControl)d).NextDiffMethod();
         }
 
-        private static void PreviusDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void PreviousDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((DiffFileControl)d).PreviusDiffMethod();
+            ((DiffFileControl)d).PreviousDiffMethod();
         }
 
         private static async void RunDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -1013,7 +1013,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             _leftEditor.ActiveView.FirstVisibleX = 0;
         }
 
-        private void PreviusDiffMethod()
+        private void PreviousDiffMethod()
         {
             if (_diffLines.Count == 0)
                 return;
