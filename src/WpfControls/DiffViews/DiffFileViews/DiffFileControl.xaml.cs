@@ -50,7 +50,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         private TextDiff _textComparer = new TextDiff();
 
         public static readonly DependencyProperty LeftPathProperty = DependencyProperty.Register("LeftPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
-        public static readonly DependencyProperty RightProperty = DependencyProperty.Register("RightPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
+        public static readonly DependencyProperty RightPathProperty = DependencyProperty.Register("RightPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
 
         public static readonly DependencyProperty LeftTextProperty = DependencyProperty.Register("LeftText", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty RightTextProperty = DependencyProperty.Register("RightText", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
@@ -91,8 +91,8 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
         public string RightPath
         {
-            get => (string)GetValue(RightProperty);
-            set => SetValue(RightProperty, value);
+            get => (string)GetValue(RightPathProperty);
+            set => SetValue(RightPathProperty, value);
         }
 
         public bool LeftPathIsReadOnly
