@@ -680,8 +680,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 // The bar is capped at 0.8 while the diff reports progress, leaving room for the
                 // filter and UI steps.
                 this._maxProgressValue = 0.8;
-                List<DiffResultSpanLinesAndChar> result = await this._textComparer.RunDiffAsync(this._leftText, this._rightText, includeWS, caseSensitive, new ProgressNotification(this.SetProgressBar));
-                this._diffResultSpanLinesAndCharacters = result;
+                this._diffResultSpanLinesAndCharacters = await this._textComparer.RunDiffAsync(this._leftText, this._rightText, includeWS, caseSensitive, new ProgressNotification(this.SetProgressBar));
                 this._maxProgressValue = 1;
             }
         }
