@@ -602,7 +602,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         {
             // Element names take the form name{index}, for example p10{1,2}. The URL is the parent
             // URL with the bare index appended, which keeps it unique per element.
-            var ase = new VmRapidDataDeclaration(string.Format("{0}{{{1}}}", dd.Name, arrayElem.Item1), null, dd.Local, vmType)
+            return new VmRapidDataDeclaration(string.Format("{0}{{{1}}}", dd.Name, arrayElem.Item1), null, dd.Local, vmType)
             {
                 CanDelete = false,
                 IsArrayElement = true,
@@ -610,7 +610,6 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                 Url = dd.Url + arrayElem.Item1,
                 Values = FlattenExpressionToValues(arrayElem.Item2).ToArray()
             };
-            return ase;
         }
 
         private string[] GetDataTypeElements(RapidSymbolDataType dataType)
