@@ -120,7 +120,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
             //
             foreach (var kv in _deletedDeclarations.ToArray())
             {
-                RapidEditTransaction transaction = EnsureTransaction((ICodeDocument)((RapidDomElement)kv.Value.DomDeclaration).DomDocument.Snapshot.Document);
+                RapidEditTransaction transaction = EnsureTransaction((ICodeDocument)kv.Value.DomDeclaration.DomDocument.Snapshot.Document);
 
                 //
                 // Check if parse data used to get element DomDocument is still valid
