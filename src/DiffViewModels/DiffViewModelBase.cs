@@ -19,14 +19,14 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
         private string _defaultPathLeft;
         private string _defaultPathRight;
         private bool _browseFolder;
-        private Visibility _showNextDifferanceButton;
+        private Visibility _showNextDifferenceButton;
         private bool _enableRapidSpecifics;
         private bool _ignoreComments;
         private bool _ignorePersVariables;
         private bool _ignoreWhiteSpace;
         private bool _ignoreBackInfo;
         private bool _ignoreCase;
-        private bool _showOnlyDifferances;
+        private bool _showOnlyDifferences;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -127,13 +127,13 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
             }
         }
 
-        public Visibility ShowNextDifferanceButton
+        public Visibility ShowNextDifferenceButton
         {
-            get { return _showNextDifferanceButton; }
+            get { return _showNextDifferenceButton; }
             set
             {
-                _showNextDifferanceButton = value;
-                RaisePropertyChanged("ShowNextDifferanceButton");
+                _showNextDifferenceButton = value;
+                RaisePropertyChanged("ShowNextDifferenceButton");
             }
         }
 
@@ -200,13 +200,13 @@ namespace RobotStudio.UI.Rapid.DiffViewModels
             }
         }
 
-        public virtual bool ShowOnlyDifferances
+        public virtual bool ShowOnlyDifferences
         {
-            get { return _showOnlyDifferances; }
+            get { return _showOnlyDifferences; }
             set
             {
-                _showOnlyDifferances = value;
-                RaisePropertyChanged("ShowOnlyDifferances");
+                _showOnlyDifferences = value;
+                RaisePropertyChanged("ShowOnlyDifferences");
             }
         }
 

@@ -24,8 +24,8 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         private DiffDirectoryTreeModel _modelLeft;
         private DiffDirectoryTreeModel _modelRight;
-        private DiffDirectoryTreeModel _modelLeftOnlyDifferances;
-        private DiffDirectoryTreeModel _modelRightOnlyDifferances;
+        private DiffDirectoryTreeModel _modelLeftOnlyDifferences;
+        private DiffDirectoryTreeModel _modelRightOnlyDifferences;
         private DiffDirectoryTreeModel _modelLeftComplete;
         private DiffDirectoryTreeModel _modelRightComplete;
 
@@ -39,7 +39,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
             InitModels();
             BrowseFolder = true;
-            ShowNextDifferanceButton = Visibility.Hidden;
+            ShowNextDifferenceButton = Visibility.Hidden;
             //Update defaultpath
             DefaultPathLeft = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFolderLeft");
             DefaultPathRight = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFolderRight");
@@ -62,15 +62,15 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             _folderCompare = null;
             ModelLeft?.Dispose();
             ModelRight?.Dispose();
-            _modelLeftOnlyDifferances?.Dispose();
-            _modelRightOnlyDifferances?.Dispose();
+            _modelLeftOnlyDifferences?.Dispose();
+            _modelRightOnlyDifferences?.Dispose();
             _modelLeftComplete?.Dispose();
             _modelRightComplete?.Dispose();
         }
 
         #region Command methods
         /// <summary>
-        /// The folder view hides the next and previous buttons (ShowNextDifferanceButton), so
+        /// The folder view hides the next and previous buttons (ShowNextDifferenceButton), so
         /// these two commands have nothing to step through.
         /// </summary>
         private void NextDiffMethod(object obj)
@@ -263,27 +263,27 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             }
         }
 
-        //ShowOnlyDifferances
-        public override bool ShowOnlyDifferances
+        //ShowOnlyDifferences
+        public override bool ShowOnlyDifferences
         {
             get
             {
-                return base.ShowOnlyDifferances;
+                return base.ShowOnlyDifferences;
             }
 
             set
             { //A MVVM view only shows the root-model.
                 //Thus this has to be swapped between differnece and complete tree
                 //and notified to the view by property changed.
-                base.ShowOnlyDifferances = value;
+                base.ShowOnlyDifferences = value;
                 // The tree is not swapped while a comparison runs. ComparisonCompleted applies the
                 // current flag once it finishes. _folderCompare must not be null here.
                 if (!_folderCompare.IsWorking)
                 {
-                    if (ShowOnlyDifferances)
+                    if (ShowOnlyDifferences)
                     {
-                        ModelLeft = _modelLeftOnlyDifferances;
-                        ModelRight = _modelRightOnlyDifferances;
+                        ModelLeft = _modelLeftOnlyDifferences;
+                        ModelRight = _modelRightOnlyDifferences;
                     }
                     else
                     {
@@ -391,12 +391,12 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         {
             // Pruning happens after the comparison because node statuses are only known then. The
             // complete trees are left untouched.
-            RemoveNodesThatAreSameOnBothSides(_modelLeftOnlyDifferances);
-            RemoveNodesThatAreSameOnBothSides(_modelRightOnlyDifferances);
-            if (ShowOnlyDifferances)
+            RemoveNodesThatAreSameOnBothSides(_modelLeftOnlyDifferences);
+            RemoveNodesThatAreSameOnBothSides(_modelRightOnlyDifferences);
+            if (ShowOnlyDifferences)
             {
-                ModelLeft = _modelLeftOnlyDifferances;
-                ModelRight = _modelRightOnlyDifferances;
+                ModelLeft = _modelLeftOnlyDifferences;
+                ModelRight = _modelRightOnlyDifferences;
             }
             DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(Resource.CompareFoldersFinished);
         }
@@ -520,14 +520,14 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 ModelLeft = _modelLeftComplete;
                 ModelRight = _modelRightComplete;
 
-                //Create the only differance tree-model.
-                _modelLeftOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
-                _modelLeftOnlyDifferances.ClearRootNode();
-                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRootNode(child);
+                //Create the only difference tree-model.
+                _modelLeftOnlyDifferences = new DiffDirectoryTreeModel(_cancellationSource.Token);
+                _modelLeftOnlyDifferences.ClearRootNode();
+                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferences.AddRootNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
-                _modelRightOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
-                _modelRightOnlyDifferances.ClearRootNode();
-                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRootNode(child);
+                _modelRightOnlyDifferences = new DiffDirectoryTreeModel(_cancellationSource.Token);
+                _modelRightOnlyDifferences.ClearRootNode();
+                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferences.AddRootNode(child);
 
                 if (BothLeftAndRightSideHasFiles())
                 {

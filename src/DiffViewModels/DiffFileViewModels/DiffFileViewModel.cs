@@ -14,7 +14,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffFileViewModels
         public DiffFileViewModel() : base()
         {
             BrowseFolder = false;
-            ShowNextDifferanceButton = Visibility.Visible;
+            ShowNextDifferenceButton = Visibility.Visible;
             NextDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(NextDiffMethod);
             PreviousDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviousDiffMethod);
             // Each command only flips a bool. The view reacts to the property change, so every

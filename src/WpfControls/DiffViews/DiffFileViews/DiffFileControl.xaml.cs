@@ -62,7 +62,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         public static readonly DependencyProperty IgnoreWhiteSpaceProperty = DependencyProperty.Register("IgnoreWhiteSpace", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreWhiteSpaceChanged));
         public static readonly DependencyProperty IgnoreBackInfoProperty = DependencyProperty.Register("IgnoreBackInfo", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreBackInfoChanged));
         public static readonly DependencyProperty IgnoreCaseProperty = DependencyProperty.Register("IgnoreCase", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreCaseChanged));
-        public static readonly DependencyProperty ShowOnlyDifferancesProperty = DependencyProperty.Register("ShowOnlyDifferances", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, ShowOnlyDifferancesChanged));
+        public static readonly DependencyProperty ShowOnlyDifferencesProperty = DependencyProperty.Register("ShowOnlyDifferences", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, ShowOnlyDifferencesChanged));
         public static readonly DependencyProperty RunDiffProperty = DependencyProperty.Register("RunDiffProp", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, RunDiffChanged));
         public static readonly DependencyProperty LangLeftProperty = DependencyProperty.Register("LangLeftProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageLeftPropertyChanged));
         public static readonly DependencyProperty LangRightProperty = DependencyProperty.Register("LangRightProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageRightPropertyChanged));
@@ -137,10 +137,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             set => SetValue(IgnoreCaseProperty, value);
         }
 
-        public bool ShowOnlyDifferances
+        public bool ShowOnlyDifferences
         {
-            get => (bool)GetValue(ShowOnlyDifferancesProperty);
-            set => SetValue(ShowOnlyDifferancesProperty, value);
+            get => (bool)GetValue(ShowOnlyDifferencesProperty);
+            set => SetValue(ShowOnlyDifferencesProperty, value);
         }
 
         public string LeftText
@@ -211,17 +211,17 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         }
 
         /// <summary>
-        /// Toggling ShowOnlyDifferances only rebuilds the view from the stored result; it does not
+        /// Toggling ShowOnlyDifferences only rebuilds the view from the stored result; it does not
         /// run the diff again.
         /// </summary>
-        private static void ShowOnlyDifferancesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void ShowOnlyDifferencesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((DiffFileControl)d).ShowOnlyDifferancesMethod();
+            ((DiffFileControl)d).ShowOnlyDifferencesMethod();
         }
 
-        private void ShowOnlyDifferancesMethod()
+        private void ShowOnlyDifferencesMethod()
         {
-            BuildUI(ShowOnlyDifferances);
+            BuildUI(ShowOnlyDifferences);
         }
 
         private static async void IgnoreCaseChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -577,7 +577,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         private void BuildUIWithOptions()
         {
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-            BuildUI(ShowOnlyDifferances);
+            BuildUI(ShowOnlyDifferences);
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
         }
 
