@@ -160,8 +160,8 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
         {
             // Rows that are array elements can only edit value columns. Rows that are whole arrays
             // cannot edit value columns.
-            var vmOrientElement = e.Row.DataContext as VmRapidDataDeclaration;
-            if (vmOrientElement != null && vmOrientElement.IsArrayElement)
+            var vmDataDecl = e.Row.DataContext as VmRapidDataDeclaration;
+            if (vmDataDecl != null && vmDataDecl.IsArrayElement)
             {
                 // Disable editing of individual elements in an array.
                 if (!(e.Column is DataGridValueTextColumn))
@@ -170,7 +170,7 @@ namespace RobotStudio.UI.Rapid.RapidDataEditor
                     return;
                 }
             }
-            else if(vmOrientElement != null && vmOrientElement.IsArray)
+            else if(vmDataDecl != null && vmDataDecl.IsArray)
             {
                 // Disable editing of elements in a DECLARATION TABLE
                 if (e.Column is DataGridValueTextColumn)
