@@ -869,7 +869,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                                     if (d.Status != DiffResultSpanStatus.NoChange) //Are different
                                     {
                                         int currentRow = row;
-                                        DiffBounderyTotal c = FindRapidWordBoundery(diffResultSpanLinesAndChar.DiffResultSpanLine, d);
+                                        DiffBounderyTotal c = FindRapidWordBoundary(diffResultSpanLinesAndChar.DiffResultSpanLine, d);
                                         // A single counter keys both character collections, so
                                         // every highlight gets a distinct key. Start and Length
                                         // are character offsets inside the row given as
@@ -902,7 +902,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             rightDocument.Properties["LineNumberMapping"] = rightLine2Row;
         }
 
-        private DiffBounderyTotal FindRapidWordBoundery(DiffResultSpan drs, DiffResultSpan drsChar)
+        private DiffBounderyTotal FindRapidWordBoundary(DiffResultSpan drs, DiffResultSpan drsChar)
         {
             // Only the side that holds the characters gets a length. The other side gets a
             // zero-length mark at its index.
