@@ -24,8 +24,8 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         private DiffDirectoryTreeModel _modelLeft;
         private DiffDirectoryTreeModel _modelRight;
-        private DiffDirectoryTreeModel _modelLeftOnlyDifferances;
-        private DiffDirectoryTreeModel _modelRightOnlyDifferances;
+        private DiffDirectoryTreeModel _modelLeftOnlyDifferences;
+        private DiffDirectoryTreeModel _modelRightOnlyDifferences;
         private DiffDirectoryTreeModel _modelLeftComplete;
         private DiffDirectoryTreeModel _modelRightComplete;
 
@@ -35,11 +35,11 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         public DiffDirectoryViewModel() : base()
         {
             NextDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(NextDiffMethod);
-            PreviusDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviusDiffMethod);
-            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RundDiffMethod);
+            PreviousDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(PreviousDiffMethod);
+            RunDiffCommandViewModel = new DRAVEVIOInternal.GUISupport.WpfControls.Command(RunDiffMethod);
             InitModels();
             BrowseFolder = true;
-            ShowNextDifferanceButton = Visibility.Hidden;
+            ShowNextDifferenceButton = Visibility.Hidden;
             //Update defaultpath
             DefaultPathLeft = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFolderLeft");
             DefaultPathRight = (string)DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "CompareMainControl.DefaultPathFolderRight");
@@ -62,15 +62,15 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             _folderCompare = null;
             ModelLeft?.Dispose();
             ModelRight?.Dispose();
-            _modelLeftOnlyDifferances?.Dispose();
-            _modelRightOnlyDifferances?.Dispose();
+            _modelLeftOnlyDifferences?.Dispose();
+            _modelRightOnlyDifferences?.Dispose();
             _modelLeftComplete?.Dispose();
             _modelRightComplete?.Dispose();
         }
 
         #region Command methods
         /// <summary>
-        /// The folder view hides the next and previous buttons (ShowNextDifferanceButton), so
+        /// The folder view hides the next and previous buttons (ShowNextDifferenceButton), so
         /// these two commands have nothing to step through.
         /// </summary>
         private void NextDiffMethod(object obj)
@@ -78,7 +78,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
 
         }
 
-        private void PreviusDiffMethod(object obj)
+        private void PreviousDiffMethod(object obj)
         {
 
         }
@@ -86,7 +86,7 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         /// <summary>
         /// Compares the two chosen folders again, for instance after files changed on disk.
         /// </summary>
-        private void RundDiffMethod(object obj)
+        private void RunDiffMethod(object obj)
         {
             SetPathsAndCompare();
         }
@@ -263,27 +263,27 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             }
         }
 
-        //ShowOnlyDifferances
-        public override bool ShowOnlyDifferances
+        //ShowOnlyDifferences
+        public override bool ShowOnlyDifferences
         {
             get
             {
-                return base.ShowOnlyDifferances;
+                return base.ShowOnlyDifferences;
             }
 
             set
             { //A MVVM view only shows the root-model.
                 //Thus this has to be swapped between differnece and complete tree
                 //and notified to the view by property changed.
-                base.ShowOnlyDifferances = value;
+                base.ShowOnlyDifferences = value;
                 // The tree is not swapped while a comparison runs. ComparisonCompleted applies the
                 // current flag once it finishes. _folderCompare must not be null here.
                 if (!_folderCompare.IsWorking)
                 {
-                    if (ShowOnlyDifferances)
+                    if (ShowOnlyDifferences)
                     {
-                        ModelLeft = _modelLeftOnlyDifferances;
-                        ModelRight = _modelRightOnlyDifferances;
+                        ModelLeft = _modelLeftOnlyDifferences;
+                        ModelRight = _modelRightOnlyDifferences;
                     }
                     else
                     {
@@ -391,12 +391,12 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
         {
             // Pruning happens after the comparison because node statuses are only known then. The
             // complete trees are left untouched.
-            RemoveNodesTharAreSameOnBothSides(_modelLeftOnlyDifferances);
-            RemoveNodesTharAreSameOnBothSides(_modelRightOnlyDifferances);
-            if (ShowOnlyDifferances)
+            RemoveNodesThatAreSameOnBothSides(_modelLeftOnlyDifferences);
+            RemoveNodesThatAreSameOnBothSides(_modelRightOnlyDifferences);
+            if (ShowOnlyDifferences)
             {
-                ModelLeft = _modelLeftOnlyDifferances;
-                ModelRight = _modelRightOnlyDifferances;
+                ModelLeft = _modelLeftOnlyDifferences;
+                ModelRight = _modelRightOnlyDifferences;
             }
             DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(Resource.CompareFoldersFinished);
         }
@@ -453,13 +453,13 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
             SetPathsAndCompare(leftPath, rightPath);
 
         }
-        private void RemoveNodesTharAreSameOnBothSides(DiffDirectoryTreeModel model)
+        private void RemoveNodesThatAreSameOnBothSides(DiffDirectoryTreeModel model)
         {
             Stack<WpfTreeNodeDiff> iteratorNodes = new Stack<WpfTreeNodeDiff>();
             // The children are copied with ToList because Remove changes the collection being
             // looped over. Pruning a node drops its whole subtree, so only kept nodes are pushed
             // to be searched.
-            foreach (WpfTreeNodeDiff child in ((DRAVEVIO.Robotics.RobotStudio.UI.WpfTreeNode)model.Root).Children.ToList())
+            foreach (WpfTreeNodeDiff child in model.Root.Children.ToList())
             {
                 if (child.Diff != null && child.Diff.DiffStatus == DiffStatus.FilesExistAndIsSame)
                 {
@@ -500,18 +500,18 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 }
 
                 //Create the complete tree-model.
-                var temMode = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
-                var temMode2 = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
+                var completeTrees = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
+                var differenceTrees = ModelLeft.CreateFolderTree(_folderCompare.DiffFolderTreeLeft.FirstDirectory, _folderCompare.DiffFolderTreeRight.FirstDirectory);
 
                 _modelLeftComplete = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelLeftComplete.ClearRootNode();
                 // Moving the children to a new root recalculates their depth relative to that
                 // root.
-                foreach (var child in temMode.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftComplete.AddRootNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
                 _modelRightComplete = new DiffDirectoryTreeModel(_cancellationSource.Token);
                 _modelRightComplete.ClearRootNode();
-                foreach (var child in temMode.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRotNode(child);
+                foreach (var child in completeTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightComplete.AddRootNode(child);
 
                 // After InitModels these are empty models, and they are replaced by the complete
                 // trees.
@@ -520,14 +520,14 @@ namespace RobotStudio.UI.Rapid.DiffViewModels.DiffDirectoryViewModels
                 ModelLeft = _modelLeftComplete;
                 ModelRight = _modelRightComplete;
 
-                //Create the only differance tree-model.
-                _modelLeftOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
-                _modelLeftOnlyDifferances.ClearRootNode();
-                foreach (var child in temMode2.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferances.AddRotNode(child);
+                //Create the only difference tree-model.
+                _modelLeftOnlyDifferences = new DiffDirectoryTreeModel(_cancellationSource.Token);
+                _modelLeftOnlyDifferences.ClearRootNode();
+                foreach (var child in differenceTrees.WpfTreeNodeDiffLeft.Children.ToList()) _modelLeftOnlyDifferences.AddRootNode(child);
                 //adding the children this way, recalculates the distance to the progenitors.
-                _modelRightOnlyDifferances = new DiffDirectoryTreeModel(_cancellationSource.Token);
-                _modelRightOnlyDifferances.ClearRootNode();
-                foreach (var child in temMode2.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferances.AddRotNode(child);
+                _modelRightOnlyDifferences = new DiffDirectoryTreeModel(_cancellationSource.Token);
+                _modelRightOnlyDifferences.ClearRootNode();
+                foreach (var child in differenceTrees.WpfTreeNodeDiffRight.Children.ToList()) _modelRightOnlyDifferences.AddRootNode(child);
 
                 if (BothLeftAndRightSideHasFiles())
                 {

@@ -50,7 +50,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         private TextDiff _textComparer = new TextDiff();
 
         public static readonly DependencyProperty LeftPathProperty = DependencyProperty.Register("LeftPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
-        public static readonly DependencyProperty RightProperty = DependencyProperty.Register("RightPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
+        public static readonly DependencyProperty RightPathProperty = DependencyProperty.Register("RightPath", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
 
         public static readonly DependencyProperty LeftTextProperty = DependencyProperty.Register("LeftText", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty RightTextProperty = DependencyProperty.Register("RightText", typeof(string), typeof(DiffFileControl), new PropertyMetadata());
@@ -58,16 +58,16 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         public static readonly DependencyProperty LeftPathIsReadOnlyProperty = DependencyProperty.Register("LeftPathIsReadOnly", typeof(bool), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty RightPathIsReadOnlyProperty = DependencyProperty.Register("RightPathIsReadOnly", typeof(bool), typeof(DiffFileControl), new PropertyMetadata());
         public static readonly DependencyProperty IgnoreCommentsProperty = DependencyProperty.Register("IgnoreComments", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreCommentsChanged));
-        public static readonly DependencyProperty IgnorePersVariablesProperty = DependencyProperty.Register("IgnorePersVariables", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnorePersVariablessChanged));
+        public static readonly DependencyProperty IgnorePersVariablesProperty = DependencyProperty.Register("IgnorePersVariables", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnorePersVariablesChanged));
         public static readonly DependencyProperty IgnoreWhiteSpaceProperty = DependencyProperty.Register("IgnoreWhiteSpace", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreWhiteSpaceChanged));
         public static readonly DependencyProperty IgnoreBackInfoProperty = DependencyProperty.Register("IgnoreBackInfo", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreBackInfoChanged));
         public static readonly DependencyProperty IgnoreCaseProperty = DependencyProperty.Register("IgnoreCase", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, IgnoreCaseChanged));
-        public static readonly DependencyProperty ShowOnlyDifferancesProperty = DependencyProperty.Register("ShowOnlyDifferances", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, ShowOnlyDifferancesChanged));
+        public static readonly DependencyProperty ShowOnlyDifferencesProperty = DependencyProperty.Register("ShowOnlyDifferences", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, ShowOnlyDifferencesChanged));
         public static readonly DependencyProperty RunDiffProperty = DependencyProperty.Register("RunDiffProp", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, RunDiffChanged));
         public static readonly DependencyProperty LangLeftProperty = DependencyProperty.Register("LangLeftProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageLeftPropertyChanged));
         public static readonly DependencyProperty LangRightProperty = DependencyProperty.Register("LangRightProp", typeof(SyntaxLanguage), typeof(DiffFileControl), new PropertyMetadata(LanguageRightPropertyChanged));
         public static readonly DependencyProperty NextDiffProperty = DependencyProperty.Register("NextDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, NextDiffChanged));
-        public static readonly DependencyProperty PreviusDiffProperty = DependencyProperty.Register("PreviusDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, PreviusDiffChanged));
+        public static readonly DependencyProperty PreviousDiffProperty = DependencyProperty.Register("PreviousDiff", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, PreviousDiffChanged));
         public static readonly DependencyProperty EnableRapidSpecificsProperty = DependencyProperty.Register("EnableRapidSpecifics", typeof(bool), typeof(DiffFileControl), new PropertyMetadata(false, EnableRapidSpecificsChanged));
 
         #region CLR Properties
@@ -77,10 +77,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             set => SetValue(NextDiffProperty, value);
         }
 
-        public bool PreviusDiff
+        public bool PreviousDiff
         {
-            get => (bool)GetValue(PreviusDiffProperty);
-            set => SetValue(PreviusDiffProperty, value);
+            get => (bool)GetValue(PreviousDiffProperty);
+            set => SetValue(PreviousDiffProperty, value);
         }
 
         public string LeftPath
@@ -91,8 +91,8 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
 
         public string RightPath
         {
-            get => (string)GetValue(RightProperty);
-            set => SetValue(RightProperty, value);
+            get => (string)GetValue(RightPathProperty);
+            set => SetValue(RightPathProperty, value);
         }
 
         public bool LeftPathIsReadOnly
@@ -137,10 +137,10 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             set => SetValue(IgnoreCaseProperty, value);
         }
 
-        public bool ShowOnlyDifferances
+        public bool ShowOnlyDifferences
         {
-            get => (bool)GetValue(ShowOnlyDifferancesProperty);
-            set => SetValue(ShowOnlyDifferancesProperty, value);
+            get => (bool)GetValue(ShowOnlyDifferencesProperty);
+            set => SetValue(ShowOnlyDifferencesProperty, value);
         }
 
         public string LeftText
@@ -195,7 +195,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             await ((DiffFileControl)d).RunIgnoreCommentsAndBuildUI();
         }
 
-        private static async void IgnorePersVariablessChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static async void IgnorePersVariablesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             await ((DiffFileControl)d).RunIgnorePersVariablesAndBuildUI();
         }
@@ -211,17 +211,17 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         }
 
         /// <summary>
-        /// Toggling ShowOnlyDifferances only rebuilds the view from the stored result; it does not
+        /// Toggling ShowOnlyDifferences only rebuilds the view from the stored result; it does not
         /// run the diff again.
         /// </summary>
-        private static void ShowOnlyDifferancesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void ShowOnlyDifferencesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((DiffFileControl)d).ShowOnlyDifferancesMethod();
+            ((DiffFileControl)d).ShowOnlyDifferencesMethod();
         }
 
-        private void ShowOnlyDifferancesMethod()
+        private void ShowOnlyDifferencesMethod()
         {
-            BuildUI(ShowOnlyDifferances);
+            BuildUI(ShowOnlyDifferences);
         }
 
         private static async void IgnoreCaseChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -234,9 +234,9 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             ((DiffFileControl)d).NextDiffMethod();
         }
 
-        private static void PreviusDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void PreviousDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((DiffFileControl)d).PreviusDiffMethod();
+            ((DiffFileControl)d).PreviousDiffMethod();
         }
 
         private static async void RunDiffChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -385,7 +385,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 }
                 catch (Exception ex)
                 {
-                    LoggReadTextException(LeftPath, ex);
+                    LogReadTextException(LeftPath, ex);
                     // A read failure on either side aborts the whole run, and the previous diff
                     // stays on screen.
                     return false;
@@ -406,7 +406,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 }
                 catch (Exception ex)
                 {
-                    LoggReadTextException(RightPath, ex);
+                    LogReadTextException(RightPath, ex);
                     return false;
                 }
             }
@@ -423,7 +423,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             return true;
         }
 
-        private void LoggReadTextException(string path, Exception ex)
+        private void LogReadTextException(string path, Exception ex)
         {
             DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage("Cannot access file: " + path, ex.Message, string.Empty, LogMessageSeverity.Error, string.Empty));
         }
@@ -549,7 +549,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 return;
             if (IgnorePersVariables)
             {
-                RunIgnorePersVariabels();
+                RunIgnorePersVariables();
                 BuildUIWithOptions();
             }
             else
@@ -558,7 +558,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             }
         }
 
-        private void RunIgnorePersVariabels()
+        private void RunIgnorePersVariables()
         {
             FileResultCreator fileResultCreator = new FileResultCreator(_diffResultSpanLinesAndCharacters);
             RapidPersistantDeclarationFilter persDeclarationFilter = new RapidPersistantDeclarationFilter(fileResultCreator);
@@ -577,7 +577,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
         private void BuildUIWithOptions()
         {
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-            BuildUI(ShowOnlyDifferances);
+            BuildUI(ShowOnlyDifferences);
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
         }
 
@@ -597,7 +597,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 // _diffResultSpanLinesAndCharacters. Running several filters therefore chains
                 // them, pers first, then comments, then back info.
                 if (IgnorePersVariables)
-                    RunIgnorePersVariabels();
+                    RunIgnorePersVariables();
                 // Progress values rise across the steps. 0.9 and 0.95 are above the 0.8 cap used
                 // during the diff, and that cap is raised to 1 once the diff completes.
                 SetProgressBar(0.9);
@@ -680,8 +680,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                 // The bar is capped at 0.8 while the diff reports progress, leaving room for the
                 // filter and UI steps.
                 this._maxProgressValue = 0.8;
-                List<DiffResultSpanLinesAndChar> result = await this._textComparer.RunDiffAsync(this._leftText, this._rightText, includeWS, caseSensitive, new ProgressNotification(this.SetProgressBar));
-                this._diffResultSpanLinesAndCharacters = result;
+                this._diffResultSpanLinesAndCharacters = await this._textComparer.RunDiffAsync(this._leftText, this._rightText, includeWS, caseSensitive, new ProgressNotification(this.SetProgressBar));
                 this._maxProgressValue = 1;
             }
         }
@@ -728,13 +727,13 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             var rightLineHighlights = ((LineBackgroundAdornmentManager.LineHighlightData)rightDocument.Properties["LineHighlightData"]).Lines;
 
             // Get the line character hightlight data objects and clear them out
-            var leftLineChacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)leftDocument.Properties["CharacterHighlightData"]).Lines;
-            var rightLineChacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)rightDocument.Properties["CharacterHighlightData"]).Lines;
+            var leftLineCharacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)leftDocument.Properties["CharacterHighlightData"]).Lines;
+            var rightLineCharacterHighlights = ((CharacterBackgroundAdornmentManager.CharacterHighlightData)rightDocument.Properties["CharacterHighlightData"]).Lines;
 
             leftLineHighlights.Clear();
             rightLineHighlights.Clear();
-            leftLineChacterHighlights.Clear();
-            rightLineChacterHighlights.Clear();
+            leftLineCharacterHighlights.Clear();
+            rightLineCharacterHighlights.Clear();
 
             // Build up the source for each column, and record any changed lines.
 
@@ -870,14 +869,14 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                                     if (d.Status != DiffResultSpanStatus.NoChange) //Are different
                                     {
                                         int currentRow = row;
-                                        DiffBounderyTotal c = FindRapidWordBoundery(diffResultSpanLinesAndChar.DiffResultSpanLine, d);
+                                        DiffBounderyTotal c = FindRapidWordBoundary(diffResultSpanLinesAndChar.DiffResultSpanLine, d);
                                         // A single counter keys both character collections, so
                                         // every highlight gets a distinct key. Start and Length
                                         // are character offsets inside the row given as
                                         // currentRow.
-                                        leftLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
+                                        leftLineCharacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Source.Start, c.Source.Length, currentRow));
                                         if (c != null)
-                                            rightLineChacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
+                                            rightLineCharacterHighlights.Add(charHighlight++, new CharacterBackgroundAdornmentManager.CharacterHighlightContainer(DiffColorsBackground.FileIsDifferentLetters, c.Dest.Start, c.Dest.Length, currentRow));
                                     }
                                 }
                             }
@@ -903,7 +902,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             rightDocument.Properties["LineNumberMapping"] = rightLine2Row;
         }
 
-        private DiffBounderyTotal FindRapidWordBoundery(DiffResultSpan drs, DiffResultSpan drsChar)
+        private DiffBounderyTotal FindRapidWordBoundary(DiffResultSpan drs, DiffResultSpan drsChar)
         {
             // Only the side that holds the characters gets a length. The other side gets a
             // zero-length mark at its index.
@@ -1013,7 +1012,7 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
             _leftEditor.ActiveView.FirstVisibleX = 0;
         }
 
-        private void PreviusDiffMethod()
+        private void PreviousDiffMethod()
         {
             if (_diffLines.Count == 0)
                 return;
@@ -1102,11 +1101,11 @@ namespace RobotStudio.UI.Rapid.WpfControls.DiffViews.DiffFileViews
                     // Each mark is at least 5 px tall, so a one-line difference in a long file
                     // stays visible. For example, with a 500 px track and a 50 px thumb, rH is
                     // 450, and Length 0.05 gives a 22.5 px mark.
-                    double qLewnth = Math.Max(diff.Length * rH, 5);
+                    double markHeight = Math.Max(diff.Length * rH, 5);
                     // The mark is 3 px wide and sits at the right edge of the track. It is centred
                     // on the position: with Pos 0.225 and rH 450 the centre is at 101.25 + 25 =
                     // 126.25 px.
-                    Rect r = new Rect(rW, diff.Pos * rH - qLewnth / 2 + htof, 3, qLewnth);
+                    Rect r = new Rect(rW, diff.Pos * rH - markHeight / 2 + htof, 3, markHeight);
                     dc.DrawRectangle(diff.Brush, null, r);
                 }
             }
