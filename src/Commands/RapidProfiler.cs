@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Resource = RobotStudio.UI.Rapid.Resource;
 
 namespace RobotStudio.UI.Rapid.Commands
 {
