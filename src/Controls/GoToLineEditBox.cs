@@ -15,7 +15,7 @@ namespace RobotStudio.UI.Rapid.Controls
             this.Width = RobotStudio.API.Internal.DpiSupport.Adjust(100, 0f);
 
             // EM_SETCUEBANNER
-            Win32.SendMessage(Handle, 0x1501, IntPtr.Zero, Resource.CueBannerGoToLine);
+            Win32.SendMessage(Handle, Win32.EM_SETCUEBANNER, IntPtr.Zero, Resource.CueBannerGoToLine);
 
             // The box is enabled only while the active document is a text editor.
             DocumentWindow.ActiveDocumentWindowChanged += DocumentWindow_ActiveDocumentWindowChanged;

@@ -25,7 +25,7 @@ namespace RobotStudio.UI.Rapid.Controls
       comboboxInfo.cbSize = Marshal.SizeOf<Win32.COMBOBOXINFO>(comboboxInfo);
       Win32.GetComboBoxInfo(this.Handle, ref comboboxInfo);
       // hwndItem is the edit part of the combo box. The CueBannerQuickFind text is sent to it.
-      Win32.SendMessage(comboboxInfo.hwndItem, 5377, IntPtr.Zero, Resource.CueBannerQuickFind);
+      Win32.SendMessage(comboboxInfo.hwndItem, Win32.EM_SETCUEBANNER, IntPtr.Zero, Resource.CueBannerQuickFind);
       DocumentWindow.ActiveDocumentWindowChanged += new EventHandler(this.DocumentWindow_ActiveDocumentWindowChanged);
       this.Enabled = DocumentWindow.ActiveDocumentWindow is TextEditorWindow;
       // Null when no recent searches have been saved yet.
