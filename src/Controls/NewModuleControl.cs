@@ -29,7 +29,7 @@ namespace RobotStudio.UI.Rapid.Controls
 
     public string Caption => Resource.CaptionCreateModule + ": " + this._taskName;
 
-    public Bitmap Icon => (Bitmap) null;
+    public Bitmap Icon => null;
 
     /// <summary>
     /// Async void handler: exceptions are logged here because nothing else would observe them.
@@ -48,21 +48,21 @@ namespace RobotStudio.UI.Rapid.Controls
 
     private async Task VerifyInput()
     {
-      string str1;
+      string error;
       try
       {
         // The delegate returns null for a valid name, otherwise an error message.
-        str1 = await this._verifyApply(this.m_textBoxModuleName.Text);
+        error = await this._verifyApply(this.m_textBoxModuleName.Text);
       }
       catch (Exception ex)
       {
-        str1 = ex.Message;
+        error = ex.Message;
       }
-      this.CanApply = str1 == null;
+      this.CanApply = error == null;
       this.errorProvider1.Clear();
-      if (str1 == null)
+      if (error == null)
         return;
-      this.errorProvider1.SetError((Control) this.m_textBoxModuleName, str1);
+      this.errorProvider1.SetError(this.m_textBoxModuleName, error);
     }
 
     public async Task<bool> ApplyAsync()
@@ -81,13 +81,13 @@ namespace RobotStudio.UI.Rapid.Controls
       if (this.m_checkBoxNoView.Checked)
         attributes |= RobModuleAttributes.NoView;
       // A non-null result is an error message. It is logged and the page reports failure.
-      string str = await this._apply(this.m_textBoxModuleName.Text, attributes);
-      if (str != null)
+      string error = await this._apply(this.m_textBoxModuleName.Text, attributes);
+      if (error != null)
       {
-        DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(str, LogMessageSeverity.Error));
+        DRAVEVIO.Robotics.RobotStudio.Logger.AddMessage(new LogMessage(error, LogMessageSeverity.Error));
         return false;
       }
-      return str == null;
+      return error == null;
     }
 
     public bool CanApply
@@ -99,7 +99,7 @@ namespace RobotStudio.UI.Rapid.Controls
         // The event fires on every set, even when the value does not change.
         if (this.CanApplyChanged == null)
           return;
-        this.CanApplyChanged((object) this, EventArgs.Empty);
+        this.CanApplyChanged(this, EventArgs.Empty);
       }
     }
 
@@ -115,7 +115,7 @@ namespace RobotStudio.UI.Rapid.Controls
     protected override void OnLoad(EventArgs e)
     {
       base.OnLoad(e);
-      this.Activated?.Invoke((object) this, EventArgs.Empty);
+      this.Activated?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>
