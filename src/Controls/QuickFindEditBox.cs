@@ -31,11 +31,11 @@ namespace RobotStudio.UI.Rapid.Controls
       // Null when no recent searches have been saved yet.
       string[] collection = Options.GetValue("RobotStudio", "RapidEditor.RecentQuickFind") as string[];
       if (collection != null)
-        this.Items.AddRange((object[]) collection.ToArray<string>());
+        this.Items.AddRange(collection.ToArray<string>());
       UIEnvironment.Exited += new EventHandler(this.UIEnvironment_Exited);
     }
 
-    private void UIEnvironment_Exited(object sender, EventArgs e) => Options.SetValue("RobotStudio", "RapidEditor.RecentQuickFind", (object) this.Items.OfType<string>().ToArray<string>());
+    private void UIEnvironment_Exited(object sender, EventArgs e) => Options.SetValue("RobotStudio", "RapidEditor.RecentQuickFind", this.Items.OfType<string>().ToArray<string>());
 
     private void DocumentWindow_ActiveDocumentWindowChanged(object sender, EventArgs e)
     {
@@ -43,8 +43,8 @@ namespace RobotStudio.UI.Rapid.Controls
       // not stay marked in a window that is no longer active.
       if (this._curPreviewEditor != null)
       {
-        this._curPreviewEditor.ActiveView.HighlightedResultSearchOptions = (ISearchOptions) null;
-        this._curPreviewEditor = (ActiproSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor) null;
+        this._curPreviewEditor.ActiveView.HighlightedResultSearchOptions = null;
+        this._curPreviewEditor = null;
       }
       this.Enabled = DocumentWindow.ActiveDocumentWindow is TextEditorWindow;
     }
@@ -73,18 +73,18 @@ namespace RobotStudio.UI.Rapid.Controls
         activeDocumentWindow.FindText(editorSearchOptions);
         // The text is moved to the top and never duplicated. With 10 items and new text, the last
         // item is dropped first, so the count stays 10.
-        int index = this.Items.IndexOf((object) this.Text);
+        int index = this.Items.IndexOf(this.Text);
         if (index >= 0)
           this.Items.RemoveAt(index);
         if (this.Items.Count >= MaxNumRecentItems)
           this.Items.RemoveAt(this.Items.Count - 1);
-        this.Items.Insert(0, (object) this.Text);
+        this.Items.Insert(0, this.Text);
       }
       else
       {
         if (this._curPreviewEditor == null)
           this._curPreviewEditor = activeDocumentWindow.SyntaxEditor;
-        this._curPreviewEditor.ActiveView.HighlightedResultSearchOptions = (ISearchOptions) editorSearchOptions;
+        this._curPreviewEditor.ActiveView.HighlightedResultSearchOptions = editorSearchOptions;
       }
     }
   }
