@@ -30,14 +30,14 @@ namespace RobotStudio.UI.Rapid
 
         public string[] GetSubscribedCommands()
         {
-            return new string[] { (string)CommandId.EditDelete };
+            return new string[] { CommandId.EditDelete };
         }
 
         public void OnExecuteCommand(DRAVEVIO.Robotics.RobotStudio.Environment.ExecuteCommandEventArgs e)
         {
-            switch ((string)e.Id)
+            switch (e.Id)
             {
-                case (string)CommandId.EditDelete:
+                case CommandId.EditDelete:
                     e.CompletionTask = RemoveSelectedBreakpoints();
                     break;
             }
@@ -45,9 +45,9 @@ namespace RobotStudio.UI.Rapid
 
         public void OnUpdateCommand(DRAVEVIO.Robotics.RobotStudio.Environment.UpdateCommandUIEventArgs e)
         {
-            switch ((string)e.Id)
+            switch (e.Id)
             {
-                case (string)CommandId.EditDelete:
+                case CommandId.EditDelete:
                     e.Enabled = _listView.SelectedItems.Count > 0;
                     break;
             }

@@ -53,7 +53,7 @@ namespace RobotStudio.UI.Rapid
                     if (lvi != null)
                     {
                         Point p = lvi.PointToScreen(new Point(lvi.DesiredSize.Width / 2, lvi.DesiredSize.Height / 2));
-                        UIEnvironment.ShowContextMenu(new object[] { (string)ContextId.SearchResultItem }, (int)p.X, (int)p.Y);
+                        UIEnvironment.ShowContextMenu(new object[] { ContextId.SearchResultItem }, (int)p.X, (int)p.Y);
                     }
                 }
             }
@@ -75,7 +75,7 @@ namespace RobotStudio.UI.Rapid
             if (item != null && _listView.ItemContainerGenerator.ContainerFromItem(item) is UIElement)
             {
                 Point p = this.PointToScreen(e.GetPosition(this));
-                UIEnvironment.ShowContextMenu(new object[] { (string)ContextId.SearchResultItem }, (int)p.X, (int)p.Y);
+                UIEnvironment.ShowContextMenu(new object[] { ContextId.SearchResultItem }, (int)p.X, (int)p.Y);
             }
         }
 
@@ -108,7 +108,7 @@ namespace RobotStudio.UI.Rapid
 
         public void OnUpdateCommand(UpdateCommandUIEventArgs e)
         {
-            switch ((string)e.Id)
+            switch (e.Id)
             {
                 case CommandId.ResultsWindowOpen:
                 case CommandId.EditCopy:
@@ -127,7 +127,7 @@ namespace RobotStudio.UI.Rapid
 
         public void OnExecuteCommand(ExecuteCommandEventArgs e)
         {
-            switch ((string)e.Id)
+            switch (e.Id)
             {
                 case CommandId.ResultsWindowOpen:
                     // go to code location
