@@ -187,14 +187,14 @@ namespace RobotStudio.UI.Rapid
                 case "EditPaste":
                     if (!string.IsNullOrEmpty(Clipboard.GetText()))
                     {
-                        foreach (string str1 in Clipboard.GetText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string line in Clipboard.GetText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             // Only the text before the first non-word character becomes a name, so
                             // a row such as "reg1\t5\tnum" adds "reg1".
-                            string[] strArray = Regex.Split(str1, "\\W");
-                            if (strArray.Length != 0)
+                            string[] words = Regex.Split(line, "\\W");
+                            if (words.Length != 0)
                             {
-                                item.AddName(strArray[0]);
+                                item.AddName(words[0]);
                             }
                         }
                     }
