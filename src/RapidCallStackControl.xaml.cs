@@ -85,7 +85,7 @@ namespace RobotStudio.UI.Rapid
 
         private void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
-            _vm.ForceRefreh();
+            _vm.ForceRefresh();
         }
     }
 }

@@ -175,7 +175,7 @@ namespace RobotStudio.UI.Rapid
         /// BreakpointsChanged rather than being added here; a controller that fails to reload is
         /// logged and gets back the rows its debugger last read.
         /// </summary>
-        internal async void ForceRefreh()
+        internal async void ForceRefresh()
         {
             Breakpoints.Clear();
             foreach (var conn in ControllerManager.ControllerReferences)

@@ -112,7 +112,7 @@ namespace RobotStudio.UI.Rapid
         /// Gray marks the list as possibly stale until the forced refresh succeeds and turns it
         /// black.
         /// </summary>
-        internal void ForceRefreh()
+        internal void ForceRefresh()
         {
             TextBrush = Brushes.Gray;
             Refresh( true);
