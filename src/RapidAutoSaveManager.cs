@@ -126,11 +126,11 @@ namespace RobotStudio.UI.Rapid
             }
         }
 
-        public static void SaveRapidFile(RobControllerConnection conn, string taskName, string moduleName, int modulecChangeCount, string text)
+        public static void SaveRapidFile(RobControllerConnection conn, string taskName, string moduleName, int moduleChangeCount, string text)
         {
             if(_rapidAutoSaveMap.TryGetValue(conn, out var autoSave))
             {
-                autoSave.SaveRapidFile(taskName, moduleName, modulecChangeCount, text);
+                autoSave.SaveRapidFile(taskName, moduleName, moduleChangeCount, text);
             }
         }
 
@@ -292,12 +292,12 @@ namespace RobotStudio.UI.Rapid
                 }
             }
             
-            public async void SaveRapidFile(string taskName, string moduleName, int modulecChangeCount, string text)
+            public async void SaveRapidFile(string taskName, string moduleName, int moduleChangeCount, string text)
             {
                 await _autoSaveLock.WaitAsync();
                 try
                 {
-                    await UpdateModuleRapidFile(taskName, moduleName, modulecChangeCount, text);
+                    await UpdateModuleRapidFile(taskName, moduleName, moduleChangeCount, text);
                 }
                 catch (Exception ex)
                 {
