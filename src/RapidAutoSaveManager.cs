@@ -434,8 +434,7 @@ namespace RobotStudio.UI.Rapid
                         {
                             var mods = await GetCtrlTaskModules(ctrlTaskName);
                             List<string> ctrlModules = mods.ToList();
-                            var mfls = await GetAndVerifyChangedModuleFiles(ctrlTaskName, ctrlModules, fsModulesNames);
-                            IEnumerable<string> changedModuleFiles = mfls;
+                            IEnumerable<string> changedModuleFiles = await GetAndVerifyChangedModuleFiles(ctrlTaskName, ctrlModules, fsModulesNames);
                             //Modules that are in autosaved files but missing in the controller
                             string[] missingModuleFiles = fsModulesNames.Except(ctrlModules, StringComparer.OrdinalIgnoreCase)
                                 .Select(m => GetModuleFile(ctrlTaskName, m)).Where(f => !String.IsNullOrEmpty(f)).ToArray();
@@ -590,9 +589,8 @@ namespace RobotStudio.UI.Rapid
                     //get ctrl task module names
                     IEnumerable<string> ctrlModuleNames = await GetCtrlTaskModules(taskName);
                     //compare module names and remove the missing modules in controller
-                    var moduleNames = ctrlModuleNames;
                     IEnumerable<string> fsModuleNames = GetFSModuleNames(taskDir);
-                    IEnumerable<string> delModuleNames = fsModuleNames.Except(moduleNames, StringComparer.OrdinalIgnoreCase);
+                    IEnumerable<string> delModuleNames = fsModuleNames.Except(ctrlModuleNames, StringComparer.OrdinalIgnoreCase);
                     // If every local module has disappeared from the controller, the whole folder
                     // goes. This includes the marker, so no empty task folder with a valid count
                     // is left behind.

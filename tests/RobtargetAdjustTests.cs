@@ -28,8 +28,7 @@ public class RobtargetAdjustTests : ControllerTestBase
     object Call(string method, params object[] args)
     {
         var info = typeof(RobtargetAdjust).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic);
-        object result = info.Invoke(_adjust, args);
-        return result;
+        return info.Invoke(_adjust, args);
     }
 
     void Set(string field, object value)

@@ -24,8 +24,7 @@ namespace RobotStudio.UI.Rapid.Commands
         btnChecked = !rapidDebugger.StopAtBreakpoints;
 
         // No grant is needed; the last two arguments relax the availability check for this toggle.
-        bool result = ControllerCommandHelper.CheckCtrlAvailability(conn, null, false, false, false, out disabledReason, true, true);
-        return result;
+        return ControllerCommandHelper.CheckCtrlAvailability(conn, null, false, false, false, out disabledReason, true, true);
     }
   }
 }

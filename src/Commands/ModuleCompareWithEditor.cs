@@ -34,8 +34,7 @@ namespace RobotStudio.UI.Rapid.Commands
     {
       // The left side is the text stored on the controller; the right side is the editor text,
       // unsaved changes included.
-      string controllerModule = await conn.Rapid.GetModuleText(sel.RelativeUrl);
-      string left = controllerModule;
+      string left = await conn.Rapid.GetModuleText(sel.RelativeUrl);
       string leftTitle = string.Format(Resource.CompareControllerVersion, sel.ToString());
 
       // The window is looked up again because it may have closed since the UI update; then
