@@ -31,8 +31,8 @@ namespace RobotStudio.UI.Rapid
             Replace
         }
         /// <summary>
-        /// Order matches the first three LocationItems entries, which the open and close logic
-        /// reads by index 0, 1 and 2.
+        /// The fixed locations saved as tokens. The open and close logic reads them as LocationItems
+        /// 0, 1 and 3 (2 is the current task), not through these values.
         /// </summary>
         public enum SpecialLocations
         {
