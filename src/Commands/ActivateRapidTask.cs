@@ -53,15 +53,15 @@ namespace RobotStudio.UI.Rapid.Commands
     {
       if (!CheckVersion(conn))
         return false;
-      string Task;
-      if (!RapidCommandHelper.GetSelectedTask(sel, false, out Task, ref disabledReason))
+      string taskName;
+      if (!RapidCommandHelper.GetSelectedTask(sel, false, out taskName, ref disabledReason))
         return false;
       // A task name with no retained task disables the button instead of failing later.
-      var task = conn.GetRetained().Rapid.Tasks[Task];
+      var task = conn.GetRetained().Rapid.Tasks[taskName];
       if (task == null)
         return false;
       // The checked state is left unchanged when the task panel has no entry for this task.
-      var panel = conn.GetRetained().Rapid.TaskPanel.SingleOrDefault(t => t.Name == Task);
+      var panel = conn.GetRetained().Rapid.TaskPanel.SingleOrDefault(t => t.Name == taskName);
       if (panel != null)
       {
         btnChecked = panel.State == RobTaskSelectionState.Selected;
@@ -75,13 +75,13 @@ namespace RobotStudio.UI.Rapid.Commands
 
     protected override async Task OnExecuteAsync(string id, ControllerObjectReference sel, RobControllerConnection conn, CancellationToken cancellationToken)
     {
-      string Task;
-      if (!RapidCommandHelper.GetSelectedTask(sel, true, out Task))
+      string taskName;
+      if (!RapidCommandHelper.GetSelectedTask(sel, true, out taskName))
         return;
 
       // The panel is read again from the controller, because the retained copy used for the UI may
       // be stale.
-      var taskPanelItem = await GetTaskPanelItem(conn, Task);
+      var taskPanelItem = await GetTaskPanelItem(conn, taskName);
       // Unknown state is skipped, since there is no defined opposite to switch to.
       if (taskPanelItem != null && taskPanelItem.State != RobTaskSelectionState.Unknown)
       {
