@@ -22,8 +22,8 @@ namespace RobotStudio.UI.Rapid
         {
             // A hit counts as a duplicate when line, connection and location all match. Text is
             // not compared, so a second hit on the same line is dropped.
-            var shouldNot = this.Items.Any(it => it.Line == item.Line && it.Connection == item.Connection && item.Location == it.Location);
-            if (!shouldNot)
+            var isDuplicate = this.Items.Any(it => it.Line == item.Line && it.Connection == item.Connection && item.Location == it.Location);
+            if (!isDuplicate)
             {
                 this.Items.Add(item);
             }
