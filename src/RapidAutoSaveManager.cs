@@ -52,13 +52,13 @@ namespace RobotStudio.UI.Rapid
                 autoSave.DeleteAllAutoSavedFiles();//clear the files after a virtual restore
         }
 
-        private static Task RestartHandler_RestartStationController(ControllerObjectReference arg1, RobRestartMode arg2)
+        private static Task RestartHandler_RestartStationController(ControllerObjectReference controller, RobRestartMode restartMode)
         {
             // Only warm and cold restarts clear the files. The returned true reports that a
             // tracked controller's files were removed.
-            if(arg2 != RobRestartMode.Warm && arg2 != RobRestartMode.Cold)
+            if(restartMode != RobRestartMode.Warm && restartMode != RobRestartMode.Cold)
                 return Task.FromResult(false);
-            var conn = arg1 != null ? ControllerManagerInternal.GetRobControllerConnection(arg1) : null;
+            var conn = controller != null ? ControllerManagerInternal.GetRobControllerConnection(controller) : null;
             if(conn == null)
                 return Task.FromResult(false);
             if(_rapidAutoSaveMap.TryGetValue(conn, out var autoSave))
