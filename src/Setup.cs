@@ -41,7 +41,7 @@ namespace RobotStudio.UI.Rapid
 
       // Task contexts build their language and code document through these factories rather than
       // referring to editor types directly.
-      RapidTaskContext.SyntaxLanguageFactory = (arg1, arg2) => new RapidSyntaxLanguage(arg1, arg2);
+      RapidTaskContext.SyntaxLanguageFactory = (minimal, inMemory) => new RapidSyntaxLanguage(minimal, inMemory);
 
       RapidTaskContext.CodeDocumentFactory = () => new EditorDocument();
 	  
