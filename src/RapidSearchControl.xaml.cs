@@ -49,53 +49,53 @@ namespace RobotStudio.UI.Rapid
         static RapidSearchControl()
         {
             _vm = new VmRapidSearch();
-            var o1 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFind") as string[];
-            if (o1 != null)
+            var recentFind = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFind") as string[];
+            if (recentFind != null)
             {
-                foreach (var s in o1)
+                foreach (var s in recentFind)
                 {
                     _vm.FindItems.Add(s);
                 }
             }
-            var o2 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentReplace") as string[];
-            if (o2 != null)
+            var recentReplace = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentReplace") as string[];
+            if (recentReplace != null)
             {
-                foreach (var s in o2)
+                foreach (var s in recentReplace)
                 {
                     _vm.ReplaceWithItems.Add(s);
                 }
             }
-            var o3 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocations") as string[];
-            if (o3 != null)
+            var recentLocations = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocations") as string[];
+            if (recentLocations != null)
             {
-                foreach (var s in o3)
+                foreach (var s in recentLocations)
                 {
                     _vm.LocationItems.Add(s);
                 }
             }
-            var o4 = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocation") as string;
-            if (!string.IsNullOrEmpty(o4))
+            var lastLocation = DRAVEVIO.Robotics.RobotStudio.Options.GetValue("RobotStudio", "RapidEditor.RecentFindLocation") as string;
+            if (!string.IsNullOrEmpty(lastLocation))
             {
                 // Fixed locations are stored as tokens rather than display text, and here they map
                 // back to index 0, 1 or 3, so a stored value is still recognised if the display
                 // text changes.
-                if(o4 == "{doc}")
+                if(lastLocation == "{doc}")
                 {
                     // Assumes the view model already holds the default locations at indexes 0 to
                     // 3. If it holds fewer, this indexing throws inside the static constructor.
                     _vm.LocationText = _vm.LocationItems[0];
                 }
-                else if(o4 == "{ctrl}")
+                else if(lastLocation == "{ctrl}")
                 {
                     _vm.LocationText = _vm.LocationItems[1];
                 }
-                else if(o4 == "{sel}")
+                else if(lastLocation == "{sel}")
                 {
                     _vm.LocationText = _vm.LocationItems[3];
                 }
                 else
                 {
-                    _vm.LocationText = o4;
+                    _vm.LocationText = lastLocation;
                 }
             }
         }
