@@ -1,7 +1,8 @@
 // Stand-in for the robot controller connection API (a device): the RAPID part of the connection.
 // It keeps tasks, modules, program names, pointers, breakpoints and execution state in memory
 // (in the retained tasks) and reads or writes module files. It runs no program: starting a task
-// only marks it running. Routines are found by their header line, the only text it looks into.
+// only marks it running. It understands RAPID only as far as module, routine and data
+// declaration lines.
 using System;
 using System.Collections.Generic;
 using System.IO;
