@@ -46,7 +46,7 @@ namespace RobotStudio.UI.Rapid.Commands
 
         protected override bool OnUpdateUi(string id, ControllerObjectReference sel, RobControllerConnection conn, ref string disabledReason, ref bool btnChecked)
         {
-            if (!ControllerCommandHelper.CheckCtrlAvailability(conn, (string)null, true, true, true, out disabledReason))
+            if (!ControllerCommandHelper.CheckCtrlAvailability(conn, null, true, true, true, out disabledReason))
             {
                 return false;
             }
