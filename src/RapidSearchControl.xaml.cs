@@ -189,13 +189,13 @@ namespace RobotStudio.UI.Rapid
         /// </summary>
         private static void _window_Closed(object sender, EventArgs e)
         {
-            string[] ar1 = _vm.FindItems.ToArray();
-            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFind", ar1);
-            string[] ar2 = _vm.ReplaceWithItems.ToArray();
-            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentReplace", ar2);
+            string[] recentFind = _vm.FindItems.ToArray();
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFind", recentFind);
+            string[] recentReplace = _vm.ReplaceWithItems.ToArray();
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentReplace", recentReplace);
             // Skips the built-in locations so that only folders the user added are saved.
-            string[] ar3 = _vm.LocationItems.Skip(_vm.DefaultLocationsCount).ToArray();
-            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocations", ar3);
+            string[] recentLocations = _vm.LocationItems.Skip(_vm.DefaultLocationsCount).ToArray();
+            DRAVEVIO.Robotics.RobotStudio.Options.SetValue("RobotStudio", "RapidEditor.RecentFindLocations", recentLocations);
             // The fixed locations are saved as tokens, which the static constructor maps back to
             // list entries.
             string save = _vm.LocationText;
