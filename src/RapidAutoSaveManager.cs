@@ -935,12 +935,12 @@ namespace RobotStudio.UI.Rapid
                     doc.IsModified = true;
                     var controllerAfter = doc.CurrentSnapshot.GetText(LineTerminator.Newline);
                     var controllerBefore = doc.GetControllerSnapshot().GetText(LineTerminator.Newline);
-                    var name1 = string.Format(Resource.CompareAutoSavedFormat, doc.GetDocumentId());
-                    var name2 = string.Format(Resource.CompareControllerFormat, doc.GetDocumentId());
+                    var autoSavedCaption = string.Format(Resource.CompareAutoSavedFormat, doc.GetDocumentId());
+                    var controllerCaption = string.Format(Resource.CompareControllerFormat, doc.GetDocumentId());
                     Cursor.Current = Cursors.WaitCursor;
                     // The controller snapshot is the "before" side and the editor text is the
                     // "after" side of the comparison.
-                    DiffFileWindow diffFileWindow = new DiffFileWindow(name2, name1, controllerBefore, controllerAfter, DiffTextType.PlainText);
+                    DiffFileWindow diffFileWindow = new DiffFileWindow(controllerCaption, autoSavedCaption, controllerBefore, controllerAfter, DiffTextType.PlainText);
                     diffFileWindow.SetCategoryToCompare();
                     Cursor.Current = Cursors.Default;
                     UIEnvironment.Windows.Add(diffFileWindow);
