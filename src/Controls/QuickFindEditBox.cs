@@ -31,11 +31,11 @@ namespace RobotStudio.UI.Rapid.Controls
       // Null when no recent searches have been saved yet.
       string[] collection = Options.GetValue("RobotStudio", "RapidEditor.RecentQuickFind") as string[];
       if (collection != null)
-        this.Items.AddRange(collection.ToArray<string>());
+        this.Items.AddRange(collection.ToArray());
       UIEnvironment.Exited += new EventHandler(this.UIEnvironment_Exited);
     }
 
-    private void UIEnvironment_Exited(object sender, EventArgs e) => Options.SetValue("RobotStudio", "RapidEditor.RecentQuickFind", this.Items.OfType<string>().ToArray<string>());
+    private void UIEnvironment_Exited(object sender, EventArgs e) => Options.SetValue("RobotStudio", "RapidEditor.RecentQuickFind", this.Items.OfType<string>().ToArray());
 
     private void DocumentWindow_ActiveDocumentWindowChanged(object sender, EventArgs e)
     {
