@@ -52,13 +52,13 @@ namespace RobotStudio.UI.Rapid
                 autoSave.DeleteAllAutoSavedFiles();//clear the files after a virtual restore
         }
 
-        private static Task RestartHandler_RestartStationController(ControllerObjectReference arg1, RobRestartMode arg2)
+        private static Task RestartHandler_RestartStationController(ControllerObjectReference controller, RobRestartMode restartMode)
         {
             // Only warm and cold restarts clear the files. The returned true reports that a
             // tracked controller's files were removed.
-            if(arg2 != RobRestartMode.Warm && arg2 != RobRestartMode.Cold)
+            if(restartMode != RobRestartMode.Warm && restartMode != RobRestartMode.Cold)
                 return Task.FromResult(false);
-            var conn = arg1 != null ? ControllerManagerInternal.GetRobControllerConnection(arg1) : null;
+            var conn = controller != null ? ControllerManagerInternal.GetRobControllerConnection(controller) : null;
             if(conn == null)
                 return Task.FromResult(false);
             if(_rapidAutoSaveMap.TryGetValue(conn, out var autoSave))
@@ -126,11 +126,11 @@ namespace RobotStudio.UI.Rapid
             }
         }
 
-        public static void SaveRapidFile(RobControllerConnection conn, string taskName, string moduleName, int modulecChangeCount, string text)
+        public static void SaveRapidFile(RobControllerConnection conn, string taskName, string moduleName, int moduleChangeCount, string text)
         {
             if(_rapidAutoSaveMap.TryGetValue(conn, out var autoSave))
             {
-                autoSave.SaveRapidFile(taskName, moduleName, modulecChangeCount, text);
+                autoSave.SaveRapidFile(taskName, moduleName, moduleChangeCount, text);
             }
         }
 
@@ -292,12 +292,12 @@ namespace RobotStudio.UI.Rapid
                 }
             }
             
-            public async void SaveRapidFile(string taskName, string moduleName, int modulecChangeCount, string text)
+            public async void SaveRapidFile(string taskName, string moduleName, int moduleChangeCount, string text)
             {
                 await _autoSaveLock.WaitAsync();
                 try
                 {
-                    await UpdateModuleRapidFile(taskName, moduleName, modulecChangeCount, text);
+                    await UpdateModuleRapidFile(taskName, moduleName, moduleChangeCount, text);
                 }
                 catch (Exception ex)
                 {
@@ -434,8 +434,7 @@ namespace RobotStudio.UI.Rapid
                         {
                             var mods = await GetCtrlTaskModules(ctrlTaskName);
                             List<string> ctrlModules = mods.ToList();
-                            var mfls = await GetAndVerifyChangedModuleFiles(ctrlTaskName, ctrlModules, fsModulesNames);
-                            IEnumerable<string> changedModuleFiles = mfls;
+                            IEnumerable<string> changedModuleFiles = await GetAndVerifyChangedModuleFiles(ctrlTaskName, ctrlModules, fsModulesNames);
                             //Modules that are in autosaved files but missing in the controller
                             string[] missingModuleFiles = fsModulesNames.Except(ctrlModules, StringComparer.OrdinalIgnoreCase)
                                 .Select(m => GetModuleFile(ctrlTaskName, m)).Where(f => !String.IsNullOrEmpty(f)).ToArray();
@@ -590,9 +589,8 @@ namespace RobotStudio.UI.Rapid
                     //get ctrl task module names
                     IEnumerable<string> ctrlModuleNames = await GetCtrlTaskModules(taskName);
                     //compare module names and remove the missing modules in controller
-                    var moduleNames = ctrlModuleNames;
                     IEnumerable<string> fsModuleNames = GetFSModuleNames(taskDir);
-                    IEnumerable<string> delModuleNames = fsModuleNames.Except(moduleNames, StringComparer.OrdinalIgnoreCase);
+                    IEnumerable<string> delModuleNames = fsModuleNames.Except(ctrlModuleNames, StringComparer.OrdinalIgnoreCase);
                     // If every local module has disappeared from the controller, the whole folder
                     // goes. This includes the marker, so no empty task folder with a valid count
                     // is left behind.
@@ -937,12 +935,12 @@ namespace RobotStudio.UI.Rapid
                     doc.IsModified = true;
                     var controllerAfter = doc.CurrentSnapshot.GetText(LineTerminator.Newline);
                     var controllerBefore = doc.GetControllerSnapshot().GetText(LineTerminator.Newline);
-                    var name1 = string.Format(Resource.CompareAutoSavedFormat, doc.GetDocumentId());
-                    var name2 = string.Format(Resource.CompareControllerFormat, doc.GetDocumentId());
+                    var autoSavedCaption = string.Format(Resource.CompareAutoSavedFormat, doc.GetDocumentId());
+                    var controllerCaption = string.Format(Resource.CompareControllerFormat, doc.GetDocumentId());
                     Cursor.Current = Cursors.WaitCursor;
                     // The controller snapshot is the "before" side and the editor text is the
                     // "after" side of the comparison.
-                    DiffFileWindow diffFileWindow = new DiffFileWindow(name2, name1, controllerBefore, controllerAfter, DiffTextType.PlainText);
+                    DiffFileWindow diffFileWindow = new DiffFileWindow(controllerCaption, autoSavedCaption, controllerBefore, controllerAfter, DiffTextType.PlainText);
                     diffFileWindow.SetCategoryToCompare();
                     Cursor.Current = Cursors.Default;
                     UIEnvironment.Windows.Add(diffFileWindow);
