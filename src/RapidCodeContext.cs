@@ -4,7 +4,6 @@ namespace RobotStudio.UI.Rapid
     using ActiproSoftware.Text;
     using ActiproSoftware.Text.Lexing;
     using ActiproSoftware.Text.Parsing;
-    using ActiproSoftware.Text.Parsing.LLParser.Implementation;
     using ActiproSoftware.Text.Utility;
     using ActiproSoftware.Windows.Controls.SyntaxEditor;
     using RobotStudio.Services.Rapid;

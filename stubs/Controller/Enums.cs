@@ -199,7 +199,7 @@ namespace RobotStudio.Services.RobApi
     }
 
     // Error codes carried by RobApiException.RobHResult. The two "not found" codes are the values
-    // that the project's callers test for as literals.
+    // that the project's callers test for.
     public static class RobHResult
     {
         public const int RAPID_SYMBOL_NOT_FOUND = -1073445866;
